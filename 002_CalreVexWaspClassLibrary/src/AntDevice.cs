@@ -297,8 +297,6 @@ namespace CalreVex.WaspClassLibrary
                 // These pages are recognised but not stored. Unknown page numbers fall through and
                 // are ignored as well.
                 case CommonDataPages.DateTime:
-                case CommonDataPages.Location:
-                case CommonDataPages.Weight:
                     break;
             }
         }
@@ -500,7 +498,7 @@ namespace CalreVex.WaspClassLibrary
         {
             byte[] request = new byte[]
             {
-                /* Data[0] */ (byte)CommonDataPages.RequestDataOrDataTransfer,
+                /* Data[0] */ (byte)CommonDataPages.DataPageRequest,
                 /* Data[1] */ 0xFF,
                 /* Data[2] */ 0xFF,
                 /* Data[3] */ descriptor1,

@@ -1,4 +1,3 @@
-using CalreVex.AntRadio;
 using System;
 
 namespace CalreVex.WaspClassLibrary

@@ -1,5 +1,4 @@
 using System;
-using CalreVex.Diagnostics;
 
 namespace CalreVex.WaspClassLibrary
 {

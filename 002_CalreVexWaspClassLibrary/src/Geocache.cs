@@ -1,4 +1,3 @@
-using CalreVex.AntRadio;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System.IO.Ports;
 using System.Xml.Serialization;
-using CalreVex.IO.Ports;
 
 namespace CalreVex.WaspClassLibrary
 {

@@ -1,5 +1,4 @@
 using System;
-using CalreVex.IO.Ports;
 using System.Linq.Expressions;
 
 namespace CalreVex.WaspClassLibrary

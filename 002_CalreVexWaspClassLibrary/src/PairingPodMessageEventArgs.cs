@@ -1,5 +1,4 @@
 using System;
-using CalreVex.IO.Ports;
 
 namespace CalreVex.WaspClassLibrary
 {

@@ -1,6 +1,4 @@
 using System;
-using CalreVex.Diagnostics;
-using CalreVex.Numerics;
 
 namespace CalreVex.WaspClassLibrary
 {

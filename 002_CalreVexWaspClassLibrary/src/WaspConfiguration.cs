@@ -524,7 +524,7 @@ namespace CalreVex.WaspClassLibrary
         // property. Every name must be a real property of this type, or the indexer returns null
         // and this line throws.
         BrowsableAttribute attribute = (BrowsableAttribute) TypeDescriptor.GetProperties(GetType())[name].Attributes[typeof (BrowsableAttribute)];
-        FieldInfo field = attribute.GetType().GetField("browsable", BindingFlags.Instance | BindingFlags.NonPublic);
+        FieldInfo field = attribute.GetType().GetField("<Browsable>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
         field.SetValue(attribute, isBrowsable);
       }
     }
@@ -536,7 +536,7 @@ namespace CalreVex.WaspClassLibrary
         // Same reflection trick as SetBrowsableAttribute, for ReadOnlyAttribute. The property must
         // exist, or the lookup returns null and this line throws.
         ReadOnlyAttribute attribute = (ReadOnlyAttribute) TypeDescriptor.GetProperties(this)[name].Attributes[typeof (ReadOnlyAttribute)];
-        FieldInfo field = attribute.GetType().GetField("isReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+        FieldInfo field = attribute.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
         field.SetValue(attribute, readOnly);
       }
     }

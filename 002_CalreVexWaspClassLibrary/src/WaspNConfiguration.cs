@@ -124,7 +124,7 @@ namespace CalreVex.WaspClassLibrary
             }
             // When the source has no second radio, Radio2FirmwareType is marked not browsable so a
             // property grid does not show it.
-            if (cfg.Radio2FirmwareType == RadioFirmwareType.None)
+            if (cfg.Radio2FirmwareType == RadioFirmwareType.NotPopulated)
             {
                 StringCollection strCol = new StringCollection();
                 strCol.Add("Radio2FirmwareType");

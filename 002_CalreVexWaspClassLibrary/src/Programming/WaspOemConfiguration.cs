@@ -1,4 +1,3 @@
-using CalreVex.Utilities.IO;
 
 namespace CalreVex.WaspClassLibrary.Programming
 {
