@@ -91,7 +91,7 @@ namespace CalreVex.WaspClassLibrary
             }
         }
 
-        private void OnNewDevice(GenericBleEventArgs args)
+        protected void OnNewDevice(GenericBleEventArgs args)
         {
             EventHandler<GenericBleEventArgs> handler = BluetoothNewDeviceEvent;
             if (handler != null)

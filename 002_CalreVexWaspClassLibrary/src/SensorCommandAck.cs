@@ -130,7 +130,7 @@ namespace CalreVex.WaspClassLibrary
                 while ((_retries > 0) && _running)
                 {
                     Trace.WriteLineIf(
-                        Wasp._logVerbosity >= Wasp.LogVerbosity.CommandVerification, 
+                        Wasp._logVerbosity >= Wasp.WaspLogLevel.CommandVerification, 
                         $"* ANT Send {cmd} - {parameter}", 
                         DateTime.Now.ToString("HH:mm:ss.ffff"));
                     sender(cmd, parameter);
@@ -166,7 +166,7 @@ namespace CalreVex.WaspClassLibrary
             _done.Set();
 
             Trace.WriteLineIf(
-                Wasp._logVerbosity >= Wasp.LogVerbosity.CommandVerification, 
+                Wasp._logVerbosity >= Wasp.WaspLogLevel.CommandVerification, 
                 $"* ANT Complete {Command} - {PayloadValue}", 
                 DateTime.Now.ToString("HH:mm:ss.ffff"));
         }
