@@ -1,0 +1,131 @@
+// Stand-in bridge on the network, loopback only: it answers the discovery query sent to
+// a.b.c.255 on the collection's port, then streams from one fixed port to the endpoint that asked,
+// and takes control connections over TCP on that same port.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace WaspBridge
+{
+    public class NetworkBridge : IDisposable
+    {
+        public BridgeCore Core { get; }
+        public int StreamPort { get; }
+        public IPEndPoint Host { get; private set; }
+
+        private readonly UdpClient queries, stream;
+        private readonly TcpListener control;
+        private readonly Timer timer;
+        private readonly int interval;
+        private volatile bool disposed;
+
+        public NetworkBridge(BridgeCore core, IPAddress address, int collectionPort, int streamPort = 0, int intervalMs = 250)
+        {
+            Core = core;
+            interval = intervalMs;
+            byte[] broadcast = address.GetAddressBytes();
+            broadcast[3] = 0xFF;
+            queries = new UdpClient(AddressFamily.InterNetwork);
+            queries.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            queries.Client.Bind(new IPEndPoint(new IPAddress(broadcast), collectionPort));
+            stream = new UdpClient(new IPEndPoint(address, streamPort));
+            StreamPort = ((IPEndPoint)stream.Client.LocalEndPoint).Port;
+            control = new TcpListener(address, StreamPort);
+            control.Start();
+            new Thread(QueryLoop) { IsBackground = true }.Start();
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            timer = new Timer(_ => Stream(), null, interval, interval);
+        }
+
+        private void QueryLoop()
+        {
+            try
+            {
+                while (!disposed)
+                {
+                    IPEndPoint from = null;
+                    byte[] query = queries.Receive(ref from);
+                    if (query.Length == 4 && query[0] == 'A' && query[1] == 'N' && (query[2] == 0x42 || query[2] == 0x46))
+                    {
+                        Host = from;
+                        Send("AN", Core.Packet(query[2] == 0x42 ? (byte)0x43 : (byte)0x47, Core.QueryResponseContent()));
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+        }
+
+        private void AcceptLoop()
+        {
+            try
+            {
+                while (!disposed)
+                {
+                    TcpClient client = control.AcceptTcpClient();
+                    new Thread(() => ControlLoop(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+        }
+
+        private void ControlLoop(TcpClient client)
+        {
+            NetworkStream network = client.GetStream();
+            object writeLock = new object();
+            FrameReader reader = new FrameReader((code, data) => Core.Control(code, data, frame =>
+            {
+                lock (writeLock) network.Write(frame, 0, frame.Length);
+            }));
+            byte[] buffer = new byte[4096];
+            try
+            {
+                int count;
+                while ((count = network.Read(buffer, 0, buffer.Length)) > 0)
+                    for (int i = 0; i < count; i++)
+                        reader.Add(buffer[i]);
+            }
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) { }
+            client.Close();
+        }
+
+        private void Stream()
+        {
+            if (Host == null || disposed)
+                return;
+            var (ant, bluetooth) = Core.Tick(interval / 1000.0);
+            foreach (byte[] packet in ant)
+                Send("AN", packet);
+            foreach (byte[] body in bluetooth)
+                Send("BL", body);
+        }
+
+        /// <summary>Sends id + body to the host that asked.</summary>
+        public void Send(string id, byte[] body)
+        {
+            SendDatagram(Encoding.ASCII.GetBytes(id).Concat(body).ToArray());
+        }
+
+        public void SendDatagram(byte[] datagram)
+        {
+            try
+            {
+                if (Host != null && !disposed)
+                    stream.Send(datagram, datagram.Length, Host);
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+        }
+
+        public void Dispose()
+        {
+            disposed = true;
+            timer.Dispose();
+            queries.Close();
+            stream.Close();
+            control.Stop();
+        }
+    }
+}

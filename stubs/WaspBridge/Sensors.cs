@@ -1,0 +1,261 @@
+// Stand-in bridge: the ANT+ sensors and Bluetooth LE devices it relays, computed from the values
+// given on its command line as a real sensor computes them from the time that has passed.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace WaspBridge
+{
+    public class AntSensor
+    {
+        public string Profile { get; }
+        public byte DeviceType { get; }
+        public ushort Number { get; }
+        public byte TransmissionType { get; set; } = 0x01;
+        public double[] Values { get; }
+        public byte RadioIndex { get; set; }
+        private readonly Queue<byte[]> requested = new Queue<byte[]>();
+        private long messages;
+        private int eventCount, accumulated, accumulated2;
+        private double elapsed;
+        private byte lastCommand = 0xFF, commandSequence, kickrSequence;
+        private byte[] lastCommandData = { 0xFF, 0xFF, 0xFF, 0xFF };
+
+        public static readonly Dictionary<string, byte> Types = new Dictionary<string, byte>
+        {
+            ["hr"] = 120, ["power"] = 11, ["kickr"] = 11, ["speed"] = 123, ["cadence"] = 122, ["speedcadence"] = 121,
+            ["stride"] = 124, ["fe"] = 17, ["env"] = 25, ["geocache"] = 19, ["mox"] = 31, ["dynamics"] = 30,
+            ["activity"] = 21, ["pairing"] = 49,
+        };
+
+        /// <summary>profile:number[:value...]; "unknown:number:type" takes any device type.</summary>
+        public static AntSensor Parse(string spec)
+        {
+            string[] parts = spec.Split(':');
+            double[] values = parts.Skip(2).Select(double.Parse).ToArray();
+            if (parts[0] == "unknown")
+                return new AntSensor(parts[0], (byte)values[0], ushort.Parse(parts[1]), values.Skip(1).ToArray());
+            return new AntSensor(parts[0], Types[parts[0]], ushort.Parse(parts[1]), values);
+        }
+
+        public AntSensor(string profile, byte deviceType, ushort number, params double[] values)
+        {
+            Profile = profile;
+            DeviceType = deviceType;
+            Number = number;
+            Values = values;
+            if (profile == "kickr")
+                TransmissionType = 0xA5;
+        }
+
+        private double Value(int index, double otherwise = 0) => index < Values.Length ? Values[index] : otherwise;
+
+        /// <summary>The ANT frame [L][4E][channel][8 bytes][80][channel ID] of the next page.</summary>
+        public byte[] NextFrame(double seconds)
+        {
+            byte[] page;
+            lock (requested)
+                page = requested.Count > 0 ? requested.Dequeue() : NextPage(seconds);
+            return Frame(page);
+        }
+
+        public byte[] Frame(byte[] page)
+        {
+            byte[] frame = new byte[16];
+            frame[0] = 0x0E;
+            frame[1] = 0x4E;
+            page.CopyTo(frame, 3);
+            frame[11] = 0x80;
+            frame[12] = (byte)Number;
+            frame[13] = (byte)(Number >> 8);
+            frame[14] = DeviceType;
+            frame[15] = TransmissionType;
+            return frame;
+        }
+
+        /// <summary>The next regular page, seconds after the last one.</summary>
+        public byte[] NextPage(double seconds)
+        {
+            elapsed += seconds;
+            messages++;
+            double t = elapsed;
+            switch (Profile)
+            {
+                case "hr":
+                {
+                    double bpm = Value(0, 60), beat = 60.0 / Math.Max(bpm, 1);
+                    int count = (int)(t / beat);
+                    ushort time = (ushort)(count * beat * 1024), previous = (ushort)((count - 1) * beat * 1024);
+                    byte toggle = (byte)((messages / 4) % 2 == 0 ? 0x00 : 0x80);
+                    return new byte[] { (byte)(0x04 | toggle), 0xFF, (byte)previous, (byte)(previous >> 8), (byte)time, (byte)(time >> 8), (byte)count, (byte)bpm };
+                }
+                case "power":
+                case "kickr":
+                {
+                    int watts = (int)Value(0, 200);
+                    eventCount++;
+                    accumulated += watts;
+                    return new byte[] { 0x10, (byte)eventCount, 0xFF, (byte)Value(1, 90), (byte)accumulated, (byte)(accumulated >> 8), (byte)watts, (byte)(watts >> 8) };
+                }
+                case "speed":
+                case "cadence":
+                {
+                    byte[] page = new byte[8];
+                    RevolutionBlock(t, Profile == "speed" ? Value(0) / 3.6 / 2.07 : Value(0) / 60.0).CopyTo(page, 4);
+                    return page;
+                }
+                case "speedcadence":
+                {
+                    byte[] page = new byte[8];
+                    RevolutionBlock(t, Value(1) / 60.0).CopyTo(page, 0);
+                    RevolutionBlock(t, Value(0) / 3.6 / 2.07).CopyTo(page, 4);
+                    return page;
+                }
+                case "stride":
+                {
+                    double speed = Value(0, 3), distance = speed * t;
+                    int strides = (int)(Value(1, 80) / 60.0 * t);
+                    return new byte[] { 0x01, (byte)((t % 1) * 200), (byte)t, (byte)distance, (byte)(((int)((distance % 1) * 16) << 4) | ((int)speed & 0x0F)), (byte)((speed % 1) * 256), (byte)strides, 0x00 };
+                }
+                case "fe":
+                {
+                    ushort speed = (ushort)(Value(0, 30) / 3.6 * 1000);
+                    return new byte[] { 0x10, 0x19, (byte)(t * 4), (byte)(Value(0, 30) / 3.6 * t), (byte)speed, (byte)(speed >> 8), 0xFF, 0x30 };
+                }
+                case "env":
+                {
+                    short hundredths = (short)Math.Round(Value(0, 20) * 100);
+                    return new byte[] { 0x01, 0xFF, (byte)eventCount++, 0x00, 0x80, 0x7F, (byte)hundredths, (byte)(hundredths >> 8) };
+                }
+                case "geocache":
+                    return GeocacheId(Values.Length > 0 ? ((int)Value(0)).ToString() : "GEOCACHE1");
+                case "mox":
+                {
+                    ushort total = (ushort)Math.Round(Value(1, 12.34) * 100), saturation = (ushort)Math.Round(Value(0, 60) * 10);
+                    uint bits = (uint)(total & 0xFFF) | (uint)(saturation & 0x3FF) << 14 | 0x3FFu << 24;
+                    byte[] page = { 0x01, (byte)eventCount++, 0x00, 0x04, 0, 0, 0, 0 };
+                    BitConverter.GetBytes(bits).CopyTo(page, 4);
+                    page[7] = (byte)((saturation >> 2) & 0xFF);
+                    return page;
+                }
+                case "dynamics":
+                {
+                    int steps = (int)(Value(0, 180) / 60.0 * t) & 0x7F;
+                    return new byte[] { 0x00, (byte)Value(0, 180), 0x00, (byte)Value(1, 8), 0x00, 30, 0x00, (byte)steps };
+                }
+                default:
+                    return new byte[] { 0x01, (byte)messages, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            }
+        }
+
+        private byte[] RevolutionBlock(double t, double revolutionsPerSecond)
+        {
+            int revolutions = (int)(t * revolutionsPerSecond);
+            ushort time = revolutionsPerSecond > 0 ? (ushort)(revolutions / revolutionsPerSecond * 1024) : (ushort)0;
+            return new byte[] { (byte)time, (byte)(time >> 8), (byte)revolutions, (byte)(revolutions >> 8) };
+        }
+
+        /// <summary>The ID page: nine characters of six bits each (value + 32) in bytes 1 to 7.</summary>
+        private static byte[] GeocacheId(string id)
+        {
+            byte[] page = new byte[8];
+            ulong bits = 0;
+            foreach (char c in id.PadRight(9).Substring(0, 9))
+                bits = bits << 6 | (uint)((char.ToUpperInvariant(c) - 32) & 0x3F);
+            bits <<= 2;
+            for (int i = 7; i >= 1; i--, bits >>= 8)
+                page[i] = (byte)bits;
+            return page;
+        }
+
+        /// <summary>An acknowledged page sent to this sensor: it answers as the sensor would.</summary>
+        public void Acknowledged(byte[] page)
+        {
+            switch (page[0])
+            {
+                case 0x46: // data page request: the page, as often as asked
+                    byte[] answer = CommonPage(page[6]);
+                    if (answer != null)
+                        lock (requested)
+                            for (int i = 0; i < Math.Max(1, page[5] & 0x7F); i++)
+                                requested.Enqueue(answer);
+                    break;
+                case 0x30: case 0x31: case 0x32: case 0x33: // fitness equipment control pages
+                    lastCommand = page[0];
+                    lastCommandData = page.Skip(4).Take(4).ToArray();
+                    commandSequence++;
+                    break;
+                case 0xF1: // KICKR command: the response page 0xF0
+                    lock (requested)
+                        requested.Enqueue(new byte[] { 0xF0, page[1], 0x01, ++kickrSequence, page[4], page[5], page[6], page[7] });
+                    break;
+                case 0x01 when page[1] == 0xAA: // manual zero: calibration response
+                    lock (requested)
+                        requested.Enqueue(new byte[] { 0x01, 0xAC, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x10 });
+                    break;
+            }
+        }
+
+        private byte[] CommonPage(byte number)
+        {
+            switch (number)
+            {
+                case 0x47: return new byte[] { 0x47, lastCommand, commandSequence, 0x00, lastCommandData[0], lastCommandData[1], lastCommandData[2], lastCommandData[3] };
+                case 0x50: return new byte[] { 0x50, 0xFF, 0xFF, 0x01, 0xFF, 0x00, 0x01, 0x00 };
+                case 0x51: return new byte[] { 0x51, 0xFF, 0xFF, 0x02, (byte)Number, (byte)(Number >> 8), 0x00, 0x00 };
+                case 0x52: return new byte[] { 0x52, 0xFF, 0x11, 0x00, 0x00, 0x00, 0x80, 0x33 };
+                default: return null;
+            }
+        }
+    }
+
+    public class BleDevice
+    {
+        public string Kind { get; }
+        public byte[] PeerAddress { get; }
+        public double[] Values { get; }
+
+        /// <summary>kind:address[:value...], the address as 12 hex digits, least significant byte first.</summary>
+        public static BleDevice Parse(string spec)
+        {
+            string[] parts = spec.Split(':');
+            return new BleDevice(parts[0], Convert.FromHexString(parts[1]), parts.Skip(2).Select(double.Parse).ToArray());
+        }
+
+        public BleDevice(string kind, byte[] peerAddress, params double[] values)
+        {
+            Kind = kind;
+            PeerAddress = peerAddress;
+            Values = values;
+        }
+
+        private static byte[] Ad(byte type, params byte[] value) => new[] { (byte)(value.Length + 1), type }.Concat(value).ToArray();
+
+        public byte[] AdvertisingData()
+        {
+            byte rate = Values.Length > 0 ? (byte)Values[0] : (byte)70;
+            switch (Kind)
+            {
+                case "suunto":
+                    byte[] suunto = new byte[19];
+                    suunto[0] = 0x9F; suunto[2] = 0x01; suunto[3] = PeerAddress[0]; suunto[7] = rate; suunto[18] = 90;
+                    return Ad(0x02, 0x0D, 0x18).Concat(Ad(0xFF, suunto)).ToArray();
+                case "polar": return Ad(0xFF, 0x6B, 0x00, 0x01, rate);
+                case "keiser": return Ad(0xFF, 0x02, 0x01, 0x06, rate);
+                case "ibeacon": return Ad(0x01, 0x06).Concat(Ad(0xFF, new byte[] { 0x4C, 0x00, 0x02, 0x15 }.Concat(new byte[20]).ToArray())).ToArray();
+                case "eddystone": return Ad(0x03, 0xAA, 0xFE).Concat(Ad(0x16, 0xAA, 0xFE, 0x10, 0x00)).ToArray();
+                default: return Ad(0xFF, 0x59, 0x00, 0x01);
+            }
+        }
+
+        public byte[] ScanResponse() => Ad(0x09, Encoding.ASCII.GetBytes(Kind + "-" + PeerAddress[0].ToString("X2")));
+
+        /// <summary>One report: [flags][peer address][RSSI][radio][length][data].</summary>
+        public byte[] Report(bool scanResponse)
+        {
+            byte[] data = scanResponse ? ScanResponse() : AdvertisingData();
+            return new[] { (byte)(scanResponse ? 1 : 0) }.Concat(PeerAddress).Concat(new byte[] { unchecked((byte)-60), 1, (byte)data.Length }).Concat(data).ToArray();
+        }
+    }
+}
