@@ -39,13 +39,6 @@ namespace CalreVex.WaspClassLibrary
 		public override void Parse(AntData antData)
 		{
 			base.Parse(antData);
-			if (RhythmPlus == null && Manufacturer != null)
-			{
-				if (RhythmPlusHeartRateMonitor.IsRhythm24(Manufacturer.ManufacturerID, Manufacturer.ModelNumber))
-					RhythmPlus = new Rhythm24HeartRateMonitor(this);
-				else if (RhythmPlusHeartRateMonitor.IsRhythmPlus(Manufacturer.ManufacturerID, Manufacturer.ModelNumber))
-					RhythmPlus = new RhythmPlusHeartRateMonitor(this);
-			}
 			int page = antData.Payload[0] & 0x7F;
 			if (page == RhythmPage)
 			{
@@ -54,9 +47,19 @@ namespace CalreVex.WaspClassLibrary
 					Raise(RhythmPlusMessageEvent, rhythm);
 				return;
 			}
-			// Pages from 0x40 on are common pages, read by the base class.
+			// Pages from 0x40 on are common pages; the manufacturer page tells a Rhythm+ or Rhythm24.
 			if (page >= (byte)CommonDataPages.DataPageRequest)
+			{
+				ParseCommonDataPages(antData);
+				if (RhythmPlus == null && Manufacturer != null)
+				{
+					if (RhythmPlusHeartRateMonitor.IsRhythm24(Manufacturer.ManufacturerID, Manufacturer.ModelNumber))
+						RhythmPlus = new Rhythm24HeartRateMonitor(this);
+					else if (RhythmPlusHeartRateMonitor.IsRhythmPlus(Manufacturer.ManufacturerID, Manufacturer.ModelNumber))
+						RhythmPlus = new RhythmPlusHeartRateMonitor(this);
+				}
 				return;
+			}
 
 			ushort beatTime = BitConverter.ToUInt16(antData.Payload, 4);
 			byte computedHeartRate = antData.Payload[7];

@@ -18,9 +18,11 @@ namespace CalreVex.WaspClassLibrary
         public override void Parse(AntData antData)
         {
             base.Parse(antData);
-            // Pages from 0x40 on are the common pages that the base class reads.
             if (antData.Payload[0] >= (byte)CommonDataPages.DataPageRequest)
+            {
+                ParseCommonDataPages(antData);
                 return;
+            }
             PairingPodMessageEventArgs args = new PairingPodMessageEventArgs(antData, ref prevEventCount);
             var handler = PairingPodMessageEvent;
             if (handler != null)

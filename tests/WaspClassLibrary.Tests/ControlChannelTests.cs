@@ -1,0 +1,123 @@
+using System.Linq;
+using CalreVex.WaspClassLibrary;
+using CalreVex.WaspClassLibrary.Bluetooth;
+using CalreVex.WaspClassLibrary.FitnessEquipmentControls;
+using WaspBridge;
+using Xunit;
+
+namespace WaspClassLibrary.Tests
+{
+    public class ControlChannelTests
+    {
+        /// <summary>The first device of the given type that AntPlusDevices announces.</summary>
+        internal static T Announced<T>(Loopback net, out AntPlusDevices devices) where T : AntDevice
+        {
+            AntDevice found = null;
+            devices = new AntPlusDevices(net.Wasps);
+            devices.AntPlusDeviceEvent += (s, e) => { if (e.Device is T) found = e.Device; };
+            Assert.True(Loopback.WaitFor(() => found != null), typeof(T).Name + " not announced");
+            return (T)found;
+        }
+
+        private static byte[][] Sent(BridgeCore core, byte code, byte messageId) =>
+            core.Received.Where(r => r.Code == code && r.Data.Length > 1 && r.Data[1] == messageId).Select(r => r.Data).ToArray();
+
+        [Fact]
+        public void SensorCommandReachesTheBridgeOnTheRightRadioAndChannelAndIsAnswered()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("power", 11, 321, 200, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                BikePowerSensor power = Announced<BikePowerSensor>(net, out _);
+                CalreVex.WaspClassLibrary.CalibrationResponseEventArgs calibration = null;
+                power.CalibrationResponseEvent += (s, e) => calibration = e;
+                power.GetStrongestWasp();
+                power.ManualZero();
+                Assert.True(Loopback.WaitFor(() => calibration != null));
+                byte[] sent = Assert.Single(Sent(core, (byte)Wasp.WaspControlCmd.Radio1Select, 0x5E));
+                Assert.InRange(sent[2], 1, 7);
+                Assert.Equal(new byte[] { 0x0D, 0x5E }, sent.Take(2));
+                Assert.Equal(new byte[] { 0x41, 0x01, 11, 0x01, 0x01, 0xAA, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, sent.Skip(3));
+                Assert.Equal(CalibrationID.ManualZeroSucceeded, calibration.ID);
+
+                AntRadio radio = net.Wasps[0].GetAntRadio(0);
+                bool reset = false;
+                radio.ResetEvent += (s, e) => reset = true;
+                radio.Reset();
+                Assert.True(Loopback.WaitFor(() => reset));
+
+                new BluetoothRadio(net.Wasps[0], 1).SetScanMode(ScanMode.Active, 0x0102);
+                Assert.True(Loopback.WaitFor(() => Sent(core, (byte)Wasp.WaspControlCmd.Radio2Select, 0xB0).Length == 1));
+                Assert.Equal(new byte[] { 0x04, 0xB0, 0x00, 0x03, 0x02, 0x01 }, Sent(core, 2, 0xB0)[0]);
+            }
+        }
+
+        [Fact]
+        public void FailedTransferIsResentAndCounted()
+        {
+            BridgeCore core = new BridgeCore { FailTransfers = 2 };
+            core.Sensors.Add(new AntSensor("power", 11, 321, 200, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                BikePowerSensor power = Announced<BikePowerSensor>(net, out _);
+                power.GetStrongestWasp();
+                power.AutoZeroConfiguration(AutoZero.On);
+                AntRadio radio = net.Wasps[0].GetAntRadio(0);
+                Assert.True(Loopback.WaitFor(() => radio.Diagnostics.Retries == 2));
+                Assert.Equal(3, Sent(core, 1, 0x5E).Length);
+                Assert.True(Loopback.WaitFor(() => power.Succeeded == 1));
+            }
+        }
+
+        [Fact]
+        public void CommandWithNoAnswerTimesOut()
+        {
+            BridgeCore core = new BridgeCore { Mute = true };
+            core.Sensors.Add(new AntSensor("power", 11, 321, 200, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                BikePowerSensor power = Announced<BikePowerSensor>(net, out _);
+                AntRadio radio = net.Wasps[0].GetAntRadio(0);
+                radio.ChannelResponseTimeout = 300;
+                power.GetStrongestWasp();
+                power.SetCrankLength(172.5);
+                Assert.True(Loopback.WaitFor(() => radio.Diagnostics.ResponseTimeout == 1));
+                Assert.Equal(125, Assert.Single(Sent(core, 1, 0x5E))[11]);
+            }
+        }
+
+        [Fact]
+        public void TargetPowerEndsWhenTheCommandStatusMatches()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("fe", 17, 55, 30));
+            using (Loopback net = new Loopback(core))
+            {
+                FitnessEquipment trainer = Announced<FitnessEquipment>(net, out _);
+                trainer.SetTargetPower(150);
+                Assert.True(Loopback.WaitFor(() => trainer.Status != null && trainer.Status.LastCommandReceived == 0x31));
+                Assert.Equal(CommandStatus.Status.Pass, trainer.Status.LastCommandStatus);
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 0x58, 0x02 }, trainer.Status.ResponseData);
+                System.Threading.Thread.Sleep(1500);
+                Assert.Single(Sent(core, 1, 0x5E), m => m[7] == 0x31);
+            }
+        }
+
+        [Fact]
+        public void PageRequestIsAnsweredWithTheRequestedPage()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("hr", 120, 4321, 70));
+            using (Loopback net = new Loopback(core))
+            {
+                HeartRateMonitor monitor = Announced<HeartRateMonitor>(net, out _);
+                monitor.GetStrongestWasp();
+                monitor.RequestBatteryStatus();
+                monitor.RequestProductInformation();
+                Assert.True(Loopback.WaitFor(() => monitor.Battery != null && monitor.Product != null && monitor.Manufacturer != null));
+                Assert.Equal(4321u, monitor.Product.SerialNumber);
+            }
+        }
+    }
+}
