@@ -132,11 +132,11 @@ namespace WaspBridge
                     return GeocacheId(Values.Length > 0 ? ((int)Value(0)).ToString() : "GEOCACHE1");
                 case "mox":
                 {
-                    ushort total = (ushort)Math.Round(Value(1, 12.34) * 100), saturation = (ushort)Math.Round(Value(0, 60) * 10);
-                    uint bits = (uint)(total & 0xFFF) | (uint)(saturation & 0x3FF) << 14 | 0x3FFu << 24;
+                    // Total hemoglobin (0.01 g/dl) in bits 0-11, previous and current saturation
+                    // (0.1 %) in bits 12-21 and 22-31 of bytes 4 to 7.
+                    uint total = (uint)Math.Round(Value(1, 12.34) * 100), saturation = (uint)Math.Round(Value(0, 60) * 10);
                     byte[] page = { 0x01, (byte)eventCount++, 0x00, 0x04, 0, 0, 0, 0 };
-                    BitConverter.GetBytes(bits).CopyTo(page, 4);
-                    page[7] = (byte)((saturation >> 2) & 0xFF);
+                    BitConverter.GetBytes((total & 0xFFF) | (saturation & 0x3FF) << 12 | (saturation & 0x3FF) << 22).CopyTo(page, 4);
                     return page;
                 }
                 case "dynamics":

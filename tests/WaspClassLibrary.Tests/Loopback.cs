@@ -55,10 +55,13 @@ namespace WaspClassLibrary.Tests
             return Wasps[0];
         }
 
+        /// <summary>The bridge stops first, so that no datagram is being handled while the
+        /// collection closes its sockets.</summary>
         public void Dispose()
         {
-            Wasps.Dispose();
             Bridge.Dispose();
+            Thread.Sleep(100);
+            Wasps.Dispose();
         }
     }
 }

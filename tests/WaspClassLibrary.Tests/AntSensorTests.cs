@@ -1,0 +1,187 @@
+using System;
+using System.Linq;
+using CalreVex.WaspClassLibrary;
+using CalreVex.WaspClassLibrary.FitnessEquipmentControls;
+using WaspBridge;
+using Xunit;
+
+namespace WaspClassLibrary.Tests
+{
+    /// <summary>ANT+ profiles through AntPlusDevices, fed by the stand-in bridge.</summary>
+    public class AntSensorTests
+    {
+        private static T Streamed<T>(AntSensor sensor, out Loopback net) where T : AntDevice
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(sensor);
+            net = new Loopback(core);
+            return ControlChannelTests.Announced<T>(net, out _);
+        }
+
+        private static void Feed(Loopback net, AntSensor sensor, byte[] page)
+        {
+            net.Bridge.Send("AN", net.Core.Packet(0x12, sensor.Frame(page)));
+        }
+
+        [Fact]
+        public void HeartRateAndPreviousBeatTime()
+        {
+            HeartRateMonitor monitor = Streamed<HeartRateMonitor>(new AntSensor("hr", 120, 500, 72), out Loopback net);
+            using (net)
+            {
+                HeartRateMonitorPage4MessageEventArgs page4 = null;
+                monitor.HeartRateMessageEvent += (s, e) => page4 = e as HeartRateMonitorPage4MessageEventArgs ?? page4;
+                Assert.True(Loopback.WaitFor(() => page4 != null));
+                Assert.Equal(72, page4.ComputedHeartrate);
+                Assert.InRange((ushort)(page4.BeatTime - page4.PreviousBeatTime), 853, 854);
+            }
+        }
+
+        [Fact]
+        public void PowerOnlyAveragePowerAndCadence()
+        {
+            BikePowerSensor power = Streamed<BikePowerSensor>(new AntSensor("power", 11, 600, 215, 88), out Loopback net);
+            using (net)
+            {
+                PowerOnlyEventArgs reading = null;
+                power.BikePowerOnlyEvent += (s, e) => { if (e.AccumulatedEventCount > 0) reading = e; };
+                Assert.True(Loopback.WaitFor(() => reading != null));
+                Assert.Equal(215, reading.AveragePower);
+                Assert.Equal(88, reading.InstantaneousCadence);
+                Assert.False(reading.IsStopped);
+            }
+        }
+
+        [Fact]
+        public void CadenceAndSpeedFromTwoFramesAcrossARollover()
+        {
+            AntSensor sensor = new AntSensor("speedcadence", 121, 700);
+            using (Loopback net = new Loopback())
+            {
+                net.Found();
+                AntDevice found = null;
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                devices.AntPlusDeviceEvent += (s, e) => found = e.Device;
+                BikeSpeedAndCadenceMessageEventArgs reading = null;
+                Feed(net, sensor, new byte[] { 0xE8, 0xFD, 0xFF, 0xFF, 0xE8, 0xFD, 100, 0 });
+                Assert.True(Loopback.WaitFor(() => found != null));
+                ((BikeSpeedAndCadenceSensor)found).BikeSpeedAndCadenceMessageEvent += (s, e) => reading = e;
+                Feed(net, sensor, new byte[] { 0xE8, 0x01, 0x00, 0x00, 0xE8, 0x01, 102, 0 });
+                Assert.True(Loopback.WaitFor(() => reading != null));
+                Assert.Equal(60, reading.InstantaneousCadence, 3);
+                Assert.Equal(2 * 2.07, reading.InstantaneousSpeed, 3);
+            }
+        }
+
+        [Fact]
+        public void StrideSpeed()
+        {
+            SdmPod pod = Streamed<SdmPod>(new AntSensor("stride", 124, 800, 3.5, 84), out Loopback net);
+            using (net)
+                Assert.True(Loopback.WaitFor(() => pod.InstantaneousSpeed == 3.5));
+        }
+
+        [Fact]
+        public void FitnessEquipmentGeneralData()
+        {
+            FitnessEquipment trainer = Streamed<FitnessEquipment>(new AntSensor("fe", 17, 900, 36), out Loopback net);
+            using (net)
+            {
+                GeneralDataMessageEventArgs general = null;
+                trainer.FitnessEquipmentEvent += (s, e) => general = e as GeneralDataMessageEventArgs ?? general;
+                Assert.True(Loopback.WaitFor(() => general != null));
+                Assert.Equal(10.0, general.InstantaneousSpeed, 3);
+                Assert.Equal(EquipmentType.Trainer, general.Equipment);
+            }
+        }
+
+        [Fact]
+        public void EnvironmentTemperature()
+        {
+            EnvironmentSensor sensor = Streamed<EnvironmentSensor>(new AntSensor("env", 25, 1000, 23.5), out Loopback net);
+            using (net)
+            {
+                TemperatureEventArgs temperature = null;
+                sensor.TemperatureEvent += (s, e) => temperature = e;
+                Assert.True(Loopback.WaitFor(() => temperature != null));
+                Assert.Equal(23.5, temperature.CurrentTemperature, 3);
+            }
+        }
+
+        [Fact]
+        public void GeocacheId()
+        {
+            Geocache cache = Streamed<Geocache>(new AntSensor("geocache", 19, 1100, 123456789), out Loopback net);
+            using (net)
+                Assert.True(Loopback.WaitFor(() => cache.ID == "123456789"));
+        }
+
+        [Fact]
+        public void MuscleOxygen()
+        {
+            MuscleOxygenMonitor monitor = Streamed<MuscleOxygenMonitor>(new AntSensor("mox", 31, 1200, 62.5, 12.34), out Loopback net);
+            using (net)
+            {
+                Assert.True(Loopback.WaitFor(() => monitor.CurrentSaturatedHemoglobin > 0));
+                Assert.Equal(62.5f, monitor.CurrentSaturatedHemoglobin, 3);
+                Assert.Equal(12.34f, monitor.TotalHemoglobinConcentration, 3);
+            }
+        }
+
+        [Fact]
+        public void RunningDynamicsCadence()
+        {
+            RunningDynamics dynamics = Streamed<RunningDynamics>(new AntSensor("dynamics", 30, 1300, 170, 9), out Loopback net);
+            using (net)
+                Assert.True(Loopback.WaitFor(() => dynamics.Cadence == 170));
+        }
+
+        [Fact]
+        public void PowerSensorWithTransmissionTypeAIsAKickr()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("kickr", 11, 1400, 250, 90));
+            core.Sensors.Add(new AntSensor("power", 11, 1401, 250, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                AntPlusDeviceEventArgs kickr = null, power = null;
+                devices.AntPlusDeviceEvent += (s, e) => { if (e.Device is WFKickr) kickr = e; else power = e; };
+                Assert.True(Loopback.WaitFor(() => kickr != null && power != null));
+                Assert.Equal(AntDeviceType.BikePowerSensor, kickr.DeviceType);
+                Assert.Equal(0xA0000u + 1400, kickr.Device.ExtendedDeviceNumber);
+                Assert.IsType<BikePowerSensor>(power.Device);
+            }
+        }
+
+        [Fact]
+        public void UnknownDeviceType()
+        {
+            UnknownDevice device = Streamed<UnknownDevice>(new AntSensor("unknown", 77, 1500), out Loopback net);
+            using (net)
+                Assert.Equal((AntDeviceType)77, device.DeviceType);
+        }
+
+        [Fact]
+        public void StaleAfterTheTimeoutReportsNoHeartRate()
+        {
+            AntSensor sensor = new AntSensor("hr", 120, 1600, 65);
+            using (Loopback net = new Loopback())
+            {
+                net.Found();
+                HeartRateMonitor monitor = null;
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                devices.AntPlusDeviceEvent += (s, e) => monitor = (HeartRateMonitor)e.Device;
+                Feed(net, sensor, sensor.NextPage(1));
+                Assert.True(Loopback.WaitFor(() => monitor != null));
+                HeartRateMonitorMessageEventArgs last = null;
+                monitor.HeartRateMessageEvent += (s, e) => last = e;
+                monitor.TimeoutInterval = 2;
+                Assert.True(Loopback.WaitFor(() => monitor.Stale));
+                Assert.True(Loopback.WaitFor(() => last != null));
+                Assert.Equal(0, last.ComputedHeartrate);
+                Assert.Equal(1600u, last.ExtendedDeviceNumber);
+            }
+        }
+    }
+}
