@@ -70,9 +70,9 @@ namespace NorbeDor.WaspSensorsFound.Classes
 				_updateUsersWorker.WorkerReportsProgress = true;
 				_updateUsersWorker.WorkerSupportsCancellation = true;
 				_updateUsersWorker.ProgressChanged += afterUpdatedPowerHandler;
+				_ants = ants;
 				_updateUsersWorker.RunWorkerAsync();
 				start = true;
-				_ants = ants;
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 		{
 			switch (e.DeviceType)
 			{
-				case AntDeviceType.BikePower:
+				case AntDeviceType.BikePowerSensor:
 					(e.Device as BikePowerSensor).BikePowerOnlyEvent += bikePowerSensor_BikePowerOnlyEvent;
 					break;
 				case AntDeviceType.HeartRateMonitor:
@@ -193,7 +193,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 					{
 
 						var itemsList = _powerFilter[devNumber]; 
-						itemsList.Add(e.AveragePower);
+						itemsList.Add((int)e.AveragePower);
 						// Drops the oldest sample to keep the window at CountValuesFilter.
 						if (itemsList.Count > CountValuesFilter)
 						{
@@ -217,7 +217,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 
 						_powersTimeUpdate.Add(devNumber, DateTime.Now);
 
-						_powerFilter.Add(devNumber, new List<int> { e.AveragePower });
+						_powerFilter.Add(devNumber, new List<int> { (int)e.AveragePower });
 					}
 				}
 			}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NorbeDor.WaspSensorsFound
+{
+    public partial class App : Application
+    {
+    }
+}
