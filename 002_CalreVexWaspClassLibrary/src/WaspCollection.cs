@@ -542,7 +542,9 @@ namespace CalreVex.WaspClassLibrary
             catch (SocketException se)
             {
                 Trace.WriteLine(string.Format("WaspCollection SocketException: {0}, SocketError = {1}", se, se.SocketErrorCode), DateTime.Now.ToString("HH:mm:ss.ffff"));
-                client.BeginReceive(new AsyncCallback(StreamingDataCallback), state);
+                // A receive aborted by Close is not re-armed: the socket is gone.
+                if (se.SocketErrorCode != SocketError.OperationAborted)
+                    client.BeginReceive(new AsyncCallback(StreamingDataCallback), state);
             }
             catch (ObjectDisposedException ode)
             {

@@ -44,6 +44,8 @@ namespace WaspClassLibrary.Tests
 
         public Loopback(BridgeCore core = null, int intervalMs = 250)
         {
+            // Without a context the library raises its events on the receiving thread, in order.
+            SynchronizationContext.SetSynchronizationContext(null);
             int port = FreePort();
             Bridge = new NetworkBridge(core ?? new BridgeCore(), IPAddress.Loopback, port, 0, intervalMs);
             Wasps = new WaspCollection(Adapter, IPAddress.Parse(WaspCollection.DefaultMulticastAddress), port);

@@ -12,6 +12,7 @@ namespace WaspClassLibrary.Tests
     {
         private static UsbLink Plugged(BridgeCore core, string remoteHost)
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             WaspConfiguration configuration = WaspConfigurationTests.Sample(ProductTypes.WASP_N);
             configuration.RemoteHostIP = remoteHost;
             core.Configuration = configuration.GetBytes();
