@@ -26,7 +26,8 @@ namespace WaspBridge
 
         public byte[] Mac { get; set; } = { 0x00, 0x1D, 0xC9, 0x00, 0x00, 0x02 };
         public byte[] Bootloader { get; private set; } = new byte[0];
-        public byte[] Application { get; private set; } = new byte[0];
+        /// <summary>The bridge comes with an application already programmed.</summary>
+        public byte[] Application { get; private set; } = WithCrc(new byte[16]);
         public byte[] Configuration { get; private set; } = new byte[0];
         public byte[] OemKey { get; private set; }
         public byte State { get; private set; } = StateApplication;
@@ -180,6 +181,12 @@ namespace WaspBridge
                 writer.Write(payload);
                 return reply.ToArray();
             }
+        }
+
+        public static byte[] WithCrc(byte[] body)
+        {
+            ushort crc = Hash.Crc16(ref body, Hash.Crc16Seeds.ROYAL_PIONEERS);
+            return body.Concat(new[] { (byte)crc, (byte)(crc >> 8) }).ToArray();
         }
 
         /// <summary>The trailing two bytes (LE) are the CRC-16 of all before them.</summary>
