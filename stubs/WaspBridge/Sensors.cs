@@ -19,7 +19,7 @@ namespace WaspBridge
         private long messages;
         private int eventCount, accumulated, accumulated2;
         private double elapsed;
-        private byte lastCommand = 0xFF, commandSequence, kickrSequence;
+        private byte lastCommand = 0xFF, commandSequence, kickrSequence, crankLength = 125;
         private byte[] lastCommandData = { 0xFF, 0xFF, 0xFF, 0xFF };
 
         public static readonly Dictionary<string, byte> Types = new Dictionary<string, byte>
@@ -186,9 +186,12 @@ namespace WaspBridge
                     lastCommandData = page.Skip(4).Take(4).ToArray();
                     commandSequence++;
                     break;
+                case 0x02 when Profile == "power" && page[1] == 0x01: // crank length set
+                    crankLength = page[4];
+                    break;
                 case 0xF1: // KICKR command: the response page 0xF0
                     lock (requested)
-                        requested.Enqueue(new byte[] { 0xF0, page[1], 0x01, ++kickrSequence, page[4], page[5], page[6], page[7] });
+                        requested.Enqueue(new byte[] { 0xF0, page[1], 0x00, ++kickrSequence, page[4], page[5], page[6], page[7] });
                     break;
                 case 0x01 when page[1] == 0xAA: // manual zero: calibration response
                     lock (requested)
@@ -205,6 +208,17 @@ namespace WaspBridge
                 case 0x50: return new byte[] { 0x50, 0xFF, 0xFF, 0x01, 0xFF, 0x00, 0x01, 0x00 };
                 case 0x51: return new byte[] { 0x51, 0xFF, 0xFF, 0x02, (byte)Number, (byte)(Number >> 8), 0x00, 0x00 };
                 case 0x52: return new byte[] { 0x52, 0xFF, 0x11, 0x00, 0x00, 0x00, 0x80, 0x33 };
+                case 0x02 when Profile == "power": return new byte[] { 0x02, 0x01, 0xFF, 0xFF, crankLength, 0x01, 0x00, 0xFF };
+                case 0x10 when Profile == "stride":
+                {
+                    uint strides = (uint)(Value(1, 80) / 60.0 * elapsed), distance = (uint)(Value(0, 3) * elapsed * 256);
+                    byte[] answer = new byte[8];
+                    answer[0] = 0x10;
+                    BitConverter.GetBytes(strides).CopyTo(answer, 1);
+                    BitConverter.GetBytes(distance).CopyTo(answer, 4);
+                    return answer;
+                }
+                case 0x16 when Profile == "stride": return new byte[] { 0x16, 0x0F, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
                 default: return null;
             }
         }

@@ -119,5 +119,48 @@ namespace WaspClassLibrary.Tests
                 Assert.Equal(4321u, monitor.Product.SerialNumber);
             }
         }
+    
+        [Fact]
+        public void SensorCommandsAreAnsweredWithTheirResponsePages()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("kickr", 11, 40, 200, 90));
+            core.Sensors.Add(new AntSensor("power", 11, 41, 200, 90));
+            core.Sensors.Add(new AntSensor("stride", 124, 42, 3, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                WFKickr kickr = null;
+                BikePowerSensor power = null;
+                SdmPod pod = null;
+                devices.AntPlusDeviceEvent += (s, e) =>
+                {
+                    if (e.Device is WFKickr k) kickr = k;
+                    else if (e.Device is BikePowerSensor p) power = p;
+                    else if (e.Device is SdmPod d) pod = d;
+                };
+                Assert.True(Loopback.WaitFor(() => kickr != null && power != null && pod != null));
+
+                KICKRCommandResponseEventArgs response = null;
+                kickr.CommandResponseEvent += (s, e) => response = e;
+                kickr.SetErgMode(250, false);
+                Assert.True(Loopback.WaitFor(() => response != null));
+                Assert.Equal(WFKickr.WFKICKROpcodes.SetErgMode, response.CommandId);
+                Assert.Equal(WFKickr.CommandStatus.Success, response.Status);
+
+                CrankParametersEventArgs crank = null;
+                power.CrankParametersEvent += (s, e) => crank = e;
+                power.GetStrongestWasp();
+                power.SetCrankLength(175);
+                power.GetBicycleParameters();
+                Assert.True(Loopback.WaitFor(() => crank != null));
+                Assert.Equal(175, crank.CrankLength);
+
+                pod.GetStrongestWasp();
+                pod.RequestCapabilities();
+                pod.RequestDistanceStridesSinceReset();
+                Assert.True(Loopback.WaitFor(() => pod.Capabilities != 0 && pod.StridesSinceReset > 0));
+            }
+        }
     }
 }
