@@ -6,7 +6,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace WaspBridge
 {
@@ -165,6 +167,26 @@ namespace WaspBridge
                 frame.Clear();
                 handler(message[1], message.Skip(4).ToArray());
             }
+        }
+    }
+
+    public static class Listener
+    {
+        /// <summary>Accepts connections until the listener stops, serving each on its own thread.</summary>
+        public static void Start(TcpListener listener, Action<TcpClient> serve)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        new Thread(() => serve(client)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
         }
     }
 }

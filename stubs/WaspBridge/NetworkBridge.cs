@@ -37,7 +37,7 @@ namespace WaspBridge
             control = new TcpListener(address, StreamPort);
             control.Start();
             new Thread(QueryLoop) { IsBackground = true }.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            Listener.Start(control, ControlLoop);
             timer = new Timer(_ => Stream(), null, interval, interval);
         }
 
@@ -59,18 +59,6 @@ namespace WaspBridge
             catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
         }
 
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (!disposed)
-                {
-                    TcpClient client = control.AcceptTcpClient();
-                    new Thread(() => ControlLoop(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
-        }
 
         private void ControlLoop(TcpClient client)
         {

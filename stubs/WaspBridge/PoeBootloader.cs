@@ -47,7 +47,7 @@ namespace WaspBridge
             tcp = new TcpListener(address, Port);
             tcp.Start();
             new Thread(UdpLoop) { IsBackground = true }.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            Listener.Start(tcp, TcpLoop);
         }
 
         private void UdpLoop()
@@ -68,18 +68,6 @@ namespace WaspBridge
             catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
         }
 
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = tcp.AcceptTcpClient();
-                    new Thread(() => TcpLoop(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
-        }
 
         private void TcpLoop(TcpClient client)
         {

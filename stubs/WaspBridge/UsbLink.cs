@@ -31,21 +31,9 @@ namespace WaspBridge
             listener = new TcpListener(address, port);
             listener.Start();
             EndPoint = (IPEndPoint)listener.LocalEndpoint;
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            Listener.Start(listener, Serve);
         }
 
-        private void AcceptLoop()
-        {
-            try
-            {
-                while (!disposed)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
-        }
 
         private void Serve(TcpClient client)
         {

@@ -25,10 +25,10 @@ namespace WaspClassLibrary.Tests
             return zip;
         }
 
-        private static ProgrammingStatusCode Program(PoEFirmwareLoader loader, Stream image, bool bootloader, ConcurrentQueue<int> progress = null)
+        private static ProgrammingStatusCode Program(PoEFirmwareLoader loader, Stream image, bool bootloader, ConcurrentQueue<int> progress = null, bool oemKey = false)
         {
             ProgrammingStatusCode? result = null;
-            loader.Program(image, bootloader, new CalreVex.WaspClassLibrary.Programming.Progress<ProgrammingProgress>(p => progress?.Enqueue(p.Progress)), status => result = status);
+            loader.Program(image, bootloader, new CalreVex.WaspClassLibrary.Programming.Progress<ProgrammingProgress>(p => progress?.Enqueue(p.Progress)), status => result = status, oemKey);
             Assert.True(Loopback.WaitFor(() => result.HasValue, 30000));
             return result.Value;
         }
@@ -108,6 +108,20 @@ namespace WaspClassLibrary.Tests
             Assert.Equal(FirmwareStream.APP2FlashControllerBaseAddr, image.FlashControllerAddress);
             Assert.Equal(0x08000000u, image.FlashDataAddress);
             Assert.Equal(0x06000000u, image.FlashSwapAddress);
+        }
+    
+        [Fact]
+        public void OemKeyIsSetOnceAndAKeyAlreadySetCountsAsDone()
+        {
+            using (PoeBootloader bridge = new PoeBootloader(IPAddress.Loopback))
+            {
+                PoEFirmwareLoader loader = new PoEFirmwareLoader(IPAddress.Loopback);
+                byte[] key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+                Assert.Equal(ProgrammingStatusCode.SUCCESS, Program(loader, new MemoryStream(key), false, oemKey: true));
+                Assert.Equal(ProgrammingStatusCode.SUCCESS, Program(loader, new MemoryStream(new byte[32]), false, oemKey: true));
+                Assert.Equal(key, bridge.OemKey);
+                Assert.True(loader.EraseNVM());
+            }
         }
     }
 }

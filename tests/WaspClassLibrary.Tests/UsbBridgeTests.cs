@@ -66,5 +66,22 @@ namespace WaspClassLibrary.Tests
             }
             Environment.SetEnvironmentVariable(HidIO.SettingName, null);
         }
+    
+        [Fact]
+        public void ArrivalConnectsAndRemovalDisconnects()
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            Environment.SetEnvironmentVariable(HidIO.SettingName, null);
+            using (WaspCollection wasps = new WaspCollection(new IntPtr(1)))
+            {
+                Assert.Empty(wasps);
+                using (UsbLink usb = Plugged(new BridgeCore(), "192.168.240.1"))
+                {
+                    Assert.True(Loopback.WaitFor(() => wasps.Count == 1, 8000));
+                    Environment.SetEnvironmentVariable(HidIO.SettingName, null);
+                    Assert.True(Loopback.WaitFor(() => wasps.Count == 0));
+                }
+            }
+        }
     }
 }
