@@ -4,7 +4,7 @@
 //   [--ant profile:number[:value...]]... [--ble kind:address[:value...]]...
 // ANT profiles: hr:n:bpm, power:n:watts:rpm, kickr:n:watts:rpm, speed:n:kmh, cadence:n:rpm,
 //   speedcadence:n:kmh:rpm, stride:n:m/s:spm, fe:n:kmh, env:n:celsius, geocache:n:id, mox:n:percent:g/dl,
-//   dynamics:n:spm:cm, activity:n, pairing:n, unknown:n:type.
+//   dynamics:n:spm:cm, activity:n, pairing:n:type:number, unknown:n:type.
 // BLE kinds: suunto:address:bpm, polar:address:bpm, keiser:address, ibeacon:address, eddystone:address.
 using System;
 using System.Net;

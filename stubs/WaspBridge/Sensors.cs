@@ -144,6 +144,11 @@ namespace WaspBridge
                     int steps = (int)(Value(0, 180) / 60.0 * t) & 0x7F;
                     return new byte[] { 0x00, (byte)Value(0, 180), 0x00, (byte)Value(1, 8), 0x00, 30, 0x00, (byte)steps };
                 }
+                case "pairing": // the device it found: type, number (values 0 and 1), transmission type, RSSI
+                {
+                    ushort found = (ushort)Value(1, 1);
+                    return new byte[] { 0x01, (byte)messages, (byte)Value(0, 120), (byte)found, (byte)(found >> 8), 0x00, 0x01, unchecked((byte)-60) };
+                }
                 default:
                     return new byte[] { 0x01, (byte)messages, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
             }
