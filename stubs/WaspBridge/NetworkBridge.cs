@@ -32,10 +32,22 @@ namespace WaspBridge
             queries = new UdpClient(AddressFamily.InterNetwork);
             queries.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             queries.Client.Bind(new IPEndPoint(new IPAddress(broadcast), collectionPort));
-            stream = new UdpClient(new IPEndPoint(address, streamPort));
-            StreamPort = ((IPEndPoint)stream.Client.LocalEndPoint).Port;
-            control = new TcpListener(address, StreamPort);
-            control.Start();
+            for (int attempt = 0; ; attempt++)
+            {
+                stream = new UdpClient(new IPEndPoint(address, streamPort));
+                StreamPort = ((IPEndPoint)stream.Client.LocalEndPoint).Port;
+                control = new TcpListener(address, StreamPort);
+                try
+                {
+                    control.Start();
+                    break;
+                }
+                catch (SocketException) when (streamPort == 0 && attempt < 10)
+                {
+                    // The free UDP port is taken for TCP: take another.
+                    stream.Close();
+                }
+            }
             new Thread(QueryLoop) { IsBackground = true }.Start();
             Listener.Start(control, ControlLoop);
             timer = new Timer(_ => Stream(), null, interval, interval);

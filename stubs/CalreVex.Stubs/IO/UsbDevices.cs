@@ -61,14 +61,24 @@ namespace CalreVex.IO
             watch = new System.Threading.Timer(Poll, null, 1000, 1000);
         }
 
+        /// <summary>One change at a time, each reported once, as the system's notifications are.</summary>
         private void Poll(object state)
         {
-            HashSet<string> now = new HashSet<string>(HidIO.GetDevicePathNames(), StringComparer.OrdinalIgnoreCase);
-            foreach (string path in now.Except(known))
-                DeviceConnectEvent?.Invoke(this, new DeviceChangeEventArgs(path));
-            foreach (string path in known.Except(now))
-                DeviceDisconnectEvent?.Invoke(this, new DeviceChangeEventArgs(path));
-            known = now;
+            if (!System.Threading.Monitor.TryEnter(watch))
+                return;
+            try
+            {
+                HashSet<string> before = known;
+                known = new HashSet<string>(HidIO.GetDevicePathNames(), StringComparer.OrdinalIgnoreCase);
+                foreach (string path in known.Except(before))
+                    DeviceConnectEvent?.Invoke(this, new DeviceChangeEventArgs(path));
+                foreach (string path in before.Except(known))
+                    DeviceDisconnectEvent?.Invoke(this, new DeviceChangeEventArgs(path));
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(watch);
+            }
         }
 
         public void Dispose()
