@@ -198,18 +198,29 @@ namespace CalreVex.WaspClassLibrary
                 Trace.WriteLine(string.Format("Wasp.Write {0}: {1}", cmd, BitConverter.ToString(data)), DateTime.Now.ToString("HH:mm:ss.ffff"));
             lock (writeLock)
             {
-                if (usbStream != null)
+                try
                 {
-                    usbStream.Write(message, 0, message.Length);
-                    return;
+                    if (usbStream != null)
+                    {
+                        usbStream.Write(message, 0, message.Length);
+                        return;
+                    }
+                    if (control == null)
+                    {
+                        control = new TcpClient(endPoint.AddressFamily);
+                        control.Connect(endPoint);
+                        new Thread(ControlReader) { IsBackground = true }.Start(control);
+                    }
+                    control.GetStream().Write(message, 0, message.Length);
                 }
-                if (control == null)
+                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
                 {
-                    control = new TcpClient(endPoint.AddressFamily);
-                    control.Connect(endPoint);
-                    new Thread(ControlReader) { IsBackground = true }.Start(control);
+                    // The command is lost, as one the bridge does not answer; the next write
+                    // connects again.
+                    Trace.WriteLine(string.Format("Wasp.Write to {0} failed: {1}", this, ex.Message), DateTime.Now.ToString("HH:mm:ss.ffff"));
+                    control?.Close();
+                    control = null;
                 }
-                control.GetStream().Write(message, 0, message.Length);
             }
         }
 
