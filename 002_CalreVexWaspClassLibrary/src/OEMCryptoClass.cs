@@ -10,14 +10,6 @@ namespace CalreVex.WaspClassLibrary
     internal class OEMCryptoClass
     {
         private static readonly byte[] DefaultKey = new byte[16];
-        private readonly byte[] key;
-
-        public OEMCryptoClass() : this(DefaultKey) { }
-
-        public OEMCryptoClass(byte[] key)
-        {
-            this.key = key;
-        }
 
         /// <summary>
         /// Returns an empty array when the cipher text does not decrypt under this key.
@@ -28,7 +20,7 @@ namespace CalreVex.WaspClassLibrary
                 return new byte[0];
             using (Aes aes = Aes.Create())
             {
-                aes.Key = key;
+                aes.Key = DefaultKey;
                 try
                 {
                     return aes.DecryptCbc(cipher, new byte[16], PaddingMode.PKCS7);

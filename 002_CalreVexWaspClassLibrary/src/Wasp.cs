@@ -81,7 +81,6 @@ namespace CalreVex.WaspClassLibrary
         public bool AttemptingUsbConnection { get; set; }
 
         private readonly IPEndPoint endPoint;
-        private readonly SynchronizationContext syncCtx;
         private readonly OEMCryptoClass crypto = new OEMCryptoClass();
         private readonly Dictionary<int, AntRadio> antRadios = new Dictionary<int, AntRadio>();
         private readonly List<byte> frame = new List<byte>();
@@ -95,7 +94,6 @@ namespace CalreVex.WaspClassLibrary
         {
             endPoint = ipEndPoint;
             WaspIPAddress = ipEndPoint.Address;
-            syncCtx = ctx;
             this.wasps = wasps;
             ProductType = ProductTypes.Unknown;
             RSSIFilter = sbyte.MinValue;

@@ -42,9 +42,6 @@ namespace CalreVex.WaspClassLibrary.Bluetooth
                 byte[] value = data.Skip(i + 2).Take(data[i] - 1).ToArray();
                 switch ((GapAdTypes)data[i + 1])
                 {
-                    case GapAdTypes.FLAGS:
-                        if (value.Length > 0) fields["Flags"] = (AdTypeFlags)value[0];
-                        break;
                     case GapAdTypes._16BIT_SERVICE_UUID_MORE_AVAILABLE:
                         if (value.Length >= 2) fields["ServiceUUID16BitMoreAvailable"] = (ServiceUUID16Bit)BitConverter.ToUInt16(value, 0);
                         break;
@@ -57,9 +54,6 @@ namespace CalreVex.WaspClassLibrary.Bluetooth
                         break;
                     case GapAdTypes.APPEARANCE:
                         if (value.Length >= 2) fields["Appearance"] = (Appearance)BitConverter.ToUInt16(value, 0);
-                        break;
-                    case GapAdTypes.SERVICE_DATA:
-                        fields["ServiceData"] = value;
                         break;
                     case GapAdTypes.MANUFACTURER_SPECIFIC_DATA:
                         if (value.Length >= 2)
