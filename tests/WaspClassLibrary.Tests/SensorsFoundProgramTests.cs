@@ -1,7 +1,12 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Threading;
+using System.Xml.Linq;
 using CalreVex.WaspClassLibrary;
 using NorbeDor.WaspSensorsFound.Classes;
 using WaspBridge;
@@ -20,6 +25,20 @@ namespace WaspClassLibrary.Tests
 
         private static byte[] HeartRatePage(byte count, byte rate) =>
             new byte[] { 0x04, 0xFF, 0x00, 0x00, count, 0x00, count, rate };
+
+        [Fact]
+        public void StartupUriNamesACompiledPage()
+        {
+            DirectoryInfo root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "WaspSensors.slnx")))
+                root = root.Parent;
+            string uri = (string)XDocument.Load(Path.Combine(root.FullName, "001_NorbeDorWaspSensorsFound", "src", "App.xaml"))
+                .Root.Attribute("StartupUri");
+            var program = typeof(WASPHelper).Assembly;
+            using (ResourceReader reader = new ResourceReader(program.GetManifestResourceStream(program.GetName().Name + ".g.resources")))
+                Assert.Contains(Path.ChangeExtension(uri, ".baml").ToLowerInvariant(),
+                    reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
+        }
 
         [Fact]
         public void HelperReportsPowerMeanAndHeartRatesAndDropsStoppedDevices()
