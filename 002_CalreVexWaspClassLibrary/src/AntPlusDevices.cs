@@ -214,8 +214,8 @@ namespace CalreVex.WaspClassLibrary
                 foreach (BluetoothMessage packet in e.BLEPackets)
                 {
                     // Advertisements and scan responses are routed separately: manufacturer data
-                    // selects the brand-specific collection, and scan responses go to both the
-                    // Suunto and Polar collections so each can match its own devices.
+                    // selects the brand-specific collection, and scan responses go to the Suunto,
+                    // Polar and generic collections so each can match its own devices.
                     if (!packet.ScanResponse)
                         if (((IDictionary<string, object>)packet.AdvertisingData).ContainsKey("ManufacturerID"))
                         {
@@ -244,6 +244,7 @@ namespace CalreVex.WaspClassLibrary
                     {
                         suuntoHRMs.HandleScanResponse(packet, e.WASP);
                         polarH7s.HandleScanResponse(packet, e.WASP);
+                        _genericBLEs.HandleScanResponse(packet, e.WASP);
                     }
                 }
             }

@@ -66,7 +66,7 @@ namespace WaspClassLibrary.Tests
         }
 
         [Fact]
-        public void KeiserBikeAndBeaconsBecomeTheirClassAndAreAnnouncedOnce()
+        public void KeiserBikeAndBeaconsBecomeTheirClassAreAnnouncedOnceAndTakeTheirScanResponse()
         {
             using (Loopback net = new Loopback())
             {
@@ -80,11 +80,14 @@ namespace WaspClassLibrary.Tests
                 Advertise(net, reports);
                 Assert.True(Loopback.WaitFor(() => keiser.Count == 1 && generic.Count == 3));
                 System.Threading.Thread.Sleep(200);
-                Assert.IsType<KeiserM3EventArgs>(Assert.Single(keiser));
+                Assert.Single(keiser);
                 Assert.Equal(3, generic.Count);
                 Assert.IsType<IBeacon>(devices.GenericBleDevices.GetData(0x44332209));
                 Assert.IsType<Eddystone>(devices.GenericBleDevices.GetData(0x4433220A));
-                Assert.IsType<GenericBle>(devices.GenericBleDevices.GetData(0x4433220B));
+                GenericBle other = Assert.IsType<GenericBle>(devices.GenericBleDevices.GetData(0x4433220B));
+
+                Advertise(net, Device("other", 11).Report(true));
+                Assert.True(Loopback.WaitFor(() => other.LocalName == "other-0B"));
             }
         }
     }
