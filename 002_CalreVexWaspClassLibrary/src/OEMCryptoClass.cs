@@ -5,7 +5,9 @@ namespace CalreVex.WaspClassLibrary
 {
     /// <summary>
     /// Decrypts the bridges' encrypted streams ("AM", "BM"): AES in CBC mode with a zero IV and
-    /// PKCS7 padding. The default OEM key is withheld and stands here as zero bytes.
+    /// PKCS7 padding. The default OEM key is withheld and stands here as zero bytes. As
+    /// WaspCollection reads them, such a datagram is <c>[id, 2 bytes][2 bytes][cipher][1 byte]</c>,
+    /// and the cipher holds the plain packet (what follows "AN" or "BL") and 4 more bytes.
     /// </summary>
     internal class OEMCryptoClass
     {

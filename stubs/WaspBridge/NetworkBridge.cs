@@ -1,11 +1,13 @@
 // Stand-in bridge on the network, loopback only: it answers the discovery query sent to
 // a.b.c.255 on the collection's port, then streams from one fixed port to the endpoint that asked,
-// and takes control connections over TCP on that same port.
+// and takes control connections over TCP on that same port. With a Key it streams encrypted ("AM",
+// "BM") in the layout written at the top of the library's OEMCryptoClass.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -16,6 +18,8 @@ namespace WaspBridge
         public BridgeCore Core { get; }
         public int StreamPort { get; }
         public IPEndPoint Host { get; private set; }
+        /// <summary>The AES key of an encrypted stream; null streams in plain text.</summary>
+        public byte[] Key { get; set; }
 
         private readonly UdpClient queries, stream;
         private readonly TcpListener control;
@@ -98,9 +102,21 @@ namespace WaspBridge
                 return;
             var (ant, bluetooth) = Core.Tick(interval / 1000.0);
             foreach (byte[] packet in ant)
-                Send("AN", packet);
+                Send(Key == null ? "AN" : "AM", Seal(packet));
             foreach (byte[] body in bluetooth)
-                Send("BL", body);
+                Send(Key == null ? "BL" : "BM", Seal(body));
+        }
+
+        private byte[] Seal(byte[] packet)
+        {
+            if (Key == null)
+                return packet;
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = Key;
+                byte[] cipher = aes.EncryptCbc(packet.Concat(new byte[4]).ToArray(), new byte[16], PaddingMode.PKCS7);
+                return new byte[2].Concat(cipher).Concat(new byte[1]).ToArray();
+            }
         }
 
         /// <summary>Sends id + body to the host that asked.</summary>

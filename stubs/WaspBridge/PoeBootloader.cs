@@ -39,7 +39,6 @@ namespace WaspBridge
         private readonly object stateLock = new object();
         private MemoryStream upload;
         private ushort uploadCommand, lastSequence;
-        private byte watchdog;
 
         public PoeBootloader(IPAddress address)
         {
@@ -194,8 +193,6 @@ namespace WaspBridge
             Mac.CopyTo(status, 6);
             MD5.HashData(Bootloader).CopyTo(status, 12);
             MD5.HashData(Application).CopyTo(status, 28);
-            status[44] = watchdog;
-            status[48] = watchdog;
             return status;
         }
 

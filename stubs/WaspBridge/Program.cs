@@ -1,11 +1,13 @@
 // Stand-in bridge program: plays a hardware bridge on loopback (see README).
 // Usage: WaspBridge [--address 127.0.0.1] [--port 51113] [--stream-port 0] [--mac 001DC9000001]
-//   [--name NAME] [--product 2] [--packet-saver] [--usb PORT] [--poe] [--seconds N]
+//   [--name NAME] [--product 2] [--packet-saver] [--encrypted] [--usb PORT] [--poe] [--seconds N]
 //   [--ant profile:number[:value...]]... [--ble kind:address[:value...]]...
 // ANT profiles: hr:n:bpm, power:n:watts:rpm, kickr:n:watts:rpm, speed:n:kmh, cadence:n:rpm,
 //   speedcadence:n:kmh:rpm, stride:n:m/s:spm, fe:n:kmh, env:n:celsius, geocache:n:id, mox:n:percent:g/dl,
 //   dynamics:n:spm:cm, activity:n, pairing:n:type:number, unknown:n:type.
 // BLE kinds: suunto:address:bpm, polar:address:bpm, keiser:address, ibeacon:address, eddystone:address.
+// --encrypted streams "AM" and "BM" under the library's default key (zero bytes here); --product 0
+// plays a WASP-B on the USB link.
 using System;
 using System.Net;
 using System.Threading;
@@ -19,7 +21,7 @@ namespace WaspBridge
             BridgeCore core = new BridgeCore();
             IPAddress address = IPAddress.Loopback;
             int port = 51113, streamPort = 0, usbPort = -1, seconds = 0;
-            bool poe = false;
+            bool poe = false, encrypted = false;
             for (int i = 0; i < args.Length; i++)
             {
                 string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -32,6 +34,7 @@ namespace WaspBridge
                     case "--name": core.Name = value; i++; break;
                     case "--product": core.ProductType = byte.Parse(value); i++; break;
                     case "--packet-saver": core.PacketSaver = true; break;
+                    case "--encrypted": encrypted = true; break;
                     case "--usb": usbPort = int.Parse(value); i++; break;
                     case "--poe": poe = true; break;
                     case "--seconds": seconds = int.Parse(value); i++; break;
@@ -49,6 +52,8 @@ namespace WaspBridge
             using (UsbLink usb = usbPort >= 0 ? new UsbLink(core, address, usbPort) : null)
             using (PoeBootloader bootloader = poe ? new PoeBootloader(address) : null)
             {
+                if (encrypted)
+                    bridge.Key = new byte[16];
                 Console.WriteLine("Stand-in bridge {0} streaming from {1}:{2}", BitConverter.ToString(core.Mac), address, bridge.StreamPort);
                 if (usb != null)
                     Console.WriteLine("USB link at {0} (set CALREVEX_USB_BRIDGE={0})", usb.EndPoint);

@@ -17,7 +17,7 @@ namespace WaspBridge
         public byte RadioIndex { get; set; }
         private readonly Queue<byte[]> requested = new Queue<byte[]>();
         private long messages;
-        private int eventCount, accumulated, accumulated2;
+        private int eventCount, accumulated;
         private double elapsed;
         private byte lastCommand = 0xFF, commandSequence, kickrSequence, crankLength = 125;
         private byte[] lastCommandData = { 0xFF, 0xFF, 0xFF, 0xFF };

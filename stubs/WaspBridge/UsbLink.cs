@@ -1,8 +1,10 @@
 // Stand-in bridge plugged in by USB: the far end of the CP2110 stand-in (CalreVex.IO), over TCP on
-// loopback. It keeps the latch pins and the UART speed: releasing reset boots it (the boot text
+// loopback. It first reports its chip's release number (0x0100 on a WASP-B, product 0, else
+// 0x0200), then keeps the latch pins and the UART speed: releasing reset boots it (the boot text
 // "DbgLog_Init Reason = ...", readable only at its own speed, 921600), and a raised connection
-// request (0x0008) connects it: it sends its configuration in a Connection frame. In base-station
-// mode it streams its sensors as StreamingData and BluetoothData frames.
+// request (0x0008, on a WASP-B 0x2000) connects it: it sends its configuration in a Connection
+// frame. In base-station mode, and on a WASP-B once connected, it streams its sensors as
+// StreamingData and BluetoothData frames.
 using System;
 using System.IO;
 using System.Net;
@@ -14,7 +16,7 @@ namespace WaspBridge
 {
     public class UsbLink : IDisposable
     {
-        private const ushort ConnectionRequest = 0x0008, ExternalReset = 0x0800;
+        private const ushort ConnectionRequest = 0x0008, WaspBConnectionRequest = 0x2000, ExternalReset = 0x0800;
         private const uint Speed = 921600;
 
         public BridgeCore Core { get; }
@@ -41,14 +43,17 @@ namespace WaspBridge
             object writeLock = new object();
             uint baud = 115200;
             ushort pins = 0xFFFF;
+            bool waspB = Core.ProductType == 0, connected = false;
+            ushort request = waspB ? WaspBConnectionRequest : ConnectionRequest;
             void Uart(byte[] bytes)
             {
                 lock (writeLock) network.Write(bytes, 0, bytes.Length);
             }
             FrameReader reader = new FrameReader((code, data) => Core.Control(code, data, Uart));
+            Uart(BitConverter.GetBytes((ushort)(waspB ? 0x0100 : 0x0200)));
             Timer streaming = new Timer(_ =>
             {
-                if (!Core.BasestationMode || disposed) return;
+                if (!(Core.BasestationMode || waspB && connected) || disposed) return;
                 var (ant, bluetooth) = Core.Tick(interval / 1000.0);
                 try
                 {
@@ -73,12 +78,15 @@ namespace WaspBridge
                         ushort value = BitConverter.ToUInt16(data, 0), mask = BitConverter.ToUInt16(data, 2);
                         ushort now = (ushort)((pins & ~mask) | (value & mask));
                         bool booted = (pins & ExternalReset) == 0 && (now & ExternalReset) != 0;
-                        bool requested = (now & ConnectionRequest) != 0 && (booted || (pins & ConnectionRequest) == 0);
+                        bool requested = (now & request) != 0 && (booted || (pins & request) == 0);
                         pins = now;
                         if (booted && baud == Speed)
                             Uart(Encoding.ASCII.GetBytes("DbgLog_Init Reason = 0001\r\n"));
                         if (requested && (now & ExternalReset) != 0)
+                        {
                             Uart(BridgeCore.Frame(BridgeCore.RspConnection, Core.Configuration));
+                            connected = true;
+                        }
                     }
                 }
             }

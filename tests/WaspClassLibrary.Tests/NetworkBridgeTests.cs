@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using CalreVex.WaspClassLibrary;
 using CalreVex.WaspClassLibrary.Bluetooth;
@@ -73,31 +72,27 @@ namespace WaspClassLibrary.Tests
             }
         }
 
-        private static byte[] Encrypted(byte[] key, byte[] packet)
-        {
-            using (Aes aes = Aes.Create())
-            {
-                aes.Key = key;
-                byte[] cipher = aes.EncryptCbc(packet.Concat(new byte[4]).ToArray(), new byte[16], PaddingMode.PKCS7);
-                return Datagram("AM", new byte[] { 0, 0 }.Concat(cipher).Concat(new byte[1]).ToArray());
-            }
-        }
-
         [Fact]
-        public void EncryptedFrameIsRaisedUnderTheDefaultKeyOnly()
+        public void EncryptedStreamBecomesSensorsUnderTheDefaultKeyOnly()
         {
-            using (Loopback net = new Loopback())
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("hr", 120, 501, 64));
+            core.BleDevices.Add(new BleDevice("polar", new byte[] { 7, 2, 3, 4, 5, 6 }, 83));
+            using (Loopback net = new Loopback(core))
             {
+                net.Bridge.Key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
                 net.Found();
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                devices.AntPlusDeviceEvent += (s, e) => { };
                 int raised = 0;
                 net.Wasps.RawAntMessageEvent += (s, e) => raised++;
-                byte[] packet = new byte[] { 0x12, 0x00 }.Concat(PowerFrame).ToArray();
-                byte[] otherKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
-                net.Bridge.SendDatagram(Encrypted(otherKey, packet));
-                net.Bridge.SendDatagram(Encrypted(new byte[16], packet));
-                Assert.True(Loopback.WaitFor(() => raised == 1));
-                System.Threading.Thread.Sleep(200);
-                Assert.Equal(1, raised);
+                net.Wasps.BluetoothMessageEvent += (s, e) => raised++;
+                System.Threading.Thread.Sleep(600);
+                Assert.Equal(0, raised);
+
+                net.Bridge.Key = new byte[16];
+                Assert.True(Loopback.WaitFor(() => devices.HeartRateMonitors.Count == 1 && devices.PolarH7HeartRateMonitors.Count == 1));
+                Assert.Equal(83, devices.PolarH7HeartRateMonitors[0].FirstHeartRate);
             }
         }
 

@@ -13,7 +13,7 @@ namespace WaspClassLibrary.Tests
         private static UsbLink Plugged(BridgeCore core, string remoteHost)
         {
             System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-            WaspConfiguration configuration = WaspConfigurationTests.Sample(ProductTypes.WASP_N);
+            WaspConfiguration configuration = WaspConfigurationTests.Sample((ProductTypes)core.ProductType);
             configuration.RemoteHostIP = remoteHost;
             core.Configuration = configuration.GetBytes();
             UsbLink usb = new UsbLink(core, IPAddress.Loopback);
@@ -66,7 +66,30 @@ namespace WaspClassLibrary.Tests
             }
             Environment.SetEnvironmentVariable(HidIO.SettingName, null);
         }
-    
+
+        [Fact]
+        public void WaspBConnectsWithoutBaseStationSwitchAndStreams()
+        {
+            BridgeCore core = new BridgeCore { ProductType = (byte)ProductTypes.WASP_B };
+            core.Sensors.Add(new AntSensor("hr", 120, 77, 66));
+            using (UsbLink usb = Plugged(core, "192.168.240.1"))
+            using (WaspCollection wasps = new WaspCollection(new IntPtr(1)))
+            {
+                RawAntMessageEventArgs raw = null;
+                wasps.RawAntMessageEvent += (s, e) => raw = e;
+                Assert.True(Loopback.WaitFor(() => raw != null, 8000));
+                Wasp wasp = Assert.Single(wasps);
+                Assert.Equal(ProductTypes.WASP_B, wasp.ProductType);
+                Assert.False(wasp.BasestationMode);
+                Assert.DoesNotContain(core.Received, r => r.Code == (byte)Wasp.WaspControlCmd.SetUsbBasestationMode);
+                WaspConfiguration written = new WaspConfiguration(ProductTypes.WASP_B);
+                written.Parse(Assert.Single(core.Received, r => r.Code == (byte)Wasp.WaspControlCmd.SetConfig).Data, 0);
+                Assert.False(written.PacketSaverEnable);
+                Assert.Equal("Basestation_0A0B0C0D", written.SSIDName);
+            }
+            Environment.SetEnvironmentVariable(HidIO.SettingName, null);
+        }
+
         [Fact]
         public void ArrivalConnectsAndRemovalDisconnects()
         {

@@ -1,8 +1,8 @@
 // Stand-in for the maker's CP2110 HID-to-UART stream (CalreVex.IO.USB.CP2110): instead of a USB
 // chip it opens a TCP connection to the stand-in bridge that the device path names (see HidIO).
 // Host to bridge, each message is [type][length u16 LE][data]: type 0 UART data, 1 latch write
-// [value u16 LE][mask u16 LE], 2 UART configuration [baud u32 LE]. Bridge to host is the plain
-// UART byte stream.
+// [value u16 LE][mask u16 LE], 2 UART configuration [baud u32 LE]. Bridge to host, the chip's
+// release number [u16 LE] once the connection opens, then the plain UART byte stream.
 using System;
 using System.IO;
 using System.Net.Sockets;
@@ -11,20 +11,24 @@ using System.Threading;
 namespace CalreVex.IO.USB.CP2110
 {
     [Flags]
-    public enum PinBitmask : ushort { None = 0 }
-    public enum PowerMode { BusPowered, SelfPowered }
+    public enum PinBitmask : ushort { }
+    public enum PowerMode { BusPowered }
     [Flags]
-    public enum FlushBuffers { None = 0, Receive = 1, Transmit = 2 }
-    public enum DataBits { FiveBits, SixBits, SevenBits, EightBits }
-    public enum Parity { NoParity, OddParity, EvenParity, MarkParity, SpaceParity }
-    public enum StopBits { ShortBits, LongBits }
-    public enum FlowControl { NoFlowControl, HardwareFlowControl }
+    public enum FlushBuffers { Receive = 1, Transmit = 2 }
+    public enum DataBits { EightBits }
+    public enum Parity { NoParity }
+    public enum StopBits { ShortBits }
+    public enum FlowControl { NoFlowControl }
+    /// <summary>A pin's configuration, named by CP2110Configuration only.</summary>
+    public enum Pin { }
+    /// <summary>The RS-485 transceiver level, named by CP2110Configuration only.</summary>
+    public enum RS485Level { }
 
     public class CP2110Stream : Stream
     {
         internal const byte UartData = 0, Latch = 1, UartConfiguration = 2;
-        /// <summary>The release number that the stand-in chip reports (not 0x0100, so a WASP-N).</summary>
-        private const ushort Release = 0x0200;
+        /// <summary>The release number that the stand-in bridge reports for its chip (0x0100 on a WASP-B).</summary>
+        private ushort release;
 
         private readonly HidIO hid;
         private TcpClient client;
@@ -50,6 +54,10 @@ namespace CalreVex.IO.USB.CP2110
             client = new TcpClient(hid.EndPoint.AddressFamily) { NoDelay = true };
             client.Connect(hid.EndPoint);
             stream = client.GetStream();
+            byte[] header = new byte[2];
+            if (stream.ReadAtLeast(header, 2, false) < 2)
+                throw new IOException("No release number from " + hid.DevicePathName);
+            release = BitConverter.ToUInt16(header, 0);
         }
 
         public string DevicePathName => hid.DevicePathName;
@@ -61,7 +69,7 @@ namespace CalreVex.IO.USB.CP2110
             pid = hid.ProductID;
             readTimeout = this.readTimeout;
             mode = PowerMode.BusPowered;
-            release = Release;
+            release = this.release;
             flush = FlushBuffers.Receive | FlushBuffers.Transmit;
         }
 
