@@ -1,7 +1,7 @@
 // Stand-in bridge: what a bridge does whatever it is connected by. It answers the control channel
 // with the framing written at the top of the library's Wasp class ([A5][code][length u16 LE][data]),
 // plays the ANT radios (each command its channel response, each acknowledged frame its transfer
-// event) and builds the streaming packets ([kind][sequence][content]) and "BL" bodies of its sensors.
+// event, a requested channel status or ID after its response) and builds the streaming packets ([kind][sequence][content]) and "BL" bodies of its sensors.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -34,6 +34,9 @@ namespace WaspBridge
         public bool Mute { get; set; }
         public bool BasestationMode { get; private set; }
 
+        /// <summary>Per radio and channel: the status byte (bits 0-1 unassigned, assigned, searching or
+        /// tracking; 2-3 network; 4-7 channel type), then the channel ID [number u16][type][transmission].</summary>
+        private readonly Dictionary<(int, byte), byte[]> channels = new Dictionary<(int, byte), byte[]>();
         private byte sequence;
         private long ticks;
         private readonly object tickLock = new object();
@@ -109,6 +112,23 @@ namespace WaspBridge
             byte channel = message.Length > 2 ? message[2] : (byte)0;
             void Answer(params byte[] payload) =>
                 reply(Frame(RspAnt, new[] { (byte)(payload.Length - 1) }.Concat(payload).Concat(new[] { (byte)radio }).ToArray()));
+            byte[] state;
+            lock (channels)
+            {
+                if (id == 0x4A) // reset: every channel unassigned
+                    channels.Clear();
+                if (!channels.TryGetValue((radio, channel), out state))
+                    channels[(radio, channel)] = state = new byte[5];
+                if (id == 0x42 && message.Length > 4) // assign: [channel][type][network]
+                    state[0] = (byte)(1 | (message[4] & 0x03) << 2 | message[3] & 0xF0);
+                else if (id == 0x41) // unassign
+                    Array.Clear(state);
+                else if (id == 0x51 && message.Length > 6) // channel ID
+                    Array.Copy(message, 3, state, 1, 4);
+                else if (id == 0x4B || id == 0x4C) // open: tracking when a sensor fits the ID, else searching; close
+                    state[0] = (byte)(state[0] & 0xFC | (id == 0x4C ? 1 : Fits(state) ? 3 : 2));
+                state = (byte[])state.Clone();
+            }
             switch (id)
             {
                 case 0x4A: // reset: the startup message
@@ -123,13 +143,14 @@ namespace WaspBridge
                         break;
                     }
                     Answer(0x40, channel, 0x01, 0x05);
-                    if (id == 0x5E && message.Length >= 15)
+                    if (id == 0x5E && message.Length > 7)
                     {
                         ushort number = BitConverter.ToUInt16(message, 3);
                         AntSensor sensor;
                         lock (Sensors)
                             sensor = Sensors.FirstOrDefault(s => s.Number == number && s.DeviceType == (message[5] & 0x7F));
-                        sensor?.Acknowledged(message.Skip(7).Take(8).ToArray());
+                        // A page shorter than eight bytes is padded with 0xFF.
+                        sensor?.Acknowledged(message.Skip(7).Concat(Enumerable.Repeat((byte)0xFF, 8)).Take(8).ToArray());
                     }
                     break;
                 case 0x4E:
@@ -141,10 +162,22 @@ namespace WaspBridge
                     break;
                 case 0xB0: // BLE scan mode: nothing to answer
                     break;
+                case 0x4D when message.Length > 3 && (message[3] == 0x51 || message[3] == 0x52): // request: the response, then the message
+                    Answer(0x40, channel, id, 0x00);
+                    Answer(message[3] == 0x52 ? new byte[] { 0x52, channel, state[0] } : new byte[] { 0x51, channel }.Concat(state.Skip(1)).ToArray());
+                    break;
                 default:
                     Answer(0x40, channel, id, 0x00);
                     break;
             }
+        }
+
+        /// <summary>A sensor fits a channel ID whose number and type are its own or wildcards (0).</summary>
+        private bool Fits(byte[] state)
+        {
+            ushort number = BitConverter.ToUInt16(state, 1);
+            lock (Sensors)
+                return Sensors.Any(s => (number == 0 || number == s.Number) && ((state[3] & 0x7F) == 0 || (state[3] & 0x7F) == s.DeviceType));
         }
     }
 

@@ -2,9 +2,10 @@
 // Usage: WaspBridge [--address 127.0.0.1] [--port 51113] [--stream-port 0] [--mac 001DC9000001]
 //   [--name NAME] [--product 2] [--packet-saver] [--encrypted] [--usb PORT] [--poe] [--seconds N]
 //   [--ant profile:number[:value...]]... [--ble kind:address[:value...]]...
-// ANT profiles: hr:n:bpm, power:n:watts:rpm, kickr:n:watts:rpm, speed:n:kmh, cadence:n:rpm,
-//   speedcadence:n:kmh:rpm, stride:n:m/s:spm, fe:n:kmh, env:n:celsius, geocache:n:id, mox:n:percent:g/dl,
-//   dynamics:n:spm:cm, activity:n, pairing:n:type:number, unknown:n:type.
+// ANT profiles: hr:n:bpm[:manufacturer:model] (83:0 a Rhythm+, 83:1 a Rhythm24), power:n:watts:rpm,
+//   kickr:n:watts:rpm, speed:n:kmh, cadence:n:rpm, speedcadence:n:kmh:rpm, stride:n:m/s:spm, fe:n:kmh,
+//   env:n:celsius, geocache:n:id, mox:n:percent:g/dl, dynamics:n:spm:cm, activity:n,
+//   pairing:n:type:number, unknown:n:type.
 // BLE kinds: suunto:address:bpm, polar:address:bpm, keiser:address, ibeacon:address, eddystone:address.
 // --encrypted streams "AM" and "BM" under the library's default key (zero bytes here); --product 0
 // plays a WASP-B on the USB link.

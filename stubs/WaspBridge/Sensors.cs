@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace WaspBridge
@@ -19,8 +20,19 @@ namespace WaspBridge
         private long messages;
         private int eventCount, accumulated;
         private double elapsed;
-        private byte lastCommand = 0xFF, commandSequence, kickrSequence, crankLength = 125;
+        private byte lastCommand = 0xFF, commandSequence, kickrSequence, crankLength = 125, crankStatus = 0x01;
         private byte[] lastCommandData = { 0xFF, 0xFF, 0xFF, 0xFF };
+        // Power meter: auto-zero (0 off, 1 on), the zero offset and six custom calibration bytes.
+        private byte autoZero;
+        private static readonly ushort ZeroOffset = 0x1000;
+        private byte[] customCalibration = new byte[6];
+        // KICKR: the trainer mode in force (0 none, 1 standard, 2 erg, 3 sim, 4 resistance, 5 FTP).
+        private byte kickrMode;
+        // Rhythm heart-rate monitors: fourteen zone thresholds (bpm, 0 unset) and seconds in each zone.
+        private readonly byte[] zoneThreshold = new byte[14];
+        private readonly double[] timeInZone = new double[14];
+        // Geocache: its pages by number (0 ID, 1 PIN and pages programmed, 2 to 31 programmed).
+        private readonly Dictionary<byte, byte[]> geocachePages = new Dictionary<byte, byte[]>();
 
         public static readonly Dictionary<string, byte> Types = new Dictionary<string, byte>
         {
@@ -29,7 +41,8 @@ namespace WaspBridge
             ["activity"] = 21, ["pairing"] = 49,
         };
 
-        /// <summary>profile:number[:value...]; "unknown:number:type" takes any device type.</summary>
+        /// <summary>profile:number[:value...]; "unknown:number:type" takes any device type. A heart-rate
+        /// monitor takes its manufacturer and model after its rate (hr:n:bpm:83:0 is a Rhythm+).</summary>
         public static AntSensor Parse(string spec)
         {
             string[] parts = spec.Split(':');
@@ -47,6 +60,11 @@ namespace WaspBridge
             Values = values;
             if (profile == "kickr")
                 TransmissionType = 0xA5;
+            if (profile == "geocache")
+            {
+                geocachePages[0] = GeocacheId(Values.Length > 0 ? ((int)Value(0)).ToString() : "GEOCACHE1");
+                geocachePages[1] = new byte[] { 0x01, 0xFF, 0, 0, 0, 0, 0x02, 0xFF };
+            }
         }
 
         private double Value(int index, double otherwise = 0) => index < Values.Length ? Values[index] : otherwise;
@@ -88,6 +106,9 @@ namespace WaspBridge
                     int count = (int)(t / beat);
                     ushort time = (ushort)(count * beat * 1024), previous = (ushort)((count - 1) * beat * 1024);
                     byte toggle = (byte)((messages / 4) % 2 == 0 ? 0x00 : 0x80);
+                    int zone = Array.FindLastIndex(zoneThreshold, threshold => threshold != 0 && bpm >= threshold);
+                    if (zone >= 0)
+                        timeInZone[zone] += seconds;
                     return new byte[] { (byte)(0x04 | toggle), 0xFF, (byte)previous, (byte)(previous >> 8), (byte)time, (byte)(time >> 8), (byte)count, (byte)bpm };
                 }
                 case "power":
@@ -129,7 +150,7 @@ namespace WaspBridge
                     return new byte[] { 0x01, 0xFF, (byte)eventCount++, 0x00, 0x80, 0x7F, (byte)hundredths, (byte)(hundredths >> 8) };
                 }
                 case "geocache":
-                    return GeocacheId(Values.Length > 0 ? ((int)Value(0)).ToString() : "GEOCACHE1");
+                    return geocachePages[0];
                 case "mox":
                 {
                     // Total hemoglobin (0.01 g/dl) in bits 0-11, previous and current saturation
@@ -180,7 +201,7 @@ namespace WaspBridge
             switch (page[0])
             {
                 case 0x46: // data page request: the page, as often as asked
-                    byte[] answer = CommonPage(page[6]);
+                    byte[] answer = page[6] == 0x70 && Profile == "hr" ? TimeInZonePage(page[3]) : CommonPage(page[6]);
                     if (answer != null)
                         lock (requested)
                             for (int i = 0; i < Math.Max(1, page[5] & 0x7F); i++)
@@ -191,29 +212,85 @@ namespace WaspBridge
                     lastCommandData = page.Skip(4).Take(4).ToArray();
                     commandSequence++;
                     break;
+                case byte programmed when Profile == "geocache" && programmed <= 31: // programmed, or a visit logged
+                    geocachePages[programmed] = page;
+                    break;
+                case 0x20 when Profile == "geocache": // authentication: a token from the nonce and serial number
+                    lock (requested)
+                        requested.Enqueue(new byte[] { 0x20 }.Concat(GeocacheToken(BitConverter.ToUInt16(page, 2), BitConverter.ToUInt32(page, 4))).ToArray());
+                    break;
                 case 0x02 when Profile == "power" && page[1] == 0x01: // crank length set
                     crankLength = page[4];
+                    crankStatus = 0x02;
                     break;
-                case 0xF1: // KICKR command: the response page 0xF0
+                case 0xF1: // KICKR command: the response page 0xF0, with the mode in force
+                    int mode = Array.IndexOf(new byte[] { 0x41, 0x42, 0x43, 0x40, 0x4B }, page[1]) + 1;
+                    if (mode > 0)
+                        kickrMode = (byte)mode;
                     lock (requested)
-                        requested.Enqueue(new byte[] { 0xF0, page[1], 0x00, ++kickrSequence, page[4], page[5], page[6], page[7] });
+                        requested.Enqueue(new byte[] { 0xF0, page[1], 0x00, ++kickrSequence, kickrMode, 0xFF, 0xFF, 0xFF });
                     break;
-                case 0x01 when page[1] == 0xAA: // manual zero: calibration response
+                case 0x01 when Profile == "fe": // calibration: each one asked for succeeds (spin-down ms: 100 x km/h)
+                    bool zero = (page[1] & 0x40) != 0, spinDown = (page[1] & 0x80) != 0;
+                    byte[] result = { 0x01, (byte)(page[1] & 0xC0), 0x00, 90, 0xFF, 0xFF, 0xFF, 0xFF };
+                    if (zero)
+                        BitConverter.GetBytes(ZeroOffset).CopyTo(result, 4);
+                    if (spinDown)
+                        BitConverter.GetBytes((ushort)(Value(0, 30) * 100)).CopyTo(result, 6);
                     lock (requested)
-                        requested.Enqueue(new byte[] { 0x01, 0xAC, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x10 });
+                        requested.Enqueue(result);
+                    break;
+                case 0x01 when page[1] == 0xAA || page[1] == 0xAB: // manual zero, auto-zero set: calibration response
+                    if (page[1] == 0xAB)
+                        autoZero = page[2];
+                    lock (requested)
+                        requested.Enqueue(new byte[] { 0x01, 0xAC, autoZero, 0xFF, 0xFF, 0xFF, (byte)ZeroOffset, (byte)(ZeroOffset >> 8) });
+                    break;
+                case 0x01 when page[1] == 0xBA || page[1] == 0xBC: // custom calibration parameters read or set
+                    if (page[1] == 0xBC)
+                        customCalibration = page.Skip(2).ToArray();
+                    lock (requested)
+                        requested.Enqueue(new byte[] { 0x01, (byte)(page[1] + 1) }.Concat(customCalibration).ToArray());
+                    break;
+                case 0x70 when Profile == "hr": // Rhythm configuration: a threshold set, times reset or read
+                    if (page[1] < zoneThreshold.Length)
+                        zoneThreshold[page[1]] = page[2];
+                    else if (page[1] == 0x10)
+                        Array.Clear(timeInZone);
+                    lock (requested)
+                        requested.Enqueue(page[1] >= 0x80 ? TimeInZonePage(page[1]) : new byte[] { 0x70, page[1], page[2], page[3], 0xFF, 0xFF, 0xFF, 0xFF });
                     break;
             }
         }
+
+        /// <summary>Page 0x70 with the seconds spent in zone (selector - 0x80).</summary>
+        private byte[] TimeInZonePage(byte selector)
+        {
+            ushort seconds = (ushort)timeInZone[(selector - 0x80) % timeInZone.Length];
+            return new byte[] { 0x70, selector, (byte)seconds, (byte)(seconds >> 8), 0xFF, 0xFF, 0xFF, 0xFF };
+        }
+
+        /// <summary>The stand-in's own token: the first seven bytes of SHA-256 over the nonce and the
+        /// serial number, little endian.</summary>
+        private static byte[] GeocacheToken(ushort nonce, uint serialNumber) =>
+            SHA256.HashData(BitConverter.GetBytes(nonce).Concat(BitConverter.GetBytes(serialNumber)).ToArray()).Take(7).ToArray();
 
         private byte[] CommonPage(byte number)
         {
             switch (number)
             {
                 case 0x47: return new byte[] { 0x47, lastCommand, commandSequence, 0x00, lastCommandData[0], lastCommandData[1], lastCommandData[2], lastCommandData[3] };
-                case 0x50: return new byte[] { 0x50, 0xFF, 0xFF, 0x01, 0xFF, 0x00, 0x01, 0x00 };
+                case 0x50:
+                {
+                    ushort manufacturer = (ushort)(Profile == "hr" ? Value(1, 255) : 255), model = (ushort)(Profile == "hr" ? Value(2, 1) : 1);
+                    return new byte[] { 0x50, 0xFF, 0xFF, 0x01, (byte)manufacturer, (byte)(manufacturer >> 8), (byte)model, (byte)(model >> 8) };
+                }
                 case 0x51: return new byte[] { 0x51, 0xFF, 0xFF, 0x02, (byte)Number, (byte)(Number >> 8), 0x00, 0x00 };
                 case 0x52: return new byte[] { 0x52, 0xFF, 0x11, 0x00, 0x00, 0x00, 0x80, 0x33 };
-                case 0x02 when Profile == "power": return new byte[] { 0x02, 0x01, 0xFF, 0xFF, crankLength, 0x01, 0x00, 0xFF };
+                case 0x02 when Profile == "power": return new byte[] { 0x02, 0x01, 0xFF, 0xFF, crankLength, crankStatus, 0x00, 0xFF };
+                case 0x36 when Profile == "fe": return new byte[] { 0x36, 0xFF, 0xFF, 0xFF, 0xFF, 0xE8, 0x03, 0x07 };
+                case byte programmed when Profile == "geocache" && programmed <= 31:
+                    return geocachePages.TryGetValue(programmed, out byte[] stored) ? stored : null;
                 case 0x10 when Profile == "stride":
                 {
                     uint strides = (uint)(Value(1, 80) / 60.0 * elapsed), distance = (uint)(Value(0, 3) * elapsed * 256);

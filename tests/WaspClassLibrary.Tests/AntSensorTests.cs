@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
 using CalreVex.WaspClassLibrary;
 using CalreVex.WaspClassLibrary.FitnessEquipmentControls;
 using WaspBridge;
@@ -34,6 +36,46 @@ namespace WaspClassLibrary.Tests
                 Assert.True(Loopback.WaitFor(() => page4 != null));
                 Assert.Equal(72, page4.ComputedHeartrate);
                 Assert.InRange((ushort)(page4.BeatTime - page4.PreviousBeatTime), 853, 854);
+            }
+        }
+
+        [Fact]
+        public void RhythmMonitorsKeepZoneThresholdsAndTimesInZone()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("hr", 120, 1700, 72, 83, 0));
+            core.Sensors.Add(new AntSensor("hr", 120, 1701, 72, 83, 1));
+            core.Sensors.Add(new AntSensor("hr", 120, 1702, 72));
+            using (Loopback net = new Loopback(core, 50))
+            {
+                net.Found();
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                devices.AntPlusDeviceEvent += (s, e) => { };
+                Assert.True(Loopback.WaitFor(() => devices.HeartRateMonitors.Count == 3));
+                HeartRateMonitor[] monitors = devices.HeartRateMonitors.Values.OrderBy(m => m.ExtendedDeviceNumber).ToArray();
+                foreach (HeartRateMonitor monitor in monitors)
+                {
+                    monitor.GetStrongestWasp();
+                    monitor.RequestProductInformation();
+                }
+                Assert.True(Loopback.WaitFor(() => monitors.All(m => m.Manufacturer != null)));
+                Assert.Equal(typeof(RhythmPlusHeartRateMonitor), monitors[0].RhythmPlus.GetType());
+                Assert.IsType<Rhythm24HeartRateMonitor>(monitors[1].RhythmPlus);
+                Assert.Null(monitors[2].RhythmPlus);
+
+                foreach (RhythmPlusHeartRateMonitor rhythm in monitors.Take(2).Select(m => m.RhythmPlus))
+                {
+                    Assert.True(rhythm.SetZoneThreshold(2, 60));
+                    Assert.True(Loopback.WaitFor(() => rhythm.ZoneSetpoint[2] == 60));
+                    Thread.Sleep(2500);
+                    rhythm.RequestTimeInZone(2);
+                    rhythm.RequestTimeInZone(3);
+                    Assert.True(Loopback.WaitFor(() => rhythm.TimeInZone[2] >= 1 && rhythm.TimeInZone[3] == 0));
+                    int before = rhythm.TimeInZone[2];
+                    rhythm.ResetTimeInZone();
+                    rhythm.RequestTimeInZone(2);
+                    Assert.True(Loopback.WaitFor(() => rhythm.TimeInZone[2] < before));
+                }
             }
         }
 
@@ -114,6 +156,52 @@ namespace WaspClassLibrary.Tests
             Geocache cache = Streamed<Geocache>(new AntSensor("geocache", 19, 1100, 123456789), out Loopback net);
             using (net)
                 Assert.True(Loopback.WaitFor(() => cache.ID == "123456789"));
+        }
+
+        /// <summary>One host programs the cache; another, knowing nothing of it, reads it, logs a
+        /// visit and asks for a token; the first reads the visit back.</summary>
+        [Fact]
+        public void GeocacheIsProgrammedReadVisitedAndAuthenticated()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("geocache", 19, 1110, 1));
+            using (Loopback net = new Loopback(core, 50))
+            {
+                Geocache owner = ControlChannelTests.Announced<Geocache>(net, out _);
+                owner.GetStrongestWasp();
+                owner.ID = "TREE42";
+                owner.PIN = 4711;
+                owner.NextStageLatitudeCoordinate = 45.5;
+                owner.NextStageLongitudeCoordinate = 7.25;
+                owner.Hint = "Under the old bridge";
+                owner.Program(true);
+
+                Geocache finder = ControlChannelTests.Announced<Geocache>(net, out _);
+                Assert.True(Loopback.WaitFor(() => finder.ID == "TREE42   ", 10000));
+                finder.GetStrongestWasp();
+                finder.RequestPinPage();
+                Assert.True(Loopback.WaitFor(() => finder.PIN == 4711));
+                Assert.Equal(2 + 1 + 2 + 4, finder.PagesProgrammed);
+                finder.RequestProgrammedPages();
+                Assert.True(Loopback.WaitFor(() => finder.Hint == "Under the old bridge"));
+                Assert.Equal(45.5, finder.NextStageLatitudeCoordinate, 6);
+                Assert.Equal(7.25, finder.NextStageLongitudeCoordinate, 6);
+                Assert.Equal(0, finder.NumberOfVisits);
+
+                finder.LogVisit();
+                AuthenticationTokenEventArgs token = null;
+                finder.AuthenticationTokenEvent += (s, e) => token = e;
+                finder.RequestAuthenticationToken(0x1234, 0xCAFEF00D);
+                Assert.True(Loopback.WaitFor(() => token != null));
+                byte[] expected = SHA256.HashData(new byte[] { 0x34, 0x12, 0x0D, 0xF0, 0xFE, 0xCA }).Take(7).Concat(new byte[1]).ToArray();
+                Assert.Equal(BitConverter.ToUInt64(expected, 0), token.AuthenticationToken);
+
+                owner.RequestPinPage();
+                Assert.True(Loopback.WaitFor(() => owner.PagesProgrammed == 9));
+                owner.RequestProgrammedPages();
+                Assert.True(Loopback.WaitFor(() => owner.NumberOfVisits == 1));
+                Assert.Equal(finder.TimeOfLastVisit, owner.TimeOfLastVisit, TimeSpan.FromSeconds(1));
+            }
         }
 
         [Fact]

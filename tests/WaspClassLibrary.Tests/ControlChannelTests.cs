@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using CalreVex.WaspClassLibrary;
 using CalreVex.WaspClassLibrary.Bluetooth;
@@ -46,6 +47,18 @@ namespace WaspClassLibrary.Tests
                 radio.ResetEvent += (s, e) => reset = true;
                 radio.Reset();
                 Assert.True(Loopback.WaitFor(() => reset));
+
+                List<AntRadioEventArgs> requested = new List<AntRadioEventArgs>();
+                net.Wasps[0].AntRadioEvent += (s, e) => { if (e.MessageID != AntMessageID.ChannelEventMessage) lock (requested) requested.Add(e); };
+                radio.AssignChannel(3, AntRadio.ChannelType.SlaveReceiveOnlyChannel, 1);
+                radio.SetChannelID(3, 321, AntDeviceType.BikePowerSensor, 0, false);
+                radio.OpenChannel(3);
+                radio.RequestMessage(3, (byte)AntMessageID.ChannelStatus);
+                radio.RequestMessage(3, (byte)AntMessageID.SetChannelId);
+                Assert.True(Loopback.WaitFor(() => requested.Count == 2));
+                Assert.Equal(AntMessageID.ChannelStatus, requested[0].MessageID);
+                Assert.Equal(new byte[] { 3, 0x40 | 1 << 2 | 3 }, requested[0].Message.Take(2));
+                Assert.Equal(new byte[] { 3, 0x41, 0x01, 11, 0 }, requested[1].Message.Take(5));
 
                 new BluetoothRadio(net.Wasps[0], 1).SetScanMode(ScanMode.Active, 0x0102);
                 Assert.True(Loopback.WaitFor(() => Sent(core, (byte)Wasp.WaspControlCmd.Radio2Select, 0xB0).Length == 1));
@@ -119,7 +132,52 @@ namespace WaspClassLibrary.Tests
                 Assert.Equal(4321u, monitor.Product.SerialNumber);
             }
         }
-    
+
+        [Fact]
+        public void CalibrationsAreAnsweredWithTheirOutcomeAndTheValuesGiven()
+        {
+            BridgeCore core = new BridgeCore();
+            core.Sensors.Add(new AntSensor("power", 11, 51, 200, 90));
+            core.Sensors.Add(new AntSensor("fe", 17, 52, 30));
+            using (Loopback net = new Loopback(core))
+            {
+                AntPlusDevices devices = new AntPlusDevices(net.Wasps);
+                BikePowerSensor power = null;
+                FitnessEquipment trainer = null;
+                devices.AntPlusDeviceEvent += (s, e) =>
+                {
+                    if (e.Device is BikePowerSensor p) power = p;
+                    else if (e.Device is FitnessEquipment f) trainer = f;
+                };
+                Assert.True(Loopback.WaitFor(() => power != null && trainer != null));
+                List<CalreVex.WaspClassLibrary.CalibrationResponseEventArgs> answers = new List<CalreVex.WaspClassLibrary.CalibrationResponseEventArgs>();
+                power.CalibrationResponseEvent += (s, e) => { lock (answers) answers.Add(e); };
+                power.GetStrongestWasp();
+                power.AutoZeroConfiguration(AutoZero.On);
+                power.SetCustomCalibrationParameters(new byte[] { 1, 2, 3, 4, 5, 6 });
+                power.GetCustomCalibrationParameters();
+                Assert.True(Loopback.WaitFor(() => answers.Count == 3));
+                Assert.Equal(CalibrationID.ManualZeroSucceeded, answers[0].ID);
+                Assert.Equal(AutoZero.On, answers[0].AutoZeroStatus);
+                Assert.Equal(0x1000, answers[0].CalibrationData);
+                Assert.Equal(CalibrationID.CustomParameterUpdateResponse, answers[1].ID);
+                Assert.Equal(CalibrationID.CustomParameterResponse, answers[2].ID);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, answers[2].CustomCalibrationData);
+
+                CalreVex.WaspClassLibrary.FitnessEquipmentControls.CalibrationResponseEventArgs calibration = null;
+                trainer.CalibrationResponseEvent += (s, e) => calibration = e;
+                trainer.RequestCalibration(FitnessEquipment.Calibration.SpinDown);
+                trainer.RequestCapabilites();
+                Assert.True(Loopback.WaitFor(() => calibration != null && trainer.Capabilities != SupportedTrainingModes.None));
+                Assert.True(calibration.SpinDownStatus);
+                Assert.False(calibration.ZeroOffsetStatus);
+                Assert.Equal(0xFFFF, calibration.ZeroOffset);
+                Assert.Equal(3000, calibration.SpindownTime);
+                Assert.Equal(1000, trainer.MaximumResistance);
+                Assert.Equal(SupportedTrainingModes.BasicResistance | SupportedTrainingModes.TargetPower | SupportedTrainingModes.Simulation, trainer.Capabilities);
+            }
+        }
+
         [Fact]
         public void SensorCommandsAreAnsweredWithTheirResponsePages()
         {
@@ -147,6 +205,9 @@ namespace WaspClassLibrary.Tests
                 Assert.True(Loopback.WaitFor(() => response != null));
                 Assert.Equal(WFKickr.WFKICKROpcodes.SetErgMode, response.CommandId);
                 Assert.Equal(WFKickr.CommandStatus.Success, response.Status);
+                kickr.ReadMode();
+                Assert.True(Loopback.WaitFor(() => response is KICKRReadModeResponseEventArgs && !(response is KICKRSetModeResponseEventArgs)));
+                Assert.Equal(WFKickr.WFBikeTrainerMode.Erg, ((KICKRReadModeResponseEventArgs)response).TrainerMode);
 
                 CrankParametersEventArgs crank = null;
                 power.CrankParametersEvent += (s, e) => crank = e;
@@ -155,6 +216,7 @@ namespace WaspClassLibrary.Tests
                 power.GetBicycleParameters();
                 Assert.True(Loopback.WaitFor(() => crank != null));
                 Assert.Equal(175, crank.CrankLength);
+                Assert.Equal(CrankParametersEventArgs.CrankStatus.LengthManuallySet, crank.CrankLengthStatus);
 
                 pod.GetStrongestWasp();
                 pod.RequestCapabilities();
