@@ -223,9 +223,9 @@ namespace NorbeDor.WaspSensorsFound.Classes
 			}
 			else
 			{
-				if (_powers.ContainsKey(devNumber))
+				lock (objectLockPowers)
 				{
-					lock (objectLockPowers)
+					if (_powers.ContainsKey(devNumber))
 					{
 						_powers.Remove(devNumber);
 						_powersTimeUpdate.Remove(devNumber);
