@@ -623,6 +623,7 @@ namespace CalreVex.WaspClassLibrary
         {
             // Computes the number of steps one must take, starting at "previous", to arrive at "current", where one can roll over after rolloveValue
             int delta = 0;
+            int trialCurrent = current;
             if (current + rolloverValue / 2 < previous)
             {
                 current += rolloverValue;
@@ -634,7 +635,7 @@ namespace CalreVex.WaspClassLibrary
             if (current > previous)
             {
                 delta = current - previous;
-                previous = current;
+                previous = trialCurrent;
                 return delta;
             }
             return 0;

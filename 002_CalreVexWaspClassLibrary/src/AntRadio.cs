@@ -67,6 +67,7 @@ namespace CalreVex.WaspClassLibrary {
         // Channel 0 should not be used for dynamic bursting so start new channel at 1
         private byte availableChannel = 1;
         private object channelAllocationLock = new object();
+        private object messageLock = new object();
 
         public event EventHandler<AntRadioEventArgs> BurstMessageEvent;
         public event EventHandler ResetEvent;
@@ -587,13 +588,15 @@ namespace CalreVex.WaspClassLibrary {
         /// when the queue is empty, so every command after the first waits for a radio response.
         /// </summary>
         private void SendMessage(byte[] message) {
-            if (radioBusy) {
-                radioMessageQueue.Enqueue(message);
-            }
-            else {
-                radioBusy = true;
-                inFlightMessage = message;
-                WASP.Write(message, Radio);
+            lock (messageLock) {
+                if (radioBusy) {
+                    radioMessageQueue.Enqueue(message);
+                }
+                else {
+                    radioBusy = true;
+                    inFlightMessage = message;
+                    WASP.Write(message, Radio);
+                }
             }
         }
 
@@ -601,15 +604,17 @@ namespace CalreVex.WaspClassLibrary {
 
             // On success the dequeued command becomes the in-flight one. On an empty queue
             // TryDequeue sets inFlightMessage to null.
-            if (radioMessageQueue.TryDequeue(out inFlightMessage)) {
-                WASP.Write(inFlightMessage, Radio);
-            }
-            else {
-                radioBusy = false;
-                // Set radio status because even though the request connection completes, there's 
-                // a number of ANT events such as unassigned channel that you don't get a response for,
-                // therefore no good way to tell the time out has expired
-                RadioStatus(0, true);
+            lock (messageLock) {
+                if (radioMessageQueue.TryDequeue(out inFlightMessage)) {
+                    WASP.Write(inFlightMessage, Radio);
+                }
+                else {
+                    radioBusy = false;
+                    // Set radio status because even though the request connection completes, there's 
+                    // a number of ANT events such as unassigned channel that you don't get a response for,
+                    // therefore no good way to tell the time out has expired
+                    RadioStatus(0, true);
+                }
             }
         }
 
@@ -753,7 +758,8 @@ namespace CalreVex.WaspClassLibrary {
                         }
                     } else if (e.Message[2] == (byte)MessageCodes.ResponseNoError) {
 
-                        // Only a no-error response releases the next queued command.
+                        // A no-error response releases the next queued command here; an error
+                        // response releases it below.
                         switch (e.Message[1]) {
                             case (byte)AntMessageID.UnassignChannel:
                                 System.Diagnostics.Trace.WriteLine("UnassignChannel Channel = " + channel.ToString());
@@ -775,6 +781,9 @@ namespace CalreVex.WaspClassLibrary {
                                 channels[channel].SendMessage();
                                 break;
                         }
+                    } else {
+                        // The radio refused the command, so no later event will release the queue.
+                        SendNextMessage();
                     }
                     
                 } else if (e.MessageID == AntMessageID.StartupMessage) {

@@ -60,13 +60,17 @@ namespace CalreVex.WaspClassLibrary {
         /// </summary>
         /// <param name="ant">ANT to burst</param>
         public void QueueAntForTransmission(AntDevice ant) {
-            if (_busy) {
-                _antQueue.Enqueue(ant);
-            }
-            else {
-                _busy = true;
-                _ant = ant;
-                SendMessage();
+            // The same lock as NextAntQueue, so an ANT is never queued after the queue was found
+            // empty and the channel freed.
+            lock (channelLock) {
+                if (_busy) {
+                    _antQueue.Enqueue(ant);
+                }
+                else {
+                    _busy = true;
+                    _ant = ant;
+                    SendMessage();
+                }
             }
         }
 

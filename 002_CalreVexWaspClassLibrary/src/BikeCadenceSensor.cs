@@ -81,6 +81,8 @@ namespace CalreVex.WaspClassLibrary
 				this.AccumulatedRevolutionCount += (uint)cadenceArgs.deltaCount;
 				this.InstantaneousCadence = cadenceArgs.InstantaneousCadence;
 				cadenceArgs.AccumulatedRevolutionCount = this.AccumulatedRevolutionCount;
+				cadenceArgs.TimestampOverflow |= this.timestampOverflow;
+				this.timestampOverflow = false;
 				Raise(cadenceArgs);
 			}
 			else

@@ -107,27 +107,32 @@ namespace CalreVex.WaspClassLibrary
 		}
 
 		/// <summary>
-		/// Both inner sensors get the same context and data, so their own events are posted there
-		/// too and only cache the latest message here.
+		/// Both inner sensors get the same data but no context, so their own events run at once
+		/// within Parse and only cache the latest message here.
 		/// </summary>
 		internal BikeSpeedAndCadenceSensor(SynchronizationContext ctx, AntData antData) 
 			: base (ctx, antData)
 		{
-			this.cadence = new BikeCadenceSensor(ctx, antData);
+			this.cadence = new BikeCadenceSensor(null, antData);
 			this.cadence.BikeCadenceMessageEvent += this.cadence_BikeCadenceMessageEvent;
 
-			this.speed = new BikeSpeedSensor(ctx, antData);
+			this.speed = new BikeSpeedSensor(null, antData);
 			this.speed.BikeSpeedMessageEvent += this.speed_BikeSpeedMessageEvent;
 		}
+
+		// Set by an inner event during this Parse.
+		bool newEvent;
 
 		void speed_BikeSpeedMessageEvent(object sender, BikeSpeedMessageEventArgs e)
 		{
 			this.bikeSpeedMsg = e;
+			this.newEvent = true;
 		}
 
 		void cadence_BikeCadenceMessageEvent(object sender, BikeCadenceMessageEventArgs e)
 		{
 			this.bikeCadenceMsg = e;
+			this.newEvent = true;
 		}
 
 		/// <summary>
@@ -137,6 +142,7 @@ namespace CalreVex.WaspClassLibrary
 		public override void Parse(AntData antData)
 		{
 			base.Parse(antData);
+			this.newEvent = false;
 			cadence.Parse(antData, 0);
 			this.speed.Parse(antData);
 
@@ -157,10 +163,9 @@ namespace CalreVex.WaspClassLibrary
 					this.bikeSpeedMsg.Timestamp,
 					this.bikeSpeedMsg.TimestampOverflow);
 
-				// Raised when either side has a new event, so an unchanged side repeats its
-				// previous values.
-				if (this.bikeCadenceMsg.IsNewEvent ||
-					this.bikeSpeedMsg.IsNewEvent)
+				// Raised when either side has a new event in this page, so an unchanged side
+				// repeats its previous values.
+				if (this.newEvent)
 				{
 					// The handler is copied to a local so an unsubscribe between the null check
 					// and the call cannot cause a null call.

@@ -12,7 +12,7 @@ namespace CalreVex.WaspClassLibrary
         [Description("Timestamp.")]
         public double Timestamp { get; private set; }
         [Description("Timestamp overflow.")]
-        public bool TimestampOverflow { get; private set; }
+        public bool TimestampOverflow { get; internal set; }
         internal bool IsNewEvent { get; private set; }
 
         internal int deltaEventTime;
@@ -29,6 +29,10 @@ namespace CalreVex.WaspClassLibrary
         {
             EventTime = BitConverter.ToUInt16(antData.Payload, offset);
             currentCount = BitConverter.ToUInt16(antData.Payload, offset + 2);
+            // The event time in seconds; the overflow marks a wrap since the previous event (or,
+            // set by the sensor, a dropout).
+            Timestamp = EventTime / 1024.0;
+            TimestampOverflow = previousEventTime > EventTime;
 
             // calculate time deltas
             if (previousEventTime > EventTime)

@@ -99,7 +99,10 @@ namespace CalreVex.WaspClassLibrary
 				// The delta, not the raw counter, is added so the total keeps growing past the
 				// counter's wrap point.
 				this.AccumulatedRevolutionCount += (uint)bikeSpeedArgs.deltaCount;
+				this.InstantaneousSpeed = bikeSpeedArgs.InstantaneousSpeed;
 				bikeSpeedArgs.AccumulatedRevolutionCount = this.AccumulatedRevolutionCount;
+				bikeSpeedArgs.TimestampOverflow |= this.timestampOverflow;
+				this.timestampOverflow = false;
 			
 				EventHandler<BikeSpeedMessageEventArgs> handler = this.BikeSpeedMessageEvent;
 				if (null != handler)

@@ -80,7 +80,8 @@ namespace CalreVex.WaspClassLibrary
 
             // State is set before the switch so that IsOkToClear compares this message's state
             // with the previous message's state; moving it later would compare two older states.
-            State = (FitnessEquipmentState)antData.Payload[FE_STATE];
+            // Only bits 4-6 hold the state; the lap toggle and capability bits are masked off.
+            State = (FitnessEquipmentState)(antData.Payload[FE_STATE] & 0x70);
 
             switch ((DataPages)antData.Payload[0])
             {
@@ -90,6 +91,8 @@ namespace CalreVex.WaspClassLibrary
                     {
                         accumTime = 0;
                         accumDistance = 0;
+                        prevTime = 0;
+                        prevDistance = 0;
                     }
 
                     msg = new GeneralDataMessageEventArgs(antData, ref accumTime, ref accumDistance, ref prevTime, ref prevDistance);
@@ -289,7 +292,7 @@ namespace CalreVex.WaspClassLibrary
         {
             // Hundredths, so 150 gives 1.50.
             CycleLength = antData.Payload[3] * 0.01;
-            Incline = BitConverter.ToUInt16(antData.Payload, 4) * 0.01;
+            Incline = BitConverter.ToInt16(antData.Payload, 4) * 0.01;
             ResistanceLevel = antData.Payload[6];
         }
 

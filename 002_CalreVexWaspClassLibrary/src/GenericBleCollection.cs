@@ -52,14 +52,12 @@ namespace CalreVex.WaspClassLibrary
                         ((IBeacon)advData).Parse(data, wasp);
                     }
                 }
-                //test for Eddystone
-                else if (((IDictionary<string, object>)data.AdvertisingData).ContainsKey("ServiceUUID16BitComplete"))
+                //test for Eddystone; any other complete service list is a generic ble device
+                else if (((IDictionary<string, object>)data.AdvertisingData).ContainsKey("ServiceUUID16BitComplete")
+                    && data.AdvertisingData.ServiceUUID16BitComplete == ServiceUUID16Bit.EddystoneBeacon)
                 {
-                    if (data.AdvertisingData.ServiceUUID16BitComplete == ServiceUUID16Bit.EddystoneBeacon)
-                    {
-                        advData = new Eddystone(data, wasp, synchronizationContext);
-                        ((Eddystone)advData).Parse(data, wasp);
-                    }
+                    advData = new Eddystone(data, wasp, synchronizationContext);
+                    ((Eddystone)advData).Parse(data, wasp);
                 }
                 //generic ble device
                 else

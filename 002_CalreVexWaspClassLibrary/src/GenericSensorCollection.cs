@@ -52,9 +52,9 @@ namespace CalreVex.WaspClassLibrary
 			{
 				if (null != this.synchronizationContext)
 				{
-					// Posted events run later, after the lock is released, so handlers may see
-					// further changes already made.
-					this.synchronizationContext.Post(delegate { base.OnCollectionChanged(e); }, null);
+					// Sent, not posted: the handlers run on the context before the list can
+					// change again, so the event matches the list they see.
+					this.synchronizationContext.Send(delegate { base.OnCollectionChanged(e); }, null);
 				}
 				else
 		        {

@@ -290,13 +290,13 @@ namespace CalreVex.WaspClassLibrary
 								pagesReceived++;
 								break;
 							case DataID.Latitude:
-								// Coordinate units are 180 / 2^31 degrees, so a raw value of 2^30
-								// gives 90 degrees.
-								NextStageLatitudeCoordinate = BitConverter.ToUInt32(antData.Payload, 2) * (180.0 / System.Math.Pow(2.0, 31.0));
+								// Coordinate units are 180 / 2^31 degrees, signed, so a raw value of
+								// 2^30 gives 90 degrees and -2^30 gives -90.
+								NextStageLatitudeCoordinate = BitConverter.ToInt32(antData.Payload, 2) * (180.0 / System.Math.Pow(2.0, 31.0));
 								pagesReceived++;
 								break;
 							case DataID.Longitude:
-								NextStageLongitudeCoordinate = BitConverter.ToUInt32(antData.Payload, 2) * (180.0 / System.Math.Pow(2.0, 31.0));
+								NextStageLongitudeCoordinate = BitConverter.ToInt32(antData.Payload, 2) * (180.0 / System.Math.Pow(2.0, 31.0));
 								pagesReceived++;
 								break;
 							default:
@@ -383,9 +383,9 @@ namespace CalreVex.WaspClassLibrary
 		// Request pages to update progress.
 		public void RequestProgrammedPages()
 		{
-			// Does nothing until the PIN page reports a count above page 2 and below the
-			// authentication page.
-			if (PagesProgrammed > (byte)DataPages.FirstProgrammablePage && PagesProgrammed < (byte)DataPages.AuthenticationPage)
+			// Does nothing until the PIN page reports a count above page 2 and up to the
+			// authentication page (all of pages 2 to 31 programmed).
+			if (PagesProgrammed > (byte)DataPages.FirstProgrammablePage && PagesProgrammed <= (byte)DataPages.AuthenticationPage)
 			{
 				// Reset received page to an impossible value before forcing device pages to broadcast.
 				lastPageParsed = 0xFF;
@@ -408,9 +408,8 @@ namespace CalreVex.WaspClassLibrary
 				page[1] = (byte)DataID.LoggedVisits;
 				NumberOfVisits++;
 				TimeOfLastVisit = DateTime.Now;
-				// Seconds since 31 Dec 1989 UTC, matching how Parse reads the visit time back;
-				// DateTime.Now is local time.
-				BitConverter.GetBytes(Convert.ToUInt32((DateTime.Now - initialTime).TotalSeconds)).CopyTo(page, 2);
+				// Seconds since 31 Dec 1989 UTC, matching how Parse reads the visit time back.
+				BitConverter.GetBytes(Convert.ToUInt32((DateTime.UtcNow - initialTime).TotalSeconds)).CopyTo(page, 2);
 				BitConverter.GetBytes(NumberOfVisits).CopyTo(page, 6);
 				QueueMessage(page);
 			}
@@ -447,14 +446,14 @@ namespace CalreVex.WaspClassLibrary
 			}
 			if (!double.IsNaN(NextStageLatitudeCoordinate))
 			{
-				// A degree value is divided by 180 / 2^31 to give the raw count; a negative
-				// coordinate makes Convert.ToUInt32 throw.
-				nextStageLatitudeCoordinateInBytes = BitConverter.GetBytes(Convert.ToUInt32(NextStageLatitudeCoordinate / (180.0 / System.Math.Pow(2.0, 31.0))));
+				// A degree value is divided by 180 / 2^31 to give the signed raw count (180 east
+				// wraps to 180 west, the same meridian).
+				nextStageLatitudeCoordinateInBytes = BitConverter.GetBytes((int)Convert.ToInt64(NextStageLatitudeCoordinate / (180.0 / System.Math.Pow(2.0, 31.0))));
 				numberOfPagesNeeded++;
 			}
 			if (!double.IsNaN(NextStageLongitudeCoordinate))
 			{
-				nextStageLongitudeCoordinateInBytes = BitConverter.GetBytes(Convert.ToUInt32(NextStageLongitudeCoordinate / (180.0 / System.Math.Pow(2.0, 31.0))));
+				nextStageLongitudeCoordinateInBytes = BitConverter.GetBytes((int)Convert.ToInt64(NextStageLongitudeCoordinate / (180.0 / System.Math.Pow(2.0, 31.0))));
 				numberOfPagesNeeded++;
 			}
 			// Add the total number of bytes (normal ASCII) in the hint wholly divisible by 6 (because each page contains 6 bytes of a string payload).
@@ -498,7 +497,8 @@ namespace CalreVex.WaspClassLibrary
 				geocachePageToProgram++;
 			}
 			// Setup hint page(s). Parsing left to right with left moved to right because the protocol is little endian.
-			while ((index < Hint.Length))
+			// A hint longer than the pages left is cut at the last programmable page.
+			while ((index < Hint.Length) && (geocachePageToProgram <= (byte)DataPages.LastProgrammablePage))
 			{
 				byte[] hintPage = new byte[] { geocachePageToProgram, (byte)DataID.Hint, 0, 0, 0, 0, 0, 0 };
 				// Copies up to six characters per page; unused bytes stay zero, which Parse reads

@@ -34,12 +34,9 @@ namespace CalreVex.WaspClassLibrary
             Ibike = 8,
             [EnumString("Saris")]
             Saris = 9,
-            [EnumString("Spart HK")]
+            [EnumString("Spark HK")]
             Spark_Hk = 10,
-            /// <summary>
-            /// This member has an empty display name.
-            /// </summary>
-            [EnumString("")]
+            [EnumString("Tanita")]
             Tanita = 11,
             [EnumString("Echowell")]
             Echowell = 12,

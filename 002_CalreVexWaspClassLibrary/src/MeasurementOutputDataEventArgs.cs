@@ -32,11 +32,13 @@ namespace CalreVex.WaspClassLibrary
             // Only the low four bits of byte 1 hold the count of data types.
             NumberOfDataTypes = antData.Payload[1] & 0x0F;
             MeasuredDataType = (DataType)antData.Payload[2];
-            ScaleFactor = (int)antData.Payload[3];
+            // Signed, so 0xFD is -3.
+            ScaleFactor = (sbyte)antData.Payload[3];
             // Little-endian on x86, read from payload bytes 4 and 5.
             Timestamp = BitConverter.ToUInt16(antData.Payload, 4);
-            // Raw 16-bit value times 2 to the scale factor; raw 100 with scale factor 3 gives 800.
-            MeasuredValue = (double)BitConverter.ToUInt16(antData.Payload, 6) * Math.Pow(2, ScaleFactor);
+            // Signed 16-bit value times 2 to the scale factor; raw 100 with scale factor 3 gives
+            // 800, raw -100 with scale factor -3 gives -12.5.
+            MeasuredValue = (double)BitConverter.ToInt16(antData.Payload, 6) * Math.Pow(2, ScaleFactor);
         }
     }
 }

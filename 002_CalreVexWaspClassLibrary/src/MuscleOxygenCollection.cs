@@ -53,9 +53,9 @@ namespace CalreVex.WaspClassLibrary
             {
                 if(synchronizationContext != null)
                 {
-                    // Posting runs the event later and asynchronously, so handlers can see the
-                    // list already changed again by that time.
-                    synchronizationContext.Post((_) => { base.OnCollectionChanged(e); }, null);
+                    // Sent, not posted: the handlers run on the context before the list can
+                    // change again, so the event matches the list they see.
+                    synchronizationContext.Send((_) => { base.OnCollectionChanged(e); }, null);
                 }
                 else
                 {

@@ -30,6 +30,8 @@ namespace CalreVex.WaspClassLibrary
             IPAddress local = nic.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address;
             UdpClient client = new UdpClient(AddressFamily.InterNetwork);
             client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            // Discovery is sent to the subnet's broadcast address.
+            client.EnableBroadcast = true;
             client.Client.Bind(new IPEndPoint(local, port));
             if (OversizeRxBuffer > 0)
                 client.Client.ReceiveBufferSize += OversizeRxBuffer;

@@ -20,7 +20,8 @@ namespace CalreVex.WaspClassLibrary
         #region PROPERTIES
         private bool _bidirectionalSupport;
 
-        private int _previousStepCount;
+        // -1 until a first page gives the counter's starting value.
+        private int _previousStepCount = -1;
 
         /// <summary>
         /// Cadence in strides per minute.
@@ -100,7 +101,8 @@ namespace CalreVex.WaspClassLibrary
                     StanceTime = (antData.Payload[6] >> 1) + 
                         (((antData.Payload[6] & 0x01) + (antData.Payload[7] >> 7) * 2) * 0.25);
                     // The seven-bit step counter wraps at 0x80, and AccumulateCounts adds the
-                    // delta across the wrap.
+                    // delta across the wrap. The first page only sets the starting value.
+                    if (_previousStepCount < 0) _previousStepCount = antData.Payload[7] & 0x7F;
                     Steps += AccumulateCounts(ref _previousStepCount, antData.Payload[7] & 0x7F, 0x80);
                     // This repeats the store of the previous count after AccumulateCounts.
                     _previousStepCount = antData.Payload[7] & 0x7F;
@@ -151,9 +153,8 @@ namespace CalreVex.WaspClassLibrary
         public override void ClearAccumulatedData()
         {
             Steps = 0;
-            // The previous count is reset too; the next page's raw counter then counts in full as
-            // new steps.
-            _previousStepCount = 0;
+            // The next page sets the counter's starting value again.
+            _previousStepCount = -1;
         }
     }
 }

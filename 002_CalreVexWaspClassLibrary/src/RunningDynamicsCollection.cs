@@ -73,12 +73,12 @@ namespace CalreVex.WaspClassLibrary
         {
             lock (collectionLock)
             {
-                // Posting returns at once, so handlers run later on the context, outside this
-                // lock.
+                // Sent, not posted: the handlers run on the context before the list can change
+                // again, so the event matches the list they see.
                 if (_synchronizationContext != null)
                 {
                     // Change dispatcher to UI thread
-                    _synchronizationContext.Post(_ =>
+                    _synchronizationContext.Send(_ =>
                             base.OnCollectionChanged(e),
                         null);
                     return;

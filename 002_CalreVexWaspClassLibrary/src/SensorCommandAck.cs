@@ -140,8 +140,8 @@ namespace CalreVex.WaspClassLibrary
                         $"* ANT Retry {cmd} - {parameter} [{_retries}] ", 
                         DateTime.Now.ToString("HH:mm:ss.ffff"));
                     // With the default 3 retries it gives up about 9 s after the first send and
-                    // signals failure.
-                    if (--_retries == 0)
+                    // signals failure, unless the command was verified during the wait.
+                    if (_running && --_retries == 0)
                     {
                         Trace.WriteLine(
                             $"* ANT timed out {cmd} - {parameter} [{_retries}] ", 

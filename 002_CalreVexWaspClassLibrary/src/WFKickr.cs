@@ -104,10 +104,13 @@ namespace CalreVex.WaspClassLibrary
                 // sequence is handled, and the -1 starting value lets the first response through.
                 if (commandSequenceRx != seq)
                 {
-                    if(requestTimeoutTimer != null)
+                    lock (commandQueue)
                     {
-                        // A response for the head command stops its resend timer.
-                        requestTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        if(requestTimeoutTimer != null)
+                        {
+                            // A response for the head command stops its resend timer.
+                            requestTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        }
                     }
                     commandSequenceRx = seq;
                     // Opcodes not listed here are dropped, but their sequence number is still
@@ -178,22 +181,28 @@ namespace CalreVex.WaspClassLibrary
         /// </summary>
         private void SendNextCommand(KICKRCommandResponseEventArgs e)
         {
-            if (commandQueue.Count > 0)
+            // The queue and the timer are shared with AddCommand and the timer's callback.
+            lock (commandQueue)
             {
-                // remove command that succeeded
-                commandQueue.Dequeue();
-                if(commandQueue.Count > 0)
+                if (commandQueue.Count > 0)
                 {
-                    requestTimeoutTimer.Change(2000, Timeout.Infinite);
-                    AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, commandQueue.Peek()));
-                    radio.StartOrQueueChannel(channel, this);
-                }
-                else
-                {
-                    if (requestTimeoutTimer != null)
+                    // remove command that succeeded
+                    commandQueue.Dequeue();
+                    if(commandQueue.Count > 0)
                     {
-                        requestTimeoutTimer.Dispose();
-                        requestTimeoutTimer = null;
+                        // The next command gets its own resends.
+                        retries = CommandRetries;
+                        requestTimeoutTimer.Change(2000, Timeout.Infinite);
+                        AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, commandQueue.Peek()));
+                        radio.StartOrQueueChannel(channel, this);
+                    }
+                    else
+                    {
+                        if (requestTimeoutTimer != null)
+                        {
+                            requestTimeoutTimer.Dispose();
+                            requestTimeoutTimer = null;
+                        }
                     }
                 }
             }
@@ -201,34 +210,45 @@ namespace CalreVex.WaspClassLibrary
         
         private void AddCommand(byte[] command)
         {
-            commandQueue.Enqueue(command);
-            // Only a command added to an empty queue is sent at once. Later commands wait until
-            // SendNextCommand runs after a response.
-            if (commandQueue.Count == 1)
+            lock (commandQueue)
             {
-                retries = CommandRetries;
-                // One-shot 2000 ms timer. Each expiry resends the head command until the retry
-                // count runs out.
-                requestTimeoutTimer = new Timer(RequestTimeoutCallback, this, 2000, Timeout.Infinite);
-                AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, command));
-                radio.StartOrQueueChannel(channel, this);
+                commandQueue.Enqueue(command);
+                // Only a command added to an empty queue is sent at once. Later commands wait until
+                // SendNextCommand runs after a response.
+                if (commandQueue.Count == 1)
+                {
+                    retries = CommandRetries;
+                    // One-shot 2000 ms timer. Each expiry resends the head command until the retry
+                    // count runs out.
+                    requestTimeoutTimer = new Timer(RequestTimeoutCallback, this, 2000, Timeout.Infinite);
+                    AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, command));
+                    radio.StartOrQueueChannel(channel, this);
+                }
             }
         }
 
         private void RequestTimeoutCallback(object state)
         {
-            // The counter is decremented before the test, so a count of N gives N-1 resends.
-            if (--retries > 0)
+            lock (commandQueue)
             {
-                requestTimeoutTimer.Change(2000, Timeout.Infinite);
-                AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, commandQueue.Peek()));
-                radio.StartOrQueueChannel(channel, this);
-            }
-            else
-            {
-                // After the retries are used up, every pending command is dropped, not just the
-                // head.
-                commandQueue.Clear();
+                // A response may have emptied the queue and dropped the timer meanwhile.
+                if (commandQueue.Count == 0)
+                    return;
+                // The counter is decremented before the test, so a count of N gives N-1 resends.
+                if (--retries > 0)
+                {
+                    requestTimeoutTimer.Change(2000, Timeout.Infinite);
+                    AntMessageQueue.Enqueue(FormatExtendedDataMessage(AntMessageID.ExtendedAcknowledgedData, channel, commandQueue.Peek()));
+                    radio.StartOrQueueChannel(channel, this);
+                }
+                else
+                {
+                    // After the retries are used up, every pending command is dropped, not just the
+                    // head, and the timer goes; the next command makes a new one.
+                    commandQueue.Clear();
+                    requestTimeoutTimer.Dispose();
+                    requestTimeoutTimer = null;
+                }
             }
         }
 
@@ -304,11 +324,11 @@ namespace CalreVex.WaspClassLibrary
         public void SetGrade(float slope)
         {
             // The slope is clamped to -1..1 and shifted to 0..2, then scaled so that 0 maps to
-            // 32768. A slope of 0.05 becomes 1.05 * 32768 = 34406.
+            // 32768. A slope of 0.05 becomes 1.05 * 32768 = 34406; 1 gives the largest, 65535.
             if (slope > 1) slope = 1;
             if (slope < -1) slope = -1;
             slope += 1;
-            UInt16 grade = (UInt16)(slope * 0x10000 / 2.0);
+            UInt16 grade = (UInt16)Math.Min(slope * 0x10000 / 2.0, UInt16.MaxValue);
             lastMessage = new byte[] {
                 0xF1, 0x46, (byte)ExtendedDeviceNumber, (byte)(ExtendedDeviceNumber >> 8), (byte)grade, (byte)(grade >> 8), 0xFF, 0xFF};
             AddCommand(lastMessage);
@@ -317,11 +337,11 @@ namespace CalreVex.WaspClassLibrary
         public void SetWindSpeed(float windSpeed)
         {
             // The wind speed is clamped to ±32.768, offset by 32.768 and scaled by 1000, so 0 is
-            // sent as 32768 and -2.0 as 30768.
+            // sent as 32768, -2.0 as 30768 and 32.768 as the largest, 65535.
             if (windSpeed > 32.768f) windSpeed = 32.768f;
             if (windSpeed < -32.768f) windSpeed = -32.768f;
             windSpeed += 32.768f;
-            UInt16 speed = (UInt16)(windSpeed * 1000);
+            UInt16 speed = (UInt16)Math.Min(windSpeed * 1000, UInt16.MaxValue);
             lastMessage = new byte[] {
                 0xF1, 0x47, (byte)ExtendedDeviceNumber, (byte)(ExtendedDeviceNumber >> 8), (byte)speed, (byte)(speed >> 8), 0xFF, 0xFF};
             AddCommand(lastMessage);

@@ -285,8 +285,9 @@ namespace CalreVex.WaspClassLibrary
                         InitializeNetwork(adapter, _originalMulticastAddress, _originalPort);
                     }
                 }
-                catch (SocketException ex)
+                catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
                 {
+                    // InvalidOperationException: the adapter has no IPv4 address for now.
                     Trace.WriteLine("NetworkChange_NetworkAddressChanged: " + ex.Message);
                 }
             }
@@ -306,12 +307,16 @@ namespace CalreVex.WaspClassLibrary
         private void InitializeNetwork(NetworkInterface nic, IPAddress multicastAddress, int port)
         {
             // First throws if the adapter has no IPv4 unicast address. Callers rebuilding after an
-            // address change catch only SocketException.
-            byte[] localAddr = nic.GetIPProperties().UnicastAddresses.First(address => address.Address.AddressFamily == AddressFamily.InterNetwork).Address.GetAddressBytes();
+            // address change catch that as well as SocketException.
+            UnicastIPAddressInformation unicast = nic.GetIPProperties().UnicastAddresses.First(address => address.Address.AddressFamily == AddressFamily.InterNetwork);
+            byte[] localAddr = unicast.Address.GetAddressBytes();
             if (localAddr.Length == 4)
             {
                 NetworkManager.Join(nic, multicastAddress, port);
-                localAddr[3] = 0xFF;//limit broadcast discovery to current subnet
+                //limit broadcast discovery to current subnet: the host bits of its mask all set
+                byte[] mask = unicast.IPv4Mask.GetAddressBytes();
+                for (int i = 0; i < 4; i++)
+                    localAddr[i] |= (byte)~mask[i];
                 IPAddress bcast = new IPAddress(localAddr);
                 broadcastAddresses.Add(bcast);
             }
@@ -519,6 +524,9 @@ namespace CalreVex.WaspClassLibrary
                                     }
                                 }
                             }
+                            // A disallowed device is not kept in the map either.
+                            else if (wasps.TryRemove(ep, out wasp))
+                                wasp.Close();
                             client.BeginReceive(new AsyncCallback(StreamingDataCallback), state);
                             return;
                         }

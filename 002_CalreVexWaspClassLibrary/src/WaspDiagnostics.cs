@@ -66,12 +66,14 @@ namespace CalreVex.WaspClassLibrary
 
         void OnPropertyChanged(string name)
         {
-            if (PropertyChanged != null)
+            // A copy, so a subscriber leaving before a posted call runs cannot make it null.
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null)
             {
                 // Without a context, subscribers run on the caller's thread.
                 if (syncCtx is null)
                 {
-                    PropertyChanged(this, new PropertyChangedEventArgs(name));
+                    handler(this, new PropertyChangedEventArgs(name));
                 }
                 else
                 {
@@ -79,7 +81,7 @@ namespace CalreVex.WaspClassLibrary
                     // subscribers see the change later.
                     syncCtx.Post(delegate
                     {
-                        PropertyChanged(this, new PropertyChangedEventArgs(name));
+                        handler(this, new PropertyChangedEventArgs(name));
                     }, null);
                 }
             }

@@ -1,7 +1,8 @@
 // Stand-in bridge: what a bridge does whatever it is connected by. It answers the control channel
 // with the framing written at the top of the library's Wasp class ([A5][code][length u16 LE][data]),
 // plays the ANT radios (each command its channel response, each acknowledged frame its transfer
-// event, a requested channel status or ID after its response) and builds the streaming packets ([kind][sequence][content]) and "BL" bodies of its sensors.
+// event, a requested channel status or ID after its response, a close of a channel that is not
+// open refused with CHANNEL_IN_WRONG_STATE) and builds the streaming packets ([kind][sequence][content]) and "BL" bodies of its sensors.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -113,19 +114,21 @@ namespace WaspBridge
             void Answer(params byte[] payload) =>
                 reply(Frame(RspAnt, new[] { (byte)(payload.Length - 1) }.Concat(payload).Concat(new[] { (byte)radio }).ToArray()));
             byte[] state;
+            bool open;
             lock (channels)
             {
                 if (id == 0x4A) // reset: every channel unassigned
                     channels.Clear();
                 if (!channels.TryGetValue((radio, channel), out state))
                     channels[(radio, channel)] = state = new byte[5];
+                open = (state[0] & 0x03) >= 2;
                 if (id == 0x42 && message.Length > 4) // assign: [channel][type][network]
                     state[0] = (byte)(1 | (message[4] & 0x03) << 2 | message[3] & 0xF0);
                 else if (id == 0x41) // unassign
                     Array.Clear(state);
                 else if (id == 0x51 && message.Length > 6) // channel ID
                     Array.Copy(message, 3, state, 1, 4);
-                else if (id == 0x4B || id == 0x4C) // open: tracking when a sensor fits the ID, else searching; close
+                else if (id == 0x4B || id == 0x4C && open) // open: tracking when a sensor fits the ID, else searching; close
                     state[0] = (byte)(state[0] & 0xFC | (id == 0x4C ? 1 : Fits(state) ? 3 : 2));
                 state = (byte[])state.Clone();
             }
@@ -155,6 +158,9 @@ namespace WaspBridge
                     break;
                 case 0x4E:
                     Answer(0x40, channel, 0x01, 0x03);
+                    break;
+                case 0x4C when !open: // close of a channel that is not open: CHANNEL_IN_WRONG_STATE
+                    Answer(0x40, channel, id, 0x15);
                     break;
                 case 0x4C: // close: the response, then the channel-closed event
                     Answer(0x40, channel, id, 0x00);

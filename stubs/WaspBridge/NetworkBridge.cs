@@ -1,5 +1,5 @@
 // Stand-in bridge on the network, loopback only: it answers the discovery query sent to
-// a.b.c.255 on the collection's port, then streams from one fixed port to the endpoint that asked,
+// 127.255.255.255 on the collection's port, then streams from one fixed port to the endpoint that asked,
 // and takes control connections over TCP on that same port. With a Key it streams encrypted ("AM",
 // "BM") in the layout written at the top of the library's OEMCryptoClass.
 using System;
@@ -31,8 +31,8 @@ namespace WaspBridge
         {
             Core = core;
             interval = intervalMs;
-            byte[] broadcast = address.GetAddressBytes();
-            broadcast[3] = 0xFF;
+            // Loopback is 127.0.0.0/8, so its broadcast address is 127.255.255.255.
+            byte[] broadcast = { 127, 255, 255, 255 };
             queries = new UdpClient(AddressFamily.InterNetwork);
             queries.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             queries.Client.Bind(new IPEndPoint(new IPAddress(broadcast), collectionPort));

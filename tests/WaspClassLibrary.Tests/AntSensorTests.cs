@@ -91,6 +91,14 @@ namespace WaspClassLibrary.Tests
                 Assert.Equal(215, reading.AveragePower);
                 Assert.Equal(88, reading.InstantaneousCadence);
                 Assert.False(reading.IsStopped);
+
+                // Measurement output: scale factor and value are signed (-100 x 2^-3).
+                MeasurementOutputDataEventArgs measurement = null;
+                power.MeasurementOutputDataEvent += (s, e) => measurement = e;
+                Feed(net, new AntSensor("power", 11, 600), new byte[] { 0x03, 0x01, 0x08, 0xFD, 0x00, 0x04, 0x9C, 0xFF });
+                Assert.True(Loopback.WaitFor(() => measurement != null));
+                Assert.Equal(-3, measurement.ScaleFactor);
+                Assert.Equal(-12.5, measurement.MeasuredValue, 3);
             }
         }
 
@@ -105,14 +113,33 @@ namespace WaspClassLibrary.Tests
                 AntPlusDevices devices = new AntPlusDevices(net.Wasps);
                 devices.AntPlusDeviceEvent += (s, e) => found = e.Device;
                 BikeSpeedAndCadenceMessageEventArgs reading = null;
+                int readings = 0;
                 Feed(net, sensor, new byte[] { 0xE8, 0xFD, 0xFF, 0xFF, 0xE8, 0xFD, 100, 0 });
                 Assert.True(Loopback.WaitFor(() => found != null));
-                ((BikeSpeedAndCadenceSensor)found).BikeSpeedAndCadenceMessageEvent += (s, e) => reading = e;
+                ((BikeSpeedAndCadenceSensor)found).BikeSpeedAndCadenceMessageEvent += (s, e) => { reading = e; readings++; };
                 Feed(net, sensor, new byte[] { 0xE8, 0x01, 0x00, 0x00, 0xE8, 0x01, 102, 0 });
                 Assert.True(Loopback.WaitFor(() => reading != null));
                 Assert.Equal(60, reading.InstantaneousCadence, 3);
                 Assert.Equal(2 * 2.07, reading.InstantaneousSpeed, 3);
+                Assert.Equal(0x01E8 / 1024.0, reading.CadenceTimestamp, 6);
+                Assert.True(reading.CadenceTimestampOverflow && reading.SpeedTimestampOverflow);
+
+                // A repeated page raises nothing; the next new event does.
+                Feed(net, sensor, new byte[] { 0xE8, 0x01, 0x00, 0x00, 0xE8, 0x01, 102, 0 });
+                Feed(net, sensor, new byte[] { 0xE8, 0x05, 0x02, 0x00, 0xE8, 0x05, 104, 0 });
+                Assert.True(Loopback.WaitFor(() => readings >= 2));
+                System.Threading.Thread.Sleep(200);
+                Assert.Equal(2, readings);
+                Assert.False(reading.CadenceTimestampOverflow);
             }
+        }
+
+        [Fact]
+        public void SpeedSensorKeepsTheSpeed()
+        {
+            BikeSpeedSensor sensor = Streamed<BikeSpeedSensor>(new AntSensor("speed", 123, 750, 18), out Loopback net);
+            using (net)
+                Assert.True(Loopback.WaitFor(() => sensor.InstantaneousSpeed > 4 && sensor.InstantaneousSpeed < 6));
         }
 
         [Fact]
@@ -134,6 +161,18 @@ namespace WaspClassLibrary.Tests
                 Assert.True(Loopback.WaitFor(() => general != null));
                 Assert.Equal(10.0, general.InstantaneousSpeed, 3);
                 Assert.Equal(EquipmentType.Trainer, general.Equipment);
+
+                // Calories counted across the counter's wrap; a decline is a negative incline.
+                GeneralMetabolicMessageEventArgs metabolic = null;
+                GeneralSettingsMessageEventArgs settings = null;
+                trainer.FitnessEquipmentEvent += (s, e) => { metabolic = e as GeneralMetabolicMessageEventArgs ?? metabolic; settings = e as GeneralSettingsMessageEventArgs ?? settings; };
+                AntSensor fe = new AntSensor("fe", 17, 900);
+                Feed(net, fe, new byte[] { 0x12, 0xFF, 0x52, 0x03, 0x94, 0x11, 250, 0x31 });
+                Feed(net, fe, new byte[] { 0x12, 0xFF, 0x52, 0x03, 0x94, 0x11, 4, 0x31 });
+                Feed(net, fe, new byte[] { 0x11, 0xFF, 0xFF, 0xD8, 0x0C, 0xFE, 0x10, 0x30 });
+                Assert.True(Loopback.WaitFor(() => settings != null));
+                Assert.Equal(10, metabolic.AccumulatedCaloriesBurned);
+                Assert.Equal(-5.0, settings.Incline, 3);
             }
         }
 
@@ -158,49 +197,68 @@ namespace WaspClassLibrary.Tests
                 Assert.True(Loopback.WaitFor(() => cache.ID == "123456789"));
         }
 
-        /// <summary>One host programs the cache; another, knowing nothing of it, reads it, logs a
-        /// visit and asks for a token; the first reads the visit back.</summary>
+        /// <summary>One host programs the cache (south and west, a hint longer than its pages);
+        /// another, knowing nothing of it, reads it, logs a visit in a zone east of UTC and asks
+        /// for a token; the first reads the visit back.</summary>
         [Fact]
         public void GeocacheIsProgrammedReadVisitedAndAuthenticated()
         {
             BridgeCore core = new BridgeCore();
             core.Sensors.Add(new AntSensor("geocache", 19, 1110, 1));
-            using (Loopback net = new Loopback(core, 50))
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT-3");
+            TimeZoneInfo.ClearCachedData();
+            try
             {
-                Geocache owner = ControlChannelTests.Announced<Geocache>(net, out _);
-                owner.GetStrongestWasp();
-                owner.ID = "TREE42";
-                owner.PIN = 4711;
-                owner.NextStageLatitudeCoordinate = 45.5;
-                owner.NextStageLongitudeCoordinate = 7.25;
-                owner.Hint = "Under the old bridge";
-                owner.Program(true);
+                using (Loopback net = new Loopback(core, 50))
+                {
+                    Geocache owner = ControlChannelTests.Announced<Geocache>(net, out _);
+                    owner.GetStrongestWasp();
+                    owner.ID = "TREE42";
+                    owner.PIN = 4711;
+                    owner.NextStageLatitudeCoordinate = -45.5;
+                    owner.NextStageLongitudeCoordinate = -7.25;
+                    // Pages 5 to 31 hold 162 characters of it.
+                    string hint = string.Concat(Enumerable.Repeat("Under the old bridge. ", 8));
+                    owner.Hint = hint;
+                    owner.Program(true);
+                    // The finder starts once the cache broadcasts its new ID page: a geocache
+                    // parses a page again only after another page came between.
+                    Assert.True(Loopback.WaitFor(() => core.Received.Any(r => r.Code == 1 && r.Data.Length > 7 && r.Data[1] == 0x5E && r.Data[7] == 0)));
+                    Thread.Sleep(200);
 
-                Geocache finder = ControlChannelTests.Announced<Geocache>(net, out _);
-                Assert.True(Loopback.WaitFor(() => finder.ID == "TREE42   ", 10000));
-                finder.GetStrongestWasp();
-                finder.RequestPinPage();
-                Assert.True(Loopback.WaitFor(() => finder.PIN == 4711));
-                Assert.Equal(2 + 1 + 2 + 4, finder.PagesProgrammed);
-                finder.RequestProgrammedPages();
-                Assert.True(Loopback.WaitFor(() => finder.Hint == "Under the old bridge"));
-                Assert.Equal(45.5, finder.NextStageLatitudeCoordinate, 6);
-                Assert.Equal(7.25, finder.NextStageLongitudeCoordinate, 6);
-                Assert.Equal(0, finder.NumberOfVisits);
+                    Geocache finder = ControlChannelTests.Announced<Geocache>(net, out _);
+                    Assert.True(Loopback.WaitFor(() => finder.ID == "TREE42   ", 10000));
+                    finder.GetStrongestWasp();
+                    finder.RequestPinPage();
+                    Assert.True(Loopback.WaitFor(() => finder.PIN == 4711));
+                    Assert.Equal(32, finder.PagesProgrammed);
+                    Assert.DoesNotContain(core.Received, r => r.Code == 1 && r.Data.Length > 7 && r.Data[1] == 0x5E && r.Data[7] is > 31 and < 0x40);
+                    finder.RequestProgrammedPages();
+                    Assert.True(Loopback.WaitFor(() => finder.Hint == hint.Substring(0, 162), 10000));
+                    Assert.Equal(-45.5, finder.NextStageLatitudeCoordinate, 6);
+                    Assert.Equal(-7.25, finder.NextStageLongitudeCoordinate, 6);
+                    Assert.Equal(0, finder.NumberOfVisits);
 
-                finder.LogVisit();
-                AuthenticationTokenEventArgs token = null;
-                finder.AuthenticationTokenEvent += (s, e) => token = e;
-                finder.RequestAuthenticationToken(0x1234, 0xCAFEF00D);
-                Assert.True(Loopback.WaitFor(() => token != null));
-                byte[] expected = SHA256.HashData(new byte[] { 0x34, 0x12, 0x0D, 0xF0, 0xFE, 0xCA }).Take(7).Concat(new byte[1]).ToArray();
-                Assert.Equal(BitConverter.ToUInt64(expected, 0), token.AuthenticationToken);
+                    finder.LogVisit();
+                    AuthenticationTokenEventArgs token = null;
+                    finder.AuthenticationTokenEvent += (s, e) => token = e;
+                    finder.RequestAuthenticationToken(0x1234, 0xCAFEF00D);
+                    Assert.True(Loopback.WaitFor(() => token != null));
+                    byte[] expected = SHA256.HashData(new byte[] { 0x34, 0x12, 0x0D, 0xF0, 0xFE, 0xCA }).Take(7).Concat(new byte[1]).ToArray();
+                    Assert.Equal(BitConverter.ToUInt64(expected, 0), token.AuthenticationToken);
 
-                owner.RequestPinPage();
-                Assert.True(Loopback.WaitFor(() => owner.PagesProgrammed == 9));
-                owner.RequestProgrammedPages();
-                Assert.True(Loopback.WaitFor(() => owner.NumberOfVisits == 1));
-                Assert.Equal(finder.TimeOfLastVisit, owner.TimeOfLastVisit, TimeSpan.FromSeconds(1));
+                    owner.RequestPinPage();
+                    Assert.True(Loopback.WaitFor(() => owner.PagesProgrammed == 32));
+                    owner.RequestProgrammedPages();
+                    Assert.True(Loopback.WaitFor(() => owner.NumberOfVisits == 1, 10000));
+                    Assert.Equal(DateTime.UtcNow, owner.TimeOfLastVisit, TimeSpan.FromSeconds(10));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 

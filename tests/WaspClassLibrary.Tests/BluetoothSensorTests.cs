@@ -75,13 +75,16 @@ namespace WaspClassLibrary.Tests
                 List<GenericBleEventArgs> keiser = new List<GenericBleEventArgs>(), generic = new List<GenericBleEventArgs>();
                 devices.KeiserM3Bikes.BluetoothNewDeviceEvent += (s, e) => keiser.Add(e);
                 devices.GenericBleDevices.BluetoothNewDeviceEvent += (s, e) => generic.Add(e);
-                byte[][] reports = { Device("keiser", 8).Report(false), Device("ibeacon", 9).Report(false), Device("eddystone", 10).Report(false), Device("other", 11).Report(false) };
+                // The last lists a complete 16-bit service (heart rate) other than Eddystone.
+                byte[] service = { 0x00, 12, 0x22, 0x33, 0x44, 0x55, 0x66, 0xC4, 1, 4, 3, 0x03, 0x0D, 0x18 };
+                byte[][] reports = { Device("keiser", 8).Report(false), Device("ibeacon", 9).Report(false), Device("eddystone", 10).Report(false), Device("other", 11).Report(false), service };
                 Advertise(net, reports);
                 Advertise(net, reports);
-                Assert.True(Loopback.WaitFor(() => keiser.Count == 1 && generic.Count == 3));
+                Assert.True(Loopback.WaitFor(() => keiser.Count == 1 && generic.Count == 4));
                 System.Threading.Thread.Sleep(200);
                 Assert.Single(keiser);
-                Assert.Equal(3, generic.Count);
+                Assert.Equal(4, generic.Count);
+                Assert.IsType<GenericBle>(devices.GenericBleDevices.GetData(0x4433220C));
                 Assert.IsType<IBeacon>(devices.GenericBleDevices.GetData(0x44332209));
                 Assert.IsType<Eddystone>(devices.GenericBleDevices.GetData(0x4433220A));
                 GenericBle other = Assert.IsType<GenericBle>(devices.GenericBleDevices.GetData(0x4433220B));

@@ -60,6 +60,12 @@ namespace WaspClassLibrary.Tests
                 Assert.Equal(new byte[] { 3, 0x40 | 1 << 2 | 3 }, requested[0].Message.Take(2));
                 Assert.Equal(new byte[] { 3, 0x41, 0x01, 11, 0 }, requested[1].Message.Take(5));
 
+                // A close that the radio refuses (the channel is not open) does not hold back the
+                // next command.
+                radio.CloseChannel(6);
+                radio.RequestMessage(3, (byte)AntMessageID.ChannelStatus);
+                Assert.True(Loopback.WaitFor(() => requested.Count == 3));
+
                 new BluetoothRadio(net.Wasps[0], 1).SetScanMode(ScanMode.Active, 0x0102);
                 Assert.True(Loopback.WaitFor(() => Sent(core, (byte)Wasp.WaspControlCmd.Radio2Select, 0xB0).Length == 1));
                 Assert.Equal(new byte[] { 0x04, 0xB0, 0x00, 0x03, 0x02, 0x01 }, Sent(core, 2, 0xB0)[0]);
@@ -97,6 +103,30 @@ namespace WaspClassLibrary.Tests
                 power.SetCrankLength(172.5);
                 Assert.True(Loopback.WaitFor(() => radio.Diagnostics.ResponseTimeout == 1));
                 Assert.Equal(125, Assert.Single(Sent(core, 1, 0x5E))[11]);
+            }
+        }
+
+        /// <summary>A KICKR command sent after one that needed a resend gets all its resends too.</summary>
+        [Fact]
+        public void KickrCommandAfterAResentOneIsResentAsOften()
+        {
+            BridgeCore core = new BridgeCore { Mute = true };
+            core.Sensors.Add(new AntSensor("kickr", 11, 43, 200, 90));
+            using (Loopback net = new Loopback(core))
+            {
+                WFKickr kickr = Announced<WFKickr>(net, out _);
+                net.Wasps[0].GetAntRadio(0).ChannelResponseTimeout = 300;
+                kickr.CommandRetries = 2;
+                // The answer to the first command mutes the radios before the second is sent.
+                kickr.CommandResponseEvent += (s, e) => core.Mute = true;
+                kickr.SetErgMode(250, false);
+                kickr.ReadMode();
+                byte[][] Commands(byte opcode) => Sent(core, 1, 0x5E).Where(m => m[7] == 0xF1 && m[8] == opcode).ToArray();
+                Assert.True(Loopback.WaitFor(() => Commands(0x42).Length == 1));
+                core.Mute = false;
+                Assert.True(Loopback.WaitFor(() => Commands(0x4A).Length == 1, 4000));
+                Assert.Equal(2, Commands(0x42).Length);
+                Assert.True(Loopback.WaitFor(() => Commands(0x4A).Length == 2, 4000));
             }
         }
 

@@ -42,10 +42,10 @@ namespace WaspClassLibrary.Tests
         public NetworkBridge Bridge { get; }
         public BridgeCore Core => Bridge.Core;
 
-        public Loopback(BridgeCore core = null, int intervalMs = 250)
+        public Loopback(BridgeCore core = null, int intervalMs = 250, SynchronizationContext context = null)
         {
             // Without a context the library raises its events on the receiving thread, in order.
-            SynchronizationContext.SetSynchronizationContext(null);
+            SynchronizationContext.SetSynchronizationContext(context);
             int port = FreePort();
             Bridge = new NetworkBridge(core ?? new BridgeCore(), IPAddress.Loopback, port, 0, intervalMs);
             Wasps = new WaspCollection(Adapter, IPAddress.Parse(WaspCollection.DefaultMulticastAddress), port);

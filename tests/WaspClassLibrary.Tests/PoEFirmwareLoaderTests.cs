@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using CalreVex.WaspClassLibrary.Programming;
 using WaspBridge;
 using Xunit;
@@ -108,6 +112,47 @@ namespace WaspClassLibrary.Tests
             Assert.Equal(FirmwareStream.APP2FlashControllerBaseAddr, image.FlashControllerAddress);
             Assert.Equal(0x08000000u, image.FlashDataAddress);
             Assert.Equal(0x06000000u, image.FlashSwapAddress);
+
+            // An entry read through Open is still extracted whole.
+            var config = new PackageArchive(Package(("config.bin", new byte[] { 1, 2, 3, 4 }))).GetEntry("config.bin");
+            config.Open().CopyTo(Stream.Null);
+            string path = Path.GetTempFileName();
+            config.ExtractToFile(path);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(path));
+            File.Delete(path);
+        }
+
+        /// <summary>A reply too short for its header or for a status, and no reply at all during
+        /// the wait for a reset, end the exchange in time.</summary>
+        [Fact]
+        public void LoaderGivesUpInTimeOnAShortReplyOrNoReply()
+        {
+            using (UdpClient device = new UdpClient(new IPEndPoint(IPAddress.Loopback, PoeBootloader.Port)))
+            {
+                // The first request gets 5 bytes, the second a status of 10 bytes.
+                new Thread(() =>
+                {
+                    try
+                    {
+                        IPEndPoint from = null;
+                        byte[] request = device.Receive(ref from);
+                        device.Send(Encoding.ASCII.GetBytes("WRSP").Concat(new byte[] { 1 }).ToArray(), 5, from);
+                        request = device.Receive(ref from);
+                        byte[] reply = Encoding.ASCII.GetBytes("WRSP").Concat(request.Skip(4).Take(4)).Concat(new byte[] { 1, 0, 10, 0 }).Concat(new byte[10]).ToArray();
+                        device.Send(reply, reply.Length, from);
+                    }
+                    catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+                PoEFirmwareLoader loader = new PoEFirmwareLoader(IPAddress.Loopback);
+                Assert.Equal(ProgrammingStatusCode.COMMAND_TIMEOUT, Program(loader, new MemoryStream(new byte[16]), false));
+                Assert.False(loader.GetStatus());
+            }
+
+            PoEFirmwareLoader silent = new PoEFirmwareLoader(IPAddress.Loopback);
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.False(silent.WaitForReset(5, out ProgrammingStatusCode status));
+            Assert.Equal(ProgrammingStatusCode.RESET_TIMEOUT, status);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 4, 15);
         }
     
         [Fact]

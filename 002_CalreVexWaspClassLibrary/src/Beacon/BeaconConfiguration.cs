@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace CalreVex.WaspClassLibrary.Beacon
@@ -38,13 +39,14 @@ namespace CalreVex.WaspClassLibrary.Beacon
         /// </summary>
         /// <param name="waspType">The Wasp type of the device being configured.</param>
         /// <param name="whichRadio">Optional. The radio for which to configure beacons. Ignored if the Wasp type only has one populated radio.</param>
-        public BeaconConfiguration(Wasp waspType, Byte whichRadio = 0)
+        public BeaconConfiguration(Wasp waspType, Byte whichRadio = 0xFF)
         {
             Radio = 0xFF; // 0xff is default (configure all radios)
             // Determine if this Wasp type has more than 1 radio populated.
             RadioTypes[] radios = { waspType.Radio1Type, waspType.Radio2Type, waspType.Radio3Type, waspType.Radio4Type };
-            // A radio outside 0 to 3, or one not populated, keeps the all-radios value 0xFF.
-            if ((whichRadio < 4) && (radios[whichRadio] != RadioTypes.NotPopulated))
+            // A radio outside 0 to 3, one not populated, or a Wasp with a single populated radio
+            // keeps the all-radios value 0xFF.
+            if ((whichRadio < 4) && (radios[whichRadio] != RadioTypes.NotPopulated) && (radios.Count(r => r != RadioTypes.NotPopulated) > 1))
             {
                 Radio = whichRadio;
             }

@@ -196,6 +196,7 @@ namespace CalreVex.WaspClassLibrary.FitnessEquipmentControls
                 else
                 {
                     accumCalories += AccumulateCounts(ref prevCalories, antData.Payload[6], 256);
+                    generalMetabilicMessage.AccumulatedCaloriesBurned = accumCalories;
                 }
                 return generalMetabilicMessage;
             }

@@ -243,7 +243,7 @@ namespace CalreVex.WaspClassLibrary.FitnessEquipmentControls
 		[Category(CATEGORY_STR)]
 		public double InstantaneousCaloricBurnRate { get; private set; }
         [Category(CATEGORY_STR)]
-        public int AccumulatedCaloriesBurned { get; private set; }
+        public int AccumulatedCaloriesBurned { get; internal set; }
         [Category(CATEGORY_STR)]
         public bool AccumulatedCaloriesBurnedIsValid { get; private set; }
 
@@ -291,9 +291,9 @@ namespace CalreVex.WaspClassLibrary.FitnessEquipmentControls
 
 			//Incline is a percentage scaled by 100.
 			ushort tmp = BitConverter.ToUInt16(antData.Payload, 4);
-			// Unsigned read with 0x7FFF as the not-available value, so 0x7FFF becomes NaN and 500
-			// gives 5.00 percent.
-			Incline = (tmp != 0x7fff) ? tmp * 0.01 : double.NaN;
+			// Signed, with 0x7FFF as the not-available value, so 0x7FFF becomes NaN, 500 gives
+			// 5.00 percent and -500 a decline of 5.00 percent.
+			Incline = (tmp != 0x7fff) ? (short)tmp * 0.01 : double.NaN;
 
 			//Resistance is a percentage scaled by 2.
 			ResistanceLevel = antData.Payload[6] * 0.5;

@@ -46,7 +46,8 @@ namespace CalreVex.WaspClassLibrary.Programming
             {
                 // A file name missing from the archive leaves GetEntry returning null, and the
                 // call throws.
-                zip.GetEntry(fw.name).Open().CopyTo(fwStream);
+                using (Stream entry = zip.GetEntry(fw.name).Open())
+                    entry.CopyTo(fwStream);
                 if (fw.cfgOffset.HasValue)
                 {
                     var cfgFile = zip.GetEntry("config.bin");
@@ -54,7 +55,8 @@ namespace CalreVex.WaspClassLibrary.Programming
                     {
                         using (MemoryStream cfgStream = new MemoryStream())
                         {
-                            cfgFile.Open().CopyTo(cfgStream);
+                            using (Stream cfgEntry = cfgFile.Open())
+                                cfgEntry.CopyTo(cfgStream);
 
                             // The archive's config.bin overwrites the image at the configured
                             // offset; seeking past the end grows the stream with zeros.

@@ -28,8 +28,8 @@ namespace CalreVex.WaspClassLibrary.Programming
 
             public NetworkCommunicator(IPAddress adrs, bool forceUdp = true)
             {
-                // The timeout is read into the socket only at construction; setting Timeout later
-                // does not change the current socket.
+                // The timeout is set on the socket here and again before each receive, so
+                // setting Timeout later changes the current socket too.
                 Timeout = _defaultReceiveTimeoutMs;
                 IsTcpCommunicator = false;
                 _tcpCommunicatorClient = null;
@@ -49,6 +49,7 @@ namespace CalreVex.WaspClassLibrary.Programming
                         _connectCounter++;
                     }
                     catch(Exception){
+                        _tcpCommunicatorClient.Close();
                         _tcpCommunicatorClient = null; }
                 }
                 // Also reached when forceUdp is true, so every instance ends with exactly one of
@@ -76,6 +77,7 @@ namespace CalreVex.WaspClassLibrary.Programming
 
                     _tcpCommunicatorClient.Close();
                 }
+                _udpCommunicatorClient?.Close();
             }
 
             public int Send(byte[] p, int len, IPEndPoint ep)
@@ -113,6 +115,7 @@ namespace CalreVex.WaspClassLibrary.Programming
                 {
                     if(_tcpCommunicatorClient != null)
                     {
+                        _tcpCommunicatorClient.Client.ReceiveTimeout = Timeout;
                         bytesReceived = _tcpCommunicatorClient.Client.Receive(returnBytes);
                         returnBytes = returnBytes.Take(bytesReceived).ToArray();
                         ep = _tcpCommunicatorClient.Client.RemoteEndPoint as IPEndPoint;
@@ -120,6 +123,7 @@ namespace CalreVex.WaspClassLibrary.Programming
                     }
                     else
                     {
+                        _udpCommunicatorClient.Client.ReceiveTimeout = Timeout;
                         returnBytes = _udpCommunicatorClient.Receive(ref ep);
                         Trace.WriteLine(string.Format("UDP Receive from {0}", ep.Address), DateTime.Now.ToString("HH:mm:ss.ffff"));                    
                     }
@@ -156,6 +160,7 @@ namespace CalreVex.WaspClassLibrary.Programming
         private IPEndPoint _waspEndPoint;
         private ushort _sequence;
         private NetworkCommunicator _communicator;
+        private bool _sendFailed;
         #endregion
         #region public properties
         [DisplayName("Bootloader Version")]
@@ -301,8 +306,10 @@ namespace CalreVex.WaspClassLibrary.Programming
                 if(resp == PoEResponse.RESP_OK)
                 {
                     // The payload is indexed up to byte 48, so a status reply with fewer than 49
-                    // payload bytes throws here instead of returning false.
+                    // payload bytes is a failed status.
                     byte[] bytes = _responseData.ToArray();
+                    if(bytes.Length < 49)
+                        return false;
 
                     // Break out the returned values.
                     BootloaderVersion = string.Format("{0}.{1}", bytes[0], bytes[1]);
@@ -347,6 +354,7 @@ namespace CalreVex.WaspClassLibrary.Programming
             //Reconnect UDP if disconnected after setting OEM key
             if(!_communicator.IsTcpCommunicator && !programOemKey)
             {
+                _communicator.Disconnect();
                 _communicator = null;
                 _communicator = new NetworkCommunicator(_waspEndPoint.Address, false);
             }
@@ -654,7 +662,7 @@ namespace CalreVex.WaspClassLibrary.Programming
         public bool IsPoeAlive(IPAddress adrs, int tries)
         {
             bool status = false;
-            Ping pingObject = new Ping();
+            using Ping pingObject = new Ping();
 
             for(int index = 0; index < tries; index++)
             {
@@ -689,6 +697,9 @@ namespace CalreVex.WaspClassLibrary.Programming
             byte[] bytes = new byte[1024];
             try
             {
+                // A command that could not be sent has no reply to wait for.
+                if(_sendFailed)
+                    return PoEResponse.RESP_UNKNOWN_SOCKET_ERR;
                 // Receive catches socket errors itself and returns null, so timeouts normally
                 // arrive here as null rather than as an exception.
                 bytes = _communicator.Receive(ref _responseEndPoint);
@@ -737,6 +748,11 @@ namespace CalreVex.WaspClassLibrary.Programming
                     }
                 }
             }
+            catch(EndOfStreamException)
+            {
+                // A reply shorter than the 12-byte header.
+                return PoEResponse.RESP_INVALID_LENGTH;
+            }
             catch(System.Net.Sockets.SocketException sex)
             {
                 // 10060 is the Winsock code for a timed-out receive.
@@ -781,7 +797,7 @@ namespace CalreVex.WaspClassLibrary.Programming
                     message.Write(data.ToArray());
                 }
 
-                _communicator.Send(command.ToArray(), (int)command.Length, _waspEndPoint);
+                _sendFailed = _communicator.Send(command.ToArray(), (int)command.Length, _waspEndPoint) < 0;
             }
         }
 
@@ -817,6 +833,7 @@ namespace CalreVex.WaspClassLibrary.Programming
                 //Wasp device is alive. If we were using TCP, the socket would be dead, reconnect
                 if(_communicator.IsTcpCommunicator)
                 {
+                    _communicator.Disconnect();
                     _communicator = null;
                     // Built without forceUdp set, so this reconnects over UDP.
                     _communicator = new NetworkCommunicator(_waspEndPoint.Address);
@@ -856,11 +873,10 @@ namespace CalreVex.WaspClassLibrary.Programming
         public bool SetOemKey(MemoryStream encryptedKey)
         {
             SendCommand(PoECommand.CMD_SET_OEM_KEY, encryptedKey);
-            // The response is read to keep the sequence count in step, but its code is ignored and
-            // true is always returned.
-            ReceiveResponse();
+            // As in Program, a key already set counts as set.
+            PoEResponse resp = ReceiveResponse();
 
-            return true;
+            return resp == PoEResponse.RESP_OK || resp == PoEResponse.RESP_OEM_KEY_ALREADY_SET;
         }
         #endregion
         #endregion

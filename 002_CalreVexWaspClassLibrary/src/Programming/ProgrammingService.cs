@@ -124,9 +124,15 @@ namespace CalreVex.WaspClassLibrary.Programming
             // data[0] below would throw.
             byte[] data = new byte[(int)stat.Length];
 
-            // A single read with no retry, so a payload that arrives in pieces is reported as
-            // StatusInvalid.
-            numBytes = hi.Read(data, 0, (int)stat.Length);
+            // Read like the header, so a payload that arrives in pieces is put together; one still
+            // short after 15 attempts is StatusInvalid.
+            numBytes = 0;
+            count = 15;
+            do
+            {
+                numBytes += hi.Read(data, numBytes, (int)stat.Length - numBytes);
+                --count;
+            } while (numBytes < stat.Length && count > 0);
             if (numBytes != stat.Length)
             {
                 return ErrorCode.StatusInvalid;

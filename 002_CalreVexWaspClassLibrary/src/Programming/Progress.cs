@@ -60,13 +60,12 @@ namespace CalreVex.WaspClassLibrary.Programming
                     _context.Post(delegate (object _) { _parameter(param); }, null);
                 }
             }
-            else if (ProgressChanged != null)
+            else if (ProgressChanged is Action<Progress<T>, T> handler)
             {
+                // handler is a copy, so a handler cleared before the post runs cannot make it null.
                 if (_context != null)
                 {
-                    // Reads ProgressChanged again when the post runs, so a handler changed or
-                    // cleared in between is what gets used and a cleared one throws.
-                    _context.Post(delegate (object _) { ProgressChanged(this, param); }, null);
+                    _context.Post(delegate (object _) { handler(this, param); }, null);
                 }
             }
         }

@@ -126,6 +126,7 @@ namespace CalreVex.WaspClassLibrary.Programming
             // stopped answering.
             _state = NrfStates.NOT_ACTIVE;
             _status = ProgrammingStatusCode.COMMAND_TIMEOUT;
+            _commandTimeoutTimer.Dispose();
             _progress.Report(new ProgrammingProgress("", 100));
             _wasp.CloseConnection(true);
             _wasp.ConnectionEvent -= Wasp_ConnectionEvent;
@@ -382,7 +383,8 @@ namespace CalreVex.WaspClassLibrary.Programming
         }
         private void StopCommandTimer()
         {
-            _commandTimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            // Called when the run ends; the next run makes its own timer.
+            _commandTimeoutTimer.Dispose();
         }
         // this method also increments the device address
         private bool WriteBlock(Stream firmware)

@@ -83,6 +83,14 @@ namespace CalreVex.WaspClassLibrary.Programming
             }
             catch (Exception)
             {
+                // Leaves the bootloader and resets as the other failure path does; the device may
+                // not answer, so a second failure is not raised.
+                try
+                {
+                    prg.LeaveBootLoaderMode();
+                    usb.Reset();
+                }
+                catch (Exception) { }
                 return false;
             }
         }

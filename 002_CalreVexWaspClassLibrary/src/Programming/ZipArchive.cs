@@ -40,9 +40,9 @@ namespace CalreVex.WaspClassLibrary.Programming
 
         protected virtual void Dispose(bool disposing)
         {
-            // Only sets the flag; the DotNetZip file is never disposed here.
             if (!this.disposedValue)
             {
+                _zip.Dispose();
                 this.disposedValue = true;
             }
         }

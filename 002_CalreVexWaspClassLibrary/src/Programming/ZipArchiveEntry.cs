@@ -26,8 +26,8 @@ namespace CalreVex.WaspClassLibrary.Programming
         }
 
         /// <summary>
-        /// Returns the same stream object on every call, so reading it moves the position for
-        /// ExtractToFile too.
+        /// Returns the same stream object on every call, so reading it moves its position;
+        /// ExtractToFile rewinds it.
         /// </summary>
         public Stream Open()
         {
@@ -41,8 +41,9 @@ namespace CalreVex.WaspClassLibrary.Programming
             using (FileStream fstrm = File.Create(name))
             {
                 Byte[] copy = new Byte[_zipStream.Length];
-                // Reads from the current position, so if the stream was read through Open first,
-                // the file gets fewer bytes or zeros.
+                // Rewound first, so the whole entry is written even after a read through Open or
+                // an earlier extraction.
+                _zipStream.Seek(0, SeekOrigin.Begin);
                 _zipStream.Read(copy, 0, copy.Length);
                 fstrm.Write(copy, 0, copy.Length);
                 fstrm.Close();
