@@ -16,8 +16,8 @@ namespace NorbeDor.WaspSensorsFound
         public Switcher()
         {
             InitializeComponent();
-            leftBtn.IsEnabled = NorbeDor.WaspSensorsFound.Properties.Settings.Default.WaspUsbMode;
-            rightBtn.IsEnabled = !NorbeDor.WaspSensorsFound.Properties.Settings.Default.WaspUsbMode;
+            leftBtn.IsEnabled = Settings.Default.WaspUsbMode;
+            rightBtn.IsEnabled = !Settings.Default.WaspUsbMode;
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace NorbeDor.WaspSensorsFound
         {
             leftBtn.IsEnabled = false;
             rightBtn.IsEnabled = true;
-            NorbeDor.WaspSensorsFound.Properties.Settings.Default.WaspUsbMode = false;
+            Settings.Default.WaspUsbMode = false;
             SaveSettings();
         }
 
@@ -36,13 +36,13 @@ namespace NorbeDor.WaspSensorsFound
         {
             leftBtn.IsEnabled = true;
             rightBtn.IsEnabled = false;
-            NorbeDor.WaspSensorsFound.Properties.Settings.Default.WaspUsbMode = true;
+            Settings.Default.WaspUsbMode = true;
             SaveSettings();
         }
 
         private void SaveSettings()
         {
-            NorbeDor.WaspSensorsFound.Properties.Settings.Default.Save();
+            Settings.Default.Save();
         }
     }
 }

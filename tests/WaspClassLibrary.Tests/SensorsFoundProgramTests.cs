@@ -48,7 +48,7 @@ namespace WaspClassLibrary.Tests
             List<Dictionary<string, DeviceInfo>> tables = null;
             ProgressChangedEventHandler handler = (s, e) =>
                 tables = ((List<object>)e.UserState).Cast<Dictionary<string, DeviceInfo>>().ToList();
-            WASPHelper._timeUpDate = 100;
+            WASPHelper._updateInterval = 100;
             WASPHelper.Start(handler, new AntPlusDevices(net.Wasps));
             Assert.True(Loopback.WaitFor(() => tables != null));
 

@@ -16,7 +16,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 	}
 
 	/// <summary>
-	/// Collects power and heart-rate readings from sensor events and, every _timeUpDate
+	/// Collects power and heart-rate readings from sensor events and, every _updateInterval
 	/// milliseconds, reports copies of both tables through the worker's ProgressChanged handler.
 	/// </summary>
 	public class WASPHelper
@@ -32,23 +32,23 @@ namespace NorbeDor.WaspSensorsFound.Classes
 		/// </summary>
 		public const int TotalTimeOutSeconds = 30;
 
-		public static int _timeUpDate = 1000;
+		public static int _updateInterval = 1000;
 
 		private static Dictionary<string, DateTime> _powersTimeUpdate = new Dictionary<string, DateTime>();
 
-		private static BackgroundWorker _updateUsersWorker;
+		private static BackgroundWorker _updateDevicesWorker;
 
 		private static Dictionary<string, DeviceInfo>	_powers;
 
-		private static Dictionary<string, DeviceInfo>	_puls = new Dictionary<string, DeviceInfo>();
+		private static Dictionary<string, DeviceInfo>	_heartRates = new Dictionary<string, DeviceInfo>();
 
-		private static Dictionary<string, DateTime> _pulsTimeUpdate = new Dictionary<string, DateTime>();
+		private static Dictionary<string, DateTime> _heartRatesTimeUpdate = new Dictionary<string, DateTime>();
 
 		private static Dictionary<string, List<int>>	_powerFilter;
 
 		private static object objectLockPowers = new object();
 
-		private static object objectLockPuls = new object();
+		private static object objectLockHeartRates = new object();
 
 		private static AntPlusDevices _ants;
 		private static bool start = false;
@@ -56,27 +56,27 @@ namespace NorbeDor.WaspSensorsFound.Classes
 		/// <summary>
 		/// Only the first call takes effect; later calls ignore both arguments.
 		/// </summary>
-		public static void Start(ProgressChangedEventHandler afterUpdatedPowerHandler, AntPlusDevices ants)
+		public static void Start(ProgressChangedEventHandler afterUpdatedHandler, AntPlusDevices ants)
 		{
 			if (!start)
 			{
 				_powers			= new Dictionary<string, DeviceInfo>();
 				_powerFilter	= new Dictionary<string, List<int>>();
-				_puls = new Dictionary<string, DeviceInfo>();
-				_pulsTimeUpdate = new Dictionary<string, DateTime>();
+				_heartRates = new Dictionary<string, DeviceInfo>();
+				_heartRatesTimeUpdate = new Dictionary<string, DateTime>();
 				_powersTimeUpdate = new Dictionary<string, DateTime>();
-				_updateUsersWorker = new BackgroundWorker();
-				_updateUsersWorker.DoWork += _updateUsersWorker_DoWork;
-				_updateUsersWorker.WorkerReportsProgress = true;
-				_updateUsersWorker.WorkerSupportsCancellation = true;
-				_updateUsersWorker.ProgressChanged += afterUpdatedPowerHandler;
+				_updateDevicesWorker = new BackgroundWorker();
+				_updateDevicesWorker.DoWork += _updateDevicesWorker_DoWork;
+				_updateDevicesWorker.WorkerReportsProgress = true;
+				_updateDevicesWorker.WorkerSupportsCancellation = true;
+				_updateDevicesWorker.ProgressChanged += afterUpdatedHandler;
 				_ants = ants;
-				_updateUsersWorker.RunWorkerAsync();
+				_updateDevicesWorker.RunWorkerAsync();
 				start = true;
 			}
 		}
 
-		private static void _updateUsersWorker_DoWork(object sender, DoWorkEventArgs e)
+		private static void _updateDevicesWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			var worker = sender as BackgroundWorker;
 			_ants.AntPlusDeviceEvent += ant_AntPlusDeviceEvent;
@@ -99,19 +99,19 @@ namespace NorbeDor.WaspSensorsFound.Classes
 					// changing the live tables while it reads them.
 					values.Add(new Dictionary<string, DeviceInfo>(_powers));   // for making the local copy
 				}
-				lock (objectLockPuls)
+				lock (objectLockHeartRates)
 				{
-					foreach (var disabledId in _pulsTimeUpdate.Where(p => (DateTime.Now - p.Value).TotalSeconds > TotalTimeOutSeconds).Select(p => p.Key).ToList())
+					foreach (var disabledId in _heartRatesTimeUpdate.Where(p => (DateTime.Now - p.Value).TotalSeconds > TotalTimeOutSeconds).Select(p => p.Key).ToList())
 					{
-						_puls.Remove(disabledId);
-						_pulsTimeUpdate.Remove(disabledId);
+						_heartRates.Remove(disabledId);
+						_heartRatesTimeUpdate.Remove(disabledId);
 					}
-					values.Add(new Dictionary<string, DeviceInfo>(_puls));   // for making the local copy
+					values.Add(new Dictionary<string, DeviceInfo>(_heartRates));   // for making the local copy
 				}
 				// The reported state is a list whose first item holds power devices and whose
 				// second item holds heart-rate devices.
 				worker.ReportProgress(0, values);
-				Thread.Sleep(_timeUpDate);
+				Thread.Sleep(_updateInterval);
 			}
 			// Marks the run as cancelled for any RunWorkerCompleted handler.
 			e.Cancel = true;
@@ -138,7 +138,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 			{
 				// Suunto ids are keyed in hexadecimal, while Polar and ANT ids are keyed in
 				// decimal.
-				HandleHearRateEvent(hrm.DeviceId.ToString("X"), hrm.FilteredHeartRate);
+				HandleHeartRateEvent(hrm.DeviceId.ToString("X"), hrm.FilteredHeartRate);
 			}
 		}
 		private static void PolarH7HeartRateMonitors_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -157,7 +157,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 			var hrm = sender as PolarH7;
 			if (hrm != null)
 			{
-				HandleHearRateEvent(hrm.DeviceId.ToString(), hrm.FirstHeartRate);
+				HandleHeartRateEvent(hrm.DeviceId.ToString(), hrm.FirstHeartRate);
 			}
 		}
 
@@ -202,7 +202,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 						_powersTimeUpdate[devNumber] = DateTime.Now;
 						_powers[devNumber] = new DeviceInfo
 							{
-								DeviceName = devNumber.ToString(),
+								DeviceName = devNumber,
 								DeviceValue = ((int)itemsList.Average()).ToString()
 							};
 					}
@@ -211,7 +211,7 @@ namespace NorbeDor.WaspSensorsFound.Classes
 						// The first reading is shown as it comes, before any averaging.
 						_powers.Add(devNumber, new DeviceInfo
 							{
-								DeviceName = devNumber.ToString(),
+								DeviceName = devNumber,
 								DeviceValue = e.AveragePower.ToString()
 							});
 
@@ -237,45 +237,45 @@ namespace NorbeDor.WaspSensorsFound.Classes
 
 		private static void hrm_HeartRateMessageEvent(object sender, HeartRateMonitorMessageEventArgs e)
 		{
-			HandleHearRateEvent(e.DeviceNumber.ToString(), e.ComputedHeartrate);
+			HandleHeartRateEvent(e.DeviceNumber.ToString(), e.ComputedHeartrate);
 		}
 
-		private static void HandleHearRateEvent(string deviceNumber, int ComputedHeartrate)
+		private static void HandleHeartRateEvent(string deviceNumber, int computedHeartRate)
 		{
 			// A zero or negative rate removes the monitor immediately.
-			if (ComputedHeartrate > 0)
+			if (computedHeartRate > 0)
 			{
-				lock (objectLockPuls)
+				lock (objectLockHeartRates)
 				{
 
-					if (_puls.ContainsKey(deviceNumber))
+					if (_heartRates.ContainsKey(deviceNumber))
 					{
-						_puls[deviceNumber] = new DeviceInfo
+						_heartRates[deviceNumber] = new DeviceInfo
 						{
 							DeviceName = deviceNumber,
-							DeviceValue = ComputedHeartrate.ToString()
+							DeviceValue = computedHeartRate.ToString()
 						};
 
-						_pulsTimeUpdate[deviceNumber] = DateTime.Now;
+						_heartRatesTimeUpdate[deviceNumber] = DateTime.Now;
 					}
 					else
 					{
-						_puls.Add(deviceNumber, new DeviceInfo
+						_heartRates.Add(deviceNumber, new DeviceInfo
 						{
 							DeviceName = deviceNumber,
-							DeviceValue = ComputedHeartrate.ToString()
+							DeviceValue = computedHeartRate.ToString()
 						});
 
-						_pulsTimeUpdate.Add(deviceNumber, DateTime.Now);
+						_heartRatesTimeUpdate.Add(deviceNumber, DateTime.Now);
 					}
 				}
 			}
 			else
 			{
-				lock (objectLockPuls)
+				lock (objectLockHeartRates)
 				{
-					_puls.Remove(deviceNumber);
-					_pulsTimeUpdate.Remove(deviceNumber);
+					_heartRates.Remove(deviceNumber);
+					_heartRatesTimeUpdate.Remove(deviceNumber);
 				}
 			}
 		}
@@ -289,11 +289,11 @@ namespace NorbeDor.WaspSensorsFound.Classes
 		{
 			if (start)
 			{
-				if (_updateUsersWorker != null)
+				if (_updateDevicesWorker != null)
 				{
-					// The worker loop stops at its next check, which can be up to _timeUpDate
+					// The worker loop stops at its next check, which can be up to _updateInterval
 					// milliseconds later.
-					_updateUsersWorker.CancelAsync();
+					_updateDevicesWorker.CancelAsync();
 				}
 				if (_ants != null)
 				{
