@@ -36,7 +36,7 @@ namespace CalreVex.WaspClassLibrary
     [Browsable(true)]
     [DisplayName("Security Type")]
     [Description("Security type for joining primary infrastructure network.")]
-    public WaspConfiguration.SecType SecurityType { get; set; }
+    public SecType SecurityType { get; set; }
 
     [DisplayName("SSID")]
     [Browsable(true)]
@@ -59,7 +59,7 @@ namespace CalreVex.WaspClassLibrary
     [DisplayName("LimitedAP Security Type")]
     [Category("Limited AP Network")]
     [Description("Security type for joining Limited AP network.")]
-    public WaspConfiguration.LimitedApSecType LimitedApSecurityType { get; set; }
+    public LimitedApSecType LimitedApSecurityType { get; set; }
 
     [Category("Limited AP Network")]
     [PasswordPropertyText(true)]
@@ -120,7 +120,7 @@ namespace CalreVex.WaspClassLibrary
     [Category("WASP")]
     [Browsable(true)]
     [Description("Provisioning startup mode.")]
-    public WaspConfiguration.Provisioning ProvisioningModeSelect { get; set; }
+    public Provisioning ProvisioningModeSelect { get; set; }
 
     [Category("WASP")]
     [Browsable(true)]
@@ -160,25 +160,25 @@ namespace CalreVex.WaspClassLibrary
     [Description("Selects the network key used by the WASP when in ANT-FS mode.")]
     [Category("ANT")]
     [DisplayName("Network Key Select 1")]
-    public WaspConfiguration.NetKeySel NetworkKeySelect { get; set; }
+    public NetKeySel NetworkKeySelect { get; set; }
 
     [Browsable(true)]
     [Category("ANT")]
     [DisplayName("Network Key Select 2")]
     [Description("Selects the network key used by ANT radio 2 when in ANT-FS mode.")]
-    public WaspConfiguration.NetKeySel NetworkKeySelect2 { get; set; }
+    public NetKeySel NetworkKeySelect2 { get; set; }
 
     [Browsable(true)]
     [Description("Selects the network key used by ANT radio 3 when in ANT-FS mode.")]
     [Category("ANT")]
     [DisplayName("Network Key Select 3")]
-    public WaspConfiguration.NetKeySel NetworkKeySelect3 { get; set; }
+    public NetKeySel NetworkKeySelect3 { get; set; }
 
     [DisplayName("Network Key Select 4")]
     [Category("ANT")]
     [Description("Selects the network key used by ANT radio 4 when in ANT-FS mode.")]
     [Browsable(true)]
-    public WaspConfiguration.NetKeySel NetworkKeySelect4 { get; set; }
+    public NetKeySel NetworkKeySelect4 { get; set; }
 
     [Category("Remote Host")]
     [Description("Remote host IP address to stream data. This would normally be an off premises server.")]
@@ -259,7 +259,7 @@ namespace CalreVex.WaspClassLibrary
     public ushort Route3Port { get; set; }
 
     [Description("User defined ANT network key in hexadecimal.")]
-    [TypeConverter(typeof (BinaryHexConverter))]
+    [TypeConverter(typeof(BinaryHexConverter))]
     [Category("ANT")]
     [DisplayName("Other Network Key")]
     public byte[] OtherNetworkKey { get; set; }
@@ -332,28 +332,28 @@ namespace CalreVex.WaspClassLibrary
     [DisplayName("Radio 1 Firmware Type")]
     [ReadOnly(false)]
     [Description("Radio firmware type.")]
-    public WaspConfiguration.RadioFirmwareType Radio1FirmwareType { get; set; }
+    public RadioFirmwareType Radio1FirmwareType { get; set; }
 
     [Category("Radio")]
     [Browsable(true)]
     [Description("Radio firmware type.")]
     [DisplayName("Radio 2 Firmware Type")]
     [ReadOnly(false)]
-    public WaspConfiguration.RadioFirmwareType Radio2FirmwareType { get; set; }
+    public RadioFirmwareType Radio2FirmwareType { get; set; }
 
     [Description("Radio firmware type.")]
     [ReadOnly(true)]
     [Category("Radio")]
     [Browsable(true)]
     [DisplayName("Radio 3 Firmware Type")]
-    public WaspConfiguration.RadioFirmwareType Radio3FirmwareType { get; set; }
+    public RadioFirmwareType Radio3FirmwareType { get; set; }
 
     [DisplayName("Radio 4 Firmware Type")]
     [Description("Radio firmware type.")]
     [Category("Radio")]
     [Browsable(true)]
     [ReadOnly(true)]
-    public WaspConfiguration.RadioFirmwareType Radio4FirmwareType { get; set; }
+    public RadioFirmwareType Radio4FirmwareType { get; set; }
 
     [Browsable(false)]
     public int ConfigurationLength
@@ -376,7 +376,7 @@ namespace CalreVex.WaspClassLibrary
         case ProductTypes.WASP_SIMULATOR:
           configLength = 321;
           SetBrowsableAttribute(myProps, false);
-          myProps.AddRange(new string[15]
+          myProps.AddRange(new string[]
           {
             "AntChannel2",
             "AntChannel3",
@@ -398,7 +398,7 @@ namespace CalreVex.WaspClassLibrary
           // matters because both calls edit shared attributes.
           SetBrowsableAttribute(myProps, false);
           myProps.Clear();
-          myProps.AddRange(new string[3]
+          myProps.AddRange(new string[]
           {
             "LimitedApSecurityType",
             "LimitedApPassphrase",
@@ -409,7 +409,7 @@ namespace CalreVex.WaspClassLibrary
         case ProductTypes.WASP_POE:
         case ProductTypes.WASP_POE_VER2:
         case ProductTypes.WASP_POE_N550:
-          myProps.AddRange(new string[15]
+          myProps.AddRange(new string[]
           {
             "AntChannel2",
             "AntChannel3",
@@ -431,13 +431,13 @@ namespace CalreVex.WaspClassLibrary
           // collected below in one call.
           SetBrowsableAttribute(myProps, true);
           myProps.Clear();
-          myProps.AddRange(new string[3]
+          myProps.AddRange(new string[]
           {
             "LimitedApSecurityType",
             "LimitedApPassphrase",
             "LimitedApChannel"
           });
-          myProps.AddRange(new string[7]
+          myProps.AddRange(new string[]
           {
             "SecurityType",
             "SSIDName",
@@ -447,14 +447,14 @@ namespace CalreVex.WaspClassLibrary
             "StaticGateway",
             "DHCPEnable"
           });
-          myProps.AddRange(new string[2]
+          myProps.AddRange(new string[]
           {
             "InfrastructureEnable",
             "DNSServer"
           });
           SetBrowsableAttribute(myProps, false);
           // Radio 1 and 2 firmware types are locked, not hidden, on PoE models.
-          SetReadOnlyAttribute(new string[2]
+          SetReadOnlyAttribute(new string[]
           {
             "Radio1FirmwareType",
             "Radio2FirmwareType"
@@ -462,7 +462,7 @@ namespace CalreVex.WaspClassLibrary
           break;
         case ProductTypes.WASP_N:
           configLength = 349;
-          myProps.AddRange(new string[18]
+          myProps.AddRange(new string[]
           {
             "AntChannel3",
             "AntChannel4",
@@ -485,13 +485,13 @@ namespace CalreVex.WaspClassLibrary
           });
           SetBrowsableAttribute(myProps, false);
           myProps.Clear();
-          myProps.AddRange(new string[3]
+          myProps.AddRange(new string[]
           {
             "LimitedApSecurityType",
             "LimitedApPassphrase",
             "LimitedApChannel"
           });
-          myProps.AddRange(new string[7]
+          myProps.AddRange(new string[]
           {
             "SecurityType",
             "SSIDName",
@@ -501,7 +501,7 @@ namespace CalreVex.WaspClassLibrary
             "StaticGateway",
             "DHCPEnable"
           });
-          myProps.AddRange(new string[2]
+          myProps.AddRange(new string[]
           {
             "InfrastructureEnable",
             "DNSServer"
@@ -523,7 +523,7 @@ namespace CalreVex.WaspClassLibrary
         // Flips the private field of the BrowsableAttribute that TypeDescriptor returns for the
         // property. Every name must be a real property of this type, or the indexer returns null
         // and this line throws.
-        BrowsableAttribute attribute = (BrowsableAttribute) TypeDescriptor.GetProperties(GetType())[name].Attributes[typeof (BrowsableAttribute)];
+        BrowsableAttribute attribute = (BrowsableAttribute) TypeDescriptor.GetProperties(GetType())[name].Attributes[typeof(BrowsableAttribute)];
         FieldInfo field = attribute.GetType().GetField("<Browsable>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
         field.SetValue(attribute, isBrowsable);
       }
@@ -535,7 +535,7 @@ namespace CalreVex.WaspClassLibrary
       {
         // Same reflection trick as SetBrowsableAttribute, for ReadOnlyAttribute. The property must
         // exist, or the lookup returns null and this line throws.
-        ReadOnlyAttribute attribute = (ReadOnlyAttribute) TypeDescriptor.GetProperties(this)[name].Attributes[typeof (ReadOnlyAttribute)];
+        ReadOnlyAttribute attribute = (ReadOnlyAttribute) TypeDescriptor.GetProperties(this)[name].Attributes[typeof(ReadOnlyAttribute)];
         FieldInfo field = attribute.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
         field.SetValue(attribute, readOnly);
       }
@@ -557,17 +557,17 @@ namespace CalreVex.WaspClassLibrary
     /// </summary>
     public void Parse(byte[] packet, int startIndex)
     {
-      SecurityType = (WaspConfiguration.SecType) packet[startIndex];
+      SecurityType = (SecType) packet[startIndex];
       // The length byte gives the byte count of the text, which is decoded with the system ANSI
       // code page to match GetBytes.
-      SSIDName = Encoding.Default.GetString(packet, startIndex + 2, (int) packet[startIndex + 1]);
-      SecurityPassphrase = Encoding.Default.GetString(packet, startIndex + 34, (int) packet[startIndex + 33]);
-      LimitedApPassphrase = Encoding.Default.GetString(packet, startIndex + 99, (int) packet[startIndex + 98]);
+      SSIDName = Encoding.Default.GetString(packet, startIndex + 2, packet[startIndex + 1]);
+      SecurityPassphrase = Encoding.Default.GetString(packet, startIndex + 34, packet[startIndex + 33]);
+      LimitedApPassphrase = Encoding.Default.GetString(packet, startIndex + 99, packet[startIndex + 98]);
       // PoE models always get None here, whatever byte 125 holds.
       if (product == ProductTypes.WASP_POE || product == ProductTypes.WASP_POE_VER2 || product == ProductTypes.WASP_POE_N550)
-        LimitedApSecurityType = WaspConfiguration.LimitedApSecType.None;
+        LimitedApSecurityType = LimitedApSecType.None;
       else
-        LimitedApSecurityType = (WaspConfiguration.LimitedApSecType) packet[startIndex + 125];
+        LimitedApSecurityType = (LimitedApSecType) packet[startIndex + 125];
       // The dotted string goes through the StaticIP setter, which uses IPAddress.Parse. Any four
       // bytes form a valid address, so this does not throw.
       StaticIP = string.Format("{0}.{1}.{2}.{3}", packet[startIndex + 126], packet[startIndex + 127], packet[startIndex + 128], packet[startIndex + 129]);
@@ -576,24 +576,24 @@ namespace CalreVex.WaspClassLibrary
       LimitedApChannel = packet[startIndex + 138];
       // Byte 139 is a bit field matching OperationalMode: 1 DHCP, 2 provisioning, 4 packet saver,
       // 8 RSSI, 16 debug stream, 32 archive ignore, 64 infrastructure, 128 ANT-FS.
-      DHCPEnable = ((uint) packet[startIndex + 139] & 1U) > 0U;
-      PacketSaverEnable = ((uint) packet[startIndex + 139] & 4U) > 0U;
-      RSSIEnable = ((uint) packet[startIndex + 139] & 8U) > 0U;
-      IgnoreArchiveBit = ((uint) packet[startIndex + 139] & 32U) > 0U;
-      EnableAntFS = ((uint) packet[startIndex + 139] & 128U) > 0U;
+      DHCPEnable = (packet[startIndex + 139] & 1) != 0;
+      PacketSaverEnable = (packet[startIndex + 139] & 4) != 0;
+      RSSIEnable = (packet[startIndex + 139] & 8) != 0;
+      IgnoreArchiveBit = (packet[startIndex + 139] & 32) != 0;
+      EnableAntFS = (packet[startIndex + 139] & 128) != 0;
       // Masking with 2 yields 0 or 2, exactly the AdHoc and LimitedAP enum values, so the cast
       // needs no shift.
-      ProvisioningModeSelect = (WaspConfiguration.Provisioning) ((uint) packet[startIndex + 139] & 2U);
-      InfrastructureEnable = ((uint) packet[startIndex + 139] & 64U) > 0U;
-      AntDebugStreamEnable = ((uint) packet[startIndex + 139] & 16U) > 0U;
-      Name = Encoding.Default.GetString(packet, startIndex + 141, (int) packet[startIndex + 140]);
+      ProvisioningModeSelect = (Provisioning) (packet[startIndex + 139] & 2);
+      InfrastructureEnable = (packet[startIndex + 139] & 64) != 0;
+      AntDebugStreamEnable = (packet[startIndex + 139] & 16) != 0;
+      Name = Encoding.Default.GetString(packet, startIndex + 141, packet[startIndex + 140]);
       // Byte 173 packs four 2-bit key selections, radio 1 in the lowest bits. Example: 0x1B = 00
       // 01 10 11 gives radio 1 Other (3), radio 2 ANT-FS (2), radio 3 ANT+ (1), radio 4 Public
       // (0).
-      NetworkKeySelect = (WaspConfiguration.NetKeySel) ((uint) packet[startIndex + 173] & 3U);
-      NetworkKeySelect2 = (WaspConfiguration.NetKeySel) (((int) packet[startIndex + 173] & 12) >> 2);
-      NetworkKeySelect3 = (WaspConfiguration.NetKeySel) (((int) packet[startIndex + 173] & 48) >> 4);
-      NetworkKeySelect4 = (WaspConfiguration.NetKeySel) (((int) packet[startIndex + 173] & 192) >> 6);
+      NetworkKeySelect = (NetKeySel) (packet[startIndex + 173] & 3);
+      NetworkKeySelect2 = (NetKeySel) ((packet[startIndex + 173] & 12) >> 2);
+      NetworkKeySelect3 = (NetKeySel) ((packet[startIndex + 173] & 48) >> 4);
+      NetworkKeySelect4 = (NetKeySel) ((packet[startIndex + 173] & 192) >> 6);
       RemoteHostIP = string.Format("{0}.{1}.{2}.{3}", packet[startIndex + 175], packet[startIndex + 176], packet[startIndex + 177], packet[startIndex + 178]);
       // Ports are two bytes, little-endian on the platforms .NET Framework runs on, matching
       // BinaryWriter in GetBytes.
@@ -602,7 +602,7 @@ namespace CalreVex.WaspClassLibrary
       MulticastPort = BitConverter.ToUInt16(packet, startIndex + 185);
       // Always 8 bytes. GetBytes writes the array as is, so a key of another length would shift
       // every later offset.
-      OtherNetworkKey = ((IEnumerable<byte>) packet).Skip<byte>(startIndex + 187).Take<byte>(8).ToArray<byte>();
+      OtherNetworkKey = packet.Skip(startIndex + 187).Take(8).ToArray();
       AntChannel = packet[startIndex + 195];
       AntFsIP = string.Format("{0}.{1}.{2}.{3}", packet[startIndex + 196], packet[startIndex + 197], packet[startIndex + 198], packet[startIndex + 199]);
       AntFsPort = BitConverter.ToUInt16(packet, startIndex + 200);
@@ -616,9 +616,9 @@ namespace CalreVex.WaspClassLibrary
       // The reader covers the rest of the packet from offset 218. Only the first 96 bytes are
       // consumed here: two device lists of 8 times 4 bytes and two ANT-FS lists of 8 times 2
       // bytes.
-      using (MemoryStream memoryStream = new MemoryStream(((IEnumerable<byte>) packet).Skip<byte>(startIndex + 218).ToArray<byte>()))
+      using (MemoryStream memoryStream = new MemoryStream(packet.Skip(startIndex + 218).ToArray()))
       {
-        using (BinaryReader binaryReader = new BinaryReader((Stream) memoryStream))
+        using (BinaryReader binaryReader = new BinaryReader(memoryStream))
         {
           for (int index = 0; index < 8; ++index)
           {
@@ -626,22 +626,22 @@ namespace CalreVex.WaspClassLibrary
             // 0x78 followed by 0x39 0x30 0x00 gives number 12345.
             DeviceListItem deviceListItem = new DeviceListItem();
             deviceListItem.DeviceType = binaryReader.ReadByte();
-            deviceListItem.DeviceNumber = (uint) binaryReader.ReadByte();
+            deviceListItem.DeviceNumber = binaryReader.ReadByte();
             deviceListItem.DeviceNumber |= (uint) binaryReader.ReadByte() << 8;
             deviceListItem.DeviceNumber |= (uint) binaryReader.ReadByte() << 16;
             // A zero device type marks an unused slot and is skipped. Entries are appended, so
             // parsing into the same object again adds to the existing lists.
-            if ((int) deviceListItem.DeviceType != 0)
+            if (deviceListItem.DeviceType != 0)
               DeviceWhiteList.Add(deviceListItem);
           }
           for (int index = 0; index < 8; ++index)
           {
             DeviceListItem deviceListItem = new DeviceListItem();
             deviceListItem.DeviceType = binaryReader.ReadByte();
-            deviceListItem.DeviceNumber = (uint) binaryReader.ReadByte();
+            deviceListItem.DeviceNumber = binaryReader.ReadByte();
             deviceListItem.DeviceNumber |= (uint) binaryReader.ReadByte() << 8;
             deviceListItem.DeviceNumber |= (uint) binaryReader.ReadByte() << 16;
-            if ((int) deviceListItem.DeviceType != 0)
+            if (deviceListItem.DeviceType != 0)
               DeviceBlackList.Add(deviceListItem);
           }
           for (int index = 0; index < 8; ++index)
@@ -649,14 +649,14 @@ namespace CalreVex.WaspClassLibrary
             AntFsIndex antFsIndex = new AntFsIndex();
             antFsIndex.Index = binaryReader.ReadUInt16();
             // An index of 0 marks an empty slot.
-            if ((int) antFsIndex.Index != 0)
+            if (antFsIndex.Index != 0)
               AntFsWhiteList.Add(antFsIndex);
           }
           for (int index = 0; index < 8; ++index)
           {
             AntFsIndex antFsIndex = new AntFsIndex();
             antFsIndex.Index = binaryReader.ReadUInt16();
-            if ((int) antFsIndex.Index != 0)
+            if (antFsIndex.Index != 0)
               AntFsBlackList.Add(antFsIndex);
           }
         }
@@ -677,10 +677,10 @@ namespace CalreVex.WaspClassLibrary
       // Radio firmware types are read only when bytes up to startIndex + 346 are present.
       if (packet.Length < startIndex + 347)
         return;
-      Radio1FirmwareType = (WaspConfiguration.RadioFirmwareType) packet[startIndex + 343];
-      Radio2FirmwareType = (WaspConfiguration.RadioFirmwareType) packet[startIndex + 344];
-      Radio3FirmwareType = (WaspConfiguration.RadioFirmwareType) packet[startIndex + 345];
-      Radio4FirmwareType = (WaspConfiguration.RadioFirmwareType) packet[startIndex + 346];
+      Radio1FirmwareType = (RadioFirmwareType) packet[startIndex + 343];
+      Radio2FirmwareType = (RadioFirmwareType) packet[startIndex + 344];
+      Radio3FirmwareType = (RadioFirmwareType) packet[startIndex + 345];
+      Radio4FirmwareType = (RadioFirmwareType) packet[startIndex + 346];
     }
 
     /// <summary>
@@ -691,28 +691,28 @@ namespace CalreVex.WaspClassLibrary
     {
       // Rebuilds byte 139 from the individual flags. The bit values must stay in step with the
       // masks used in Parse.
-      WaspConfiguration.OperationalMode operationalMode = 0;
+      OperationalMode operationalMode = 0;
       if (DHCPEnable)
-        operationalMode |= WaspConfiguration.OperationalMode.DHCP;
+        operationalMode |= OperationalMode.DHCP;
       if (RSSIEnable)
-        operationalMode |= WaspConfiguration.OperationalMode.RSSI;
+        operationalMode |= OperationalMode.RSSI;
       if (PacketSaverEnable)
-        operationalMode |= WaspConfiguration.OperationalMode.PacketSaver;
+        operationalMode |= OperationalMode.PacketSaver;
       if (EnableAntFS)
-        operationalMode |= WaspConfiguration.OperationalMode.AntFsEnabled;
+        operationalMode |= OperationalMode.AntFsEnabled;
       if (IgnoreArchiveBit)
-        operationalMode |= WaspConfiguration.OperationalMode.AntFsArchiveIgnore;
+        operationalMode |= OperationalMode.AntFsArchiveIgnore;
       if (AntDebugStreamEnable)
-        operationalMode |= WaspConfiguration.OperationalMode.DebugStreamEnable;
+        operationalMode |= OperationalMode.DebugStreamEnable;
       if (InfrastructureEnable)
-        operationalMode |= WaspConfiguration.OperationalMode.InfrastructureEnable;
+        operationalMode |= OperationalMode.InfrastructureEnable;
       // Only the LimitedAP bit of the provisioning value is tested, so it maps to bit 2 of the
       // mode byte.
-      if ((ProvisioningModeSelect & WaspConfiguration.Provisioning.LimitedAP) != WaspConfiguration.Provisioning.AdHoc)
-        operationalMode |= WaspConfiguration.OperationalMode.ProvisioningStartupMode;
-      using (MemoryStream memoryStream1 = new MemoryStream())
+      if ((ProvisioningModeSelect & Provisioning.LimitedAP) != Provisioning.AdHoc)
+        operationalMode |= OperationalMode.ProvisioningStartupMode;
+      using (MemoryStream memoryStream = new MemoryStream())
       {
-        using (BinaryWriter binaryWriter = new BinaryWriter((Stream) memoryStream1, Encoding.Default))
+        using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream, Encoding.Default))
         {
           binaryWriter.Write((byte) SecurityType);
           // BinaryWriter prefixes a string with its encoded byte length. Below 128 bytes this is a
@@ -822,7 +822,7 @@ namespace CalreVex.WaspClassLibrary
           }
           // ToArray returns the bytes written up to the stream's length. A trailing Seek with
           // nothing after it would add no bytes.
-          return ((MemoryStream) binaryWriter.BaseStream).ToArray();
+          return memoryStream.ToArray();
         }
       }
     }
@@ -839,14 +839,14 @@ namespace CalreVex.WaspClassLibrary
       public ushort Index { get; set; }
     }
 
-    [TypeConverter(typeof (EnumToStringConverter<WaspConfiguration.LimitedApSecType>))]
+    [TypeConverter(typeof(EnumToStringConverter<LimitedApSecType>))]
     public enum LimitedApSecType
     {
       [EnumString("None")] None,
       [EnumString("WEP Shared")] WEPShared,
     }
 
-    [TypeConverter(typeof (EnumToStringConverter<WaspConfiguration.NetKeySel>))]
+    [TypeConverter(typeof(EnumToStringConverter<NetKeySel>))]
     public enum NetKeySel
     {
       [EnumString("Public")] Public,
@@ -857,7 +857,7 @@ namespace CalreVex.WaspClassLibrary
     }
 
     [Flags]
-    [TypeConverter(typeof (EnumToStringConverter<WaspConfiguration.OperationalMode>))]
+    [TypeConverter(typeof(EnumToStringConverter<OperationalMode>))]
     public enum OperationalMode
     {
       [EnumString("DHCP enabled")] DHCP = 1,
@@ -879,7 +879,7 @@ namespace CalreVex.WaspClassLibrary
       LimitedAP = 2,
     }
 
-    [TypeConverter(typeof (EnumToStringConverter<WaspConfiguration.RadioFirmwareType>))]
+    [TypeConverter(typeof(EnumToStringConverter<RadioFirmwareType>))]
     public enum RadioFirmwareType
     {
       /// <summary>
@@ -894,7 +894,7 @@ namespace CalreVex.WaspClassLibrary
       [EnumString("Not supported")] [Browsable(false)] NotSupported = 255,
     }
 
-    [TypeConverter(typeof (EnumToStringConverter<WaspConfiguration.SecType>))]
+    [TypeConverter(typeof(EnumToStringConverter<SecType>))]
     public enum SecType
     {
       [EnumString("None")] None,
