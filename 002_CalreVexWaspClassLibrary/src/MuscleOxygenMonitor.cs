@@ -11,7 +11,7 @@ namespace CalreVex.WaspClassLibrary
     {
         private enum DataPages
         {
-            MuscleOxgenData = 0x1,
+            MuscleOxygenData = 0x1,
             Commands = 0x2,
         }
 
@@ -55,7 +55,7 @@ namespace CalreVex.WaspClassLibrary
             switch (antData.Payload[0])
             {
                 // data page 1: Muscle Oxygen Data
-                case (byte)DataPages.MuscleOxgenData:
+                case (byte)DataPages.MuscleOxygenData:
                     // Cleared first so that the flag reflects only the current page; any of the
                     // three fields below can set it again.
                     AmbientLightTooHigh = false;

@@ -53,7 +53,7 @@ namespace CalreVex.WaspClassLibrary
             HeartRateCommandResetInterval = 0x11,
             HeartRateCommandRequestPowerDown = 0x12,
             HeartRateCommandSaveThresholds = 0x13,
-            HeartRateCommandResponseButtonPressEvnt = 0x14,
+            HeartRateCommandResponseButtonPressEvent = 0x14,
             /// <summary>
             /// Response and request share base 0x80 plus the zone index, so 0x80 to 0x8D cover
             /// zones 0 to 13.

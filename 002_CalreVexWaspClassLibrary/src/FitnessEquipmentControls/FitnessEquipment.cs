@@ -186,7 +186,7 @@ namespace CalreVex.WaspClassLibrary.FitnessEquipmentControls
 
             public GeneralMetabolicMessageEventArgs Parse(AntData antData)
             {
-                var generalMetabilicMessage = new GeneralMetabolicMessageEventArgs(antData);
+                var generalMetabolicMessage = new GeneralMetabolicMessageEventArgs(antData);
 
                 if (firstDataPage)
                 {
@@ -196,9 +196,9 @@ namespace CalreVex.WaspClassLibrary.FitnessEquipmentControls
                 else
                 {
                     accumCalories += AccumulateCounts(ref prevCalories, antData.Payload[6], 256);
-                    generalMetabilicMessage.AccumulatedCaloriesBurned = accumCalories;
+                    generalMetabolicMessage.AccumulatedCaloriesBurned = accumCalories;
                 }
-                return generalMetabilicMessage;
+                return generalMetabolicMessage;
             }
             [Obfuscation(Exclude = true)]
             internal void ClearAccumulatedData()

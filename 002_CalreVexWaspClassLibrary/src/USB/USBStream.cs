@@ -97,11 +97,11 @@ namespace CalreVex.WaspClassLibrary.USB
             // Wait for a few milliseconds to give the WASP time to be booted
             Thread.Sleep(250);
             UartEnable = true;
-            ushort vender, product, DIEVersion;
+            ushort vendor, product, DIEVersion;
             int rTimeout;
             PowerMode mode;
             FlushBuffers flush;
-            GetUSBConfiguration(out vender, out product, out rTimeout, out mode, out DIEVersion, out flush);
+            GetUSBConfiguration(out vendor, out product, out rTimeout, out mode, out DIEVersion, out flush);
 
             // Only a DIE version of exactly 0x0100 counts as WASP_B; any other value is treated as
             // WASP_N.
@@ -219,9 +219,9 @@ namespace CalreVex.WaspClassLibrary.USB
                 dirty = true;
             }
 
-            if (config.RemoteHostPort != 51113)
+            if (config.RemoteHostPort != WaspCollection.DefaultMulticastPort)
             {
-                config.RemoteHostPort = 51113;
+                config.RemoteHostPort = WaspCollection.DefaultMulticastPort;
                 dirty = true;
             }
 
@@ -351,8 +351,7 @@ namespace CalreVex.WaspClassLibrary.USB
 
         public void EnterHighSpeedBootLoaderMode()
         {
-            // Same rate as WASP_N_SPEED.
-            SetBaudRate(921600);
+            SetBaudRate(WASP_N_SPEED);
             // High-speed and bootloader pins high, reset and the WASP_N request pin low; the next
             // write releases reset.
             WriteLatch(HighSpeedMask | BootLoaderMask, HighSpeedMask | BootLoaderMask | ExternalResetMask | WaspNConnectionRequestMask);
